@@ -1,0 +1,8 @@
+namespace Central.Mobile.Main.Database
+{
+    public interface ISQLite
+    {
+        IDbConnection GetConnection();
+        void DeleteDatabase();
+    }
+}

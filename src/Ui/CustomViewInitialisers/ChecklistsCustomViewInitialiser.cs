@@ -1,0 +1,5 @@
+using Central.Mobile.Main.Ui.Checklists;
+
+namespace Central.Mobile.Main.Ui.CustomViewInitialisers
+{
+}

@@ -1,0 +1,74 @@
+using Central.Mobile.Main.Ui.Persistance;
+using Central.Mobile.Main.Ui.Persistance.Column;
+using System.Threading.Tasks;
+
+namespace Central.Mobile.Main.Ui.ViewElementBehaviours
+{
+    public class LinkViewElementBehaviour : TitleAndTextViewElementBehaviour
+    {
+        IWorkflowObject _pvm = null;
+
+        public bool? IsAsyncLoading { get; set; } = null;
+        public Task<IWorkflowObject> LoadLinkTask { get; set; }
+
+        #region Overrides
+
+        public override void OnVisible()
+        {
+            if (IsAsyncLoading == null)
+            {
+                IsAsyncLoading = Services.Loader.GetInt(1, "async_loading_from_detail") > 0;
+            }
+
+            if (IsAsyncLoading.Value)
+            {
+                LoadLinkTask = Task.Run(() =>
+                {
+                    return GetWorkflowObject();
+                });
+            }
+        }
+
+        public override bool HasClick()
+        {
+            var workflowObject = GetWorkflowObject();
+            foreach (var item in Services.CentralInstance.WorkflowViewStack)
+            {
+                if (item.GetTokenId() == workflowObject.GetTokenId())
+                {
+                    return false;
+                }
+            }
+            return true;
+        }
+        #endregion
+
+        public IWorkflowObject GetWorkflowObject()
+        {
+            var workflow = Descriptor.GetBinding(ViewDescriptor.BindingType.Workflow).Element;
+            int refId;
+
+            if (Descriptor.Bindings.ContainsKey(ViewDescriptor.BindingType.HardRef))
+            {
+                refId = System.Convert.ToInt32(Descriptor.GetBinding(ViewDescriptor.BindingType.HardRef).Element);
+            }
+            else
+            {
+                refId = System.Convert.ToInt32(DataSource.GetValue(Descriptor, ViewDescriptor.BindingType.Ref).ToString());
+            }
+
+            return LoadWorkflowObject(workflow, refId);
+        }
+
+        private IWorkflowObject LoadWorkflowObject(string workflow, int @ref)
+        {
+            if (_pvm == null || (_pvm.GetWorkflow() != workflow || _pvm.GetRef() != @ref))
+            {
+                _pvm = Services.WorkflowObjectFactory.GetNewFromRef(@ref, workflow);
+            }
+            _pvm.GetCachedContentData();
+
+            return _pvm;
+        }
+    }
+}

@@ -1,0 +1,32 @@
+using System;
+
+namespace Central.Mobile.Main.Ui.ViewTransforms
+{
+    class StateOrderViewTransform : IViewTransform
+    {
+        public string GetTransformName()
+        {
+            return "stateorder";
+        }
+        public object ConvertTo(object input, IWorkflowObject wfObject)
+        {
+            using (var db = Services.Database.GetConnection())
+            {
+                var pidLower = input.ToString().ToLower();
+                var widLower = wfObject.GetWorkflow().ToLower();
+                var placeHolder = db.Table<Database.DbClasses.WorkflowPlaceSortOrder>().Where(v => v.SortPlaceId.ToLower() == pidLower && v.SortWorkflow.ToLower() == widLower);
+                Database.DbClasses.WorkflowPlaceSortOrder place = null;
+                try
+                {
+                    place = placeHolder.FirstOrDefault();
+                }
+                catch (Exception) { }
+                return place?.SortOrder;
+            }
+        }
+        public bool EnforceStringReturn()
+        {
+            return false;
+        }
+    }
+}
