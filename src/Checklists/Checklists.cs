@@ -1,11 +1,10 @@
 using System;
 using System.Linq;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 using Central.Mobile.Main.Webservices.Data;
 using System.Collections.Generic;
-using Central.Mobile.Main.Webservices.Contracts;
 
 namespace Central.Mobile.Main.Ui.Checklists
 {
@@ -127,7 +126,7 @@ namespace Central.Mobile.Main.Ui.Checklists
                     continue;
                 }
 
-                if (link.Response == SurveyLink.ResponseType.New && existingWorkLogId == 0)
+                if (link.Response == SurveyLink.ResponseType.NewEachTime && existingWorkLogId == 0)
                 {
                     Services.Log.Debug(TAG, $"Creating empty response set for survey {link.Type.Id}, link is new each time");
                     _responses.Add(CreateEmptyResponseSet(link, taskRef, workflow, 0));

@@ -6,9 +6,8 @@ using System.Linq;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
-using Central.Mobile.Main.Controls;
 using Central.Mobile.Main.Ui.Checklists;
-using Central.Mobile.Main.Ui.Checklists.AssetInspection;
+using static Central.Mobile.Main.Ui.Checklists.AssetInspection;
 using Central.Mobile.Main.Webservices.Data;
 
 

@@ -6,7 +6,7 @@ namespace Central.Mobile.Main.Forms
     using System.Threading.Tasks;
     using Microsoft.AppCenter.Crashes;
     using Rg.Plugins.Popup.Services;
-    using Services;
+    using static Services;
     using Ui.Checklists;
     using Xamarin.Essentials;
     using Xamarin.Forms;
@@ -206,7 +206,7 @@ namespace Central.Mobile.Main.Forms
                             break;
 
                         case ResultFilter.NotInspected:
-                            if (result != AssetInspection.PassFailResult.NotInspected)
+                            if (result != AssetInspection.PassFailResult.None)
                             {
                                 continue;
                             }

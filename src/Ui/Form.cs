@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
-using Central.Mobile.Main.DataSources.ContentData;
-using Central.Mobile.Main.Formats;
 using Central.Mobile.Main.Ui.Forms;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Ui.ViewElementBehaviours;

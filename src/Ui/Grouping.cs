@@ -1,8 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Central.Mobile.Main.Database.DbClasses;
-using Central.Mobile.Main.DataSources.ContentData;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Webservices.Data;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 

@@ -1,5 +1,4 @@
-using Central.Mobile.Main.Database.DbClasses;
-using Central.Mobile.Main.DataSources.ContentData;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Ui.Toolkit;
 using Central.Mobile.Main.Utilities;

@@ -1,7 +1,6 @@
 using System;
 using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using Central.Mobile.Main.Utilities;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

@@ -1,7 +1,5 @@
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
-using Central.Mobile.Main.Database.DbClasses;
-using Central.Mobile.Main.Ui.Navigation.ViewImages;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.ViewElements;
 using Central.Mobile.Main.Webservices;
 using Central.Mobile.Main.Webservices.Data;

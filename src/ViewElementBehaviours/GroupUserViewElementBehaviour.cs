@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using Central.Mobile.Main.Webservices.Data;
-using Central.Mobile.Main.Webservices.Failures;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 {

@@ -1,7 +1,6 @@
 using System.Text;
 using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 {

@@ -1,5 +1,4 @@
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using Central.Mobile.Main.Model;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

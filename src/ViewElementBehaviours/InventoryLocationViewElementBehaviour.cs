@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using Central.Mobile.Main.Webservices.Data;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

@@ -1,5 +1,4 @@
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using System.Threading.Tasks;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

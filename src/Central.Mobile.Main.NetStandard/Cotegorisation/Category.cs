@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 
 namespace Central.Mobile.Main
 {

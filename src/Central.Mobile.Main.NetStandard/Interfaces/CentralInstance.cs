@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 using Newtonsoft.Json;
 
@@ -97,7 +97,7 @@ namespace Central.Mobile.Main
                             }
                         }
                         catch (Exception e) {
-                            Services.Log.Error(nameof(LoginViewController), $"ERROR in {nameof(SetOnline)} lambda:{e}");
+                            Services.Log.Error("LoginViewController", $"ERROR in {nameof(SetOnline)} lambda:{e}");
                             throw;
                         }
                     });

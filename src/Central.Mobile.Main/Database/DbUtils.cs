@@ -1,5 +1,5 @@
 using System;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Utilities;
 
 namespace Central.Mobile.Main.Database

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Webservices;
 using Rg.Plugins.Popup.Services;

@@ -1,4 +1,3 @@
-using Central.Mobile.Main.Model.Helper;
 using Central.Mobile.Main.Webservices.Data;
 using System;
 using System.Collections.Generic;

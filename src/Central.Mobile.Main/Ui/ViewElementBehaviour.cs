@@ -2,8 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Checklists;
+using SurveyQuestion = Central.Mobile.Main.Ui.Checklists.SurveyQuestion;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Ui.ViewElementBehaviours.SurveyQuestions;
 using Central.Mobile.Main.Utilities;
@@ -30,6 +31,11 @@ namespace Central.Mobile.Main.Ui
         public bool IsEditable { get; set; } = true;
 
         public bool FormInitialised { get; set; } = false;
+
+        public ViewDescriptor GetDataDescriptor()
+        {
+            return Descriptor;
+        }
 
         public IDataSource GetDataSource()
         {

@@ -1,5 +1,3 @@
-using Central.Mobile.Main.Rules;
-using Central.Mobile.Main.Ui.Panels;
 using Central.Mobile.Main.Ui.ViewElements;
 using System.Collections.Generic;
 using System.Threading.Tasks;
@@ -28,5 +26,7 @@ namespace Central.Mobile.Main.Ui
         void SetForm(Form form);
         bool HasForm();
         Form GetForm();
+        void ShowNewViewElement(ViewElementBehaviour behaviour);
+        void InvalidateViewElementBehaviour(ViewElementBehaviour behaviour);
     }
 }

@@ -21,7 +21,7 @@ namespace Central.Mobile.Main.Utilities {
         /// <param name="destPath">The path of the file on the Central filesystem.</param>
         /// <param name="progressCallback">A delegate which gets run with information on the progress of the upload.</param>
         /// <returns>Whether the upload was sucessful.</returns>
-        Task<bool> UploadFile(string sourcePath, string destPath, ProgressDelegate progressCallback);
+        Task<bool> UploadFile(string sourcePath, string destPath, ProgressDelegate progressCallback = null);
 
         bool ValidateServerResponseByFilepath(string filePath, out string response);
         bool ValidateServerResponse(string serverResponse, out string response);

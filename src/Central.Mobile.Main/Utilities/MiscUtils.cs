@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Webservices;
 using Central.Mobile.Main.Webservices.Data;
 using Central.Mobile.Main.Webservices.WorkflowEngine;

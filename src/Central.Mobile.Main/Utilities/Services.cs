@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Utilities.DeviceSpecific;
 using Central.Mobile.Main.Webservices.ContentEngine;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Central.Mobile.Main.DataSources.ContentData;
 using Central.Mobile.Main.Ui.Toolkit;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Webservices;

@@ -34,7 +34,7 @@ namespace Central.Mobile.Main.Utilities
             }
         }
 
-        public static int RoundUpMinutes( double aMinutes, int roundingMinutes)
+        public static int RoundUpMinutes(this double aMinutes, int roundingMinutes)
         {
             if (aMinutes < roundingMinutes) return roundingMinutes;
             return (int)Math.Ceiling(aMinutes / roundingMinutes) * roundingMinutes;

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Central.Mobile.Main.Webservices.Data;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
+using ResponseSet = Central.Mobile.Main.Ui.Checklists.Checklists.ResponseSet;
 using Xamarin.Forms;
 
 namespace Central.Mobile.Main.Ui.Checklists

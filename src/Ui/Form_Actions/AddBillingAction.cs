@@ -1,8 +1,6 @@
 using System;
 using Central.Mobile.Main.Model;
-using Central.Mobile.Main.Model.general;
 using Central.Mobile.Main.Utilities;
-using Central.Mobile.Main.Utilities.Date;
 
 namespace Central.Mobile.Main.Ui.Form_Actions
 {

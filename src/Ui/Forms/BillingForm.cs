@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Model;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Ui.ViewElementBehaviours;
@@ -376,7 +376,7 @@ namespace Central.Mobile.Main.Ui.Forms
                 _relatedAssetVEB.AllowViewAsset = false;
                 if (EditItem != null && EditItem.RelatedAssetTokenId > 0 && !dpvb.FormInitialised)
                 {
-                    _relatedAssetVEB.SelectedAsset = Services.WorkflowObjectFactory.GetNewFromTokenId(EditItem.RelatedAssetTokenId, nameof(WF.AssetManagement));
+                    _relatedAssetVEB.SelectedAsset = Services.WorkflowObjectFactory.GetNewFromTokenId(EditItem.RelatedAssetTokenId, "AssetManagement");
                 }
             }
             else if (behaviour is OptionViewElementBehaviour ovb)
@@ -575,7 +575,7 @@ namespace Central.Mobile.Main.Ui.Forms
                 _billingItem.CostCenterCodeId = costCentre;
             }
 
-            _chargeRateVEB.SetValue(TaxInclusive ? (cr + GetGstFor(cr, _gstRate)).ToString("N4") : cr.ToString("N4"));
+            _chargeRateVEB.SetValue(TaxInclusive ? (cr + CentralMath.GetGstFor(cr, _gstRate)).ToString("N4") : cr.ToString("N4"));
             _costRateVEB.SetValue(cost.ToString("N4"));
             _costCentreVEB.SelectedCostCentreCode = _billingItem.CostCenterCodeId;
             _billableTimeVEB.IsVisible = isQuantity ? ViewElementBehaviour.Visibility.Invisible : ViewElementBehaviour.Visibility.Visible;
@@ -672,7 +672,7 @@ namespace Central.Mobile.Main.Ui.Forms
             price = item.LastPurchasePrice;
             if (item.BuyingTaxInclusive)
             {
-                price -= Round(CentralMath.GetIncGstForUnrounded(price, _gstRate), RoundingFor.Price);
+                price -= CentralMath.Round(CentralMath.GetIncGstForUnrounded(price, _gstRate), RoundingFor.Price);
             }
 
             _purchasePriceVEB.SetValue(BillingHelpers.ConvertBuyingAmountToSaleAmount(price, item.BuyingItemsPerUnit, item.SellingItemsPerUnit).ToString());
@@ -877,9 +877,9 @@ namespace Central.Mobile.Main.Ui.Forms
         public string CheckIfLocked()
         {
             DateTime date = _startTimeVEB.StartTime.Value.ToUserUniversalTime();
-            if (Services.Util.IsLockGroupActive(nameof(LockingPeriod.BillingItemsOccurred), date))
+            if (Services.Util.IsLockGroupActive("BillingItemsOccurred", date))
             {
-                LockingPeriodGroup group = Services.Util.GetLockingGroup(nameof(LockingPeriod.BillingItemsOccurred));
+                LockingPeriodGroup group = Services.Util.GetLockingGroup("BillingItemsOccurred");
                 return $"The locking period group \"{group.DisplayName}\" is preventing you from saving this billing item. The item date ({date.ToUserLocalTime():dd/MM/yyyy}) is before the locking period date ({group.LockDate():dd/MM/yyyy}).";
             }
             return string.Empty;

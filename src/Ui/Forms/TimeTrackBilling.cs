@@ -1,5 +1,5 @@
 using System.Linq;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.ViewElementBehaviours;
 using System.Collections.Generic;
 using Central.Mobile.Main.Webservices.WorkflowEngine;

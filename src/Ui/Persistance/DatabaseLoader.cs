@@ -1,5 +1,5 @@
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Model;
 using System;
 using System.Collections.Generic;

@@ -1,7 +1,7 @@
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Model;
-using Central.Mobile.Main.Services;
+using static Central.Mobile.Main.Services;
 using System;
 using System.Globalization;
 using System.Linq;

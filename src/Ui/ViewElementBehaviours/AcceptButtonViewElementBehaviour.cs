@@ -25,7 +25,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             }
             catch (Exception oEx)
             {
-                Services.Log.Error(nameof(LoginViewController), "ERROR in OnAcceptButtonPress:" + oEx);
+                Services.Log.Error("LoginViewController", "ERROR in OnAcceptButtonPress:" + oEx);
                 throw;
             }
         }

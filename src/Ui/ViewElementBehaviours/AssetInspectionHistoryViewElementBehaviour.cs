@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Central.Mobile.Main.Ui.Tokens;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Webservices.Data;
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Persistance.Column;
 using Central.Mobile.Main.Utilities;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

@@ -64,6 +64,18 @@ namespace Central.Mobile.Main
         public const int ID_INSPECTION_HISTORY = 56;
         public const int ID_ATTACHMENT_CONTROLS = 57;
 
+        public static class ViewType
+        {
+            public const int View_Selectable_List = ID_LIST;
+        }
+
+        public enum ElementViewType
+        {
+            normalText = ID_LINKTEXTVIEW,
+            subHead = ID_HEADLINETEXTVIEW,
+            small = ID_SIMPLETEXTVIEW
+        }
+
         public enum BindingType
         {
             Text,

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using System.Threading.Tasks;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Utilities;
 using WorkflowEngine = Central.Mobile.Main.Webservices.WorkflowEngine.WorkflowEngineMobile;
 using Central.Mobile.Main.Webservices.WorkflowEngine;

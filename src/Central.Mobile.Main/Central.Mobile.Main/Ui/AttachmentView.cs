@@ -2,8 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Threading.Tasks;
-using Central.Mobile.Main.Database.CentralDb;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Attachments;
 using Central.Mobile.Main.Webservices.Data;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Central.Mobile.Main.Ui.Panels;
 using Xamarin.Forms;
 using Central.Mobile.Main.Ui.ViewElements;
 using Central.Mobile.Main.Database;

@@ -1,7 +1,5 @@
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using Central.Mobile.Main.Rules;
-using Central.Mobile.Main.Ui.Panels;
 
 namespace Central.Mobile.Main.Ui
 {

@@ -1,5 +1,5 @@
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Ui.ViewElementBehaviours;
 using System.Collections.Generic;

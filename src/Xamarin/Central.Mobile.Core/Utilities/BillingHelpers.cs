@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Model;
 using Central.Mobile.Main.Webservices.ContentEngine;
 using Central.Mobile.Main.Webservices.Data;

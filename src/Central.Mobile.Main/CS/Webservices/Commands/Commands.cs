@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Central.Mobile.Main.Webservices.ContentEngine;
-using Central.Mobile.Main.Webservices.CustomWebservices;
 using Central.Mobile.Main.Webservices.Data;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 using Timer = System.Timers.Timer;

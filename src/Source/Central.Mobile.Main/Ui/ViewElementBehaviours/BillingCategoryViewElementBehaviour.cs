@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using System.Linq;
 using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.Persistance;

@@ -1,9 +1,7 @@
 using System.Linq;
-using Central.Mobile.Main.Controller;
 using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Utilities;
-using Central.Mobile.Main.Ui.ViewModels;
 using System.Collections.Generic;
 using System;
 

@@ -1,11 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Central.Mobile.Main.Core.Ext;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Checklists;
+using SurveyQuestion = Central.Mobile.Main.Ui.Checklists.SurveyQuestion;
 using Central.Mobile.Main.Ui.Persistance;
-using Central.Mobile.Main.Ui.Controls.Categorisation;
 using Central.Mobile.Main.Utilities;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours
@@ -109,7 +108,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
                 return;
             }
 
-            CategoryMode = Controls.Categorisation.Mode.Single;
+            CategoryMode = Categorisation.Mode.Single;
             try
             {
                 int categoryType;

@@ -84,7 +84,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             }
             catch (System.Exception ex)
             {
-                Utilities.Services.Log.Error("LoginViewController", "ERROR in GetCustomView:" + ex);
+                Services.Log.Error("LoginViewController", "ERROR in GetCustomView:" + ex);
                 throw;
             }
         }

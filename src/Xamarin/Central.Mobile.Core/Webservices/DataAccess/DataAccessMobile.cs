@@ -10,7 +10,7 @@ namespace Central.Mobile.Main.Webservices.DataAccess
 
         public abstract void Connect();
 		public abstract ReturnValue<IDataSetMobile> GetTableData(params string[] tables);
-		public abstract ReturnValue<IDataSetMobile> GetAttachments(int tokenId, string workflowId, bool allGroupTasks, bool isProject, int typeId);
+		public abstract ReturnValue<IDataSetMobile> GetAttachments(int tokenId, string workflowId, bool allGroupTasks, bool isProject, int typeId = 0);
 
         public abstract ReturnValue<string> CreateAuthCode(int tokenId, int expireInDays, string fileName, string metaData);
 		public abstract ReturnValue<bool> SaveAttachment(IDataSetMobile attachment);

@@ -23,8 +23,8 @@ namespace Central.Mobile.Main.Webservices.WorkflowEngine
 		public abstract ReturnValue<TokenMobile[]> GetManyTokensByIds(params int[] tokenIds);
 		public abstract ReturnValue<TokenMobile> GetTokenByRefWorkflow(int tokenRef, string workflow);
 
-        public abstract ReturnValue<List<WorkflowTransitionMobile>> GetTransitions(int tokenId, Object[] props);
-        public abstract ReturnValue<WorkflowResponseMobile> DoTransition(string transitionId, int tokenId, Object[] props);
+        public abstract ReturnValue<List<WorkflowTransitionMobile>> GetTransitions(int tokenId, params Object[] props);
+        public abstract ReturnValue<WorkflowResponseMobile> DoTransition(string transitionId, int tokenId, params Object[] props);
         public abstract ReturnValue<WorkflowResponseMobile> DoManyTransitions(params TransitionMobile[] transitions);
         public abstract ReturnValue<List<PlaceMobile>> GetPlaces(string workflowId, bool includeHiddenPlaces, bool checkIsOwner, int[] regionFilters, string regionFilterType);
 

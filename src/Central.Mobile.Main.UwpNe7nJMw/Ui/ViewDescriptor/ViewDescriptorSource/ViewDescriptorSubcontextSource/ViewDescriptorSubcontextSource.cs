@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Serialization;
 using Central.Mobile.Main.Database;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 
 namespace Central.Mobile.Main
 {

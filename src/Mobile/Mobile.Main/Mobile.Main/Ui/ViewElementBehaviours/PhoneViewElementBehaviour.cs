@@ -53,7 +53,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             }
             catch (System.Exception e)
             {
-                Services.Log.Error(nameof(LoginViewController), "ERROR:" + e);
+                Services.Log.Error("LoginViewController", "ERROR:" + e);
                 return false;
             }
         }

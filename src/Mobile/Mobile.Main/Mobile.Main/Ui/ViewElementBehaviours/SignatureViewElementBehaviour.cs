@@ -170,7 +170,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             }
             catch (Exception e)
             {
-                Services.Log.Error(nameof(LoginViewController), "ERROR:" + e);
+                Services.Log.Error("LoginViewController", "ERROR:" + e);
                 throw;
             }
         }

@@ -2,11 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Central.Mobile.Main.Database.DbClasses;
+using static Central.Mobile.Main.Database.DbClasses;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Webservices;
 using Central.Mobile.Main.Webservices.Data;
-using Central.Mobile.Main.Webservices.ListPaging;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 
 namespace Central.Mobile.Main.Ui.ViewElementBehaviours

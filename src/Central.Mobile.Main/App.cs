@@ -1,0 +1,60 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using Central.Mobile.Main.Database;
+using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Utilities;
+using Central.Mobile.Main.Utilities.AppLifecycle;
+using Xamarin.Forms;
+using static Central.Mobile.Main.Database.DbClasses;
+
+namespace Central.Mobile.Main
+{
+    public class App : Application
+    {
+        public const string VersionName = "1.0.0";
+        public const int VersionCode = 1;
+
+        private readonly NavigationPage _navigation;
+
+        public App()
+        {
+            var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorretorMobile");
+            Directory.CreateDirectory(dataFolder);
+
+            Services.Instance = new Services();
+            Services.Log = new FileLog(Path.Combine(dataFolder, "torretor.log"));
+            Services.Database = new LocalDb(new SQLiteNetDb(Path.Combine(dataFolder, "torretor.db3")));
+            Services.Loader = new DataLoaderSimple();
+            Services.GlobalConfig = new Dictionary<string, string>();
+            using (var connection = Services.Database.GetConnection())
+            {
+                Services.Database.ReloadDB(connection);
+                foreach (GlobalConfig row in connection.Table<GlobalConfig>())
+                {
+                    Services.GlobalConfig[row.Name] = row.Value;
+                }
+            }
+            Services.DeviceInfo = new InstallDeviceInfo(Path.Combine(dataFolder, "device.guid"));
+            Services.FileHelper = new FileHelper();
+            Services.ThreadingHelper = new FormsThreadingHelper();
+            Services.Util = new MiscUtils();
+            Services.Analytics = new Analytics();
+            Services.Location = new Location();
+            Services.CentralInstance = new CentralInstance();
+            Services.Clock = new Clock();
+
+            TempFileManager.DeleteOldTempFiles();
+
+            var login = new Login();
+            _navigation = new NavigationPage(login);
+            MainPage = _navigation;
+            login.Setup(VersionName, VersionCode, Services.Loader.GetString("", "UI_LOGIN_SERVER"), Services.Loader.GetString("", "UI_LOGIN_USERNAME"), "");
+
+            MessagingCenter.Subscribe<object>(this, Login.Messages.LoginSuccessful, sender =>
+            {
+                Device.BeginInvokeOnMainThread(async () => await _navigation.PushAsync(new Dashboard()));
+            });
+        }
+    }
+}

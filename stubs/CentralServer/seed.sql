@@ -1,0 +1,310 @@
+-- Stands in for the Central server's database: the seed the stand-in (Program.cs) loads into a fresh SQLite file at each start.
+-- Declared types make the DataSet column types: INTEGER -> int, BIGINT -> long, BOOLEAN -> bool, DATETIME -> DateTime (UTC),
+-- REAL -> double, BLOB -> byte[], GUID -> Guid, else string. Synced tables keep the column order of DbClasses.cs.
+
+-- Users, groups and policies (users.ref is also the user's person ref in ContactManagement)
+CREATE TABLE users (ref INTEGER PRIMARY KEY, username TEXT COLLATE NOCASE, password TEXT, first_name TEXT, surname TEXT,
+  allow_desktop_access BOOLEAN, allow_mobile_access BOOLEAN, allow_mobile_billing BOOLEAN, time_zone_country_id INTEGER, time_zone_state_id INTEGER);
+INSERT INTO users VALUES
+  (1, 'demo', 'demo', 'Dana', 'Demo', 1, 1, 1, 1, 2),
+  (2, 'noaccess', 'noaccess', 'Nora', 'Noaccess', 0, 0, 0, 1, 2),
+  (3, 'sam', 'sam', 'Sam', 'Smith', 1, 1, 0, 1, 2);
+CREATE TABLE user_group (ref INTEGER PRIMARY KEY, group_name TEXT, workflow_id TEXT, assignable BOOLEAN, special BOOLEAN);
+INSERT INTO user_group VALUES (1, 'Field Technicians', 'Tasks', 1, 0), (2, 'Office', 'Tasks', 1, 0), (3, 'Everyone', 'Tasks', 0, 1);
+CREATE TABLE group_member (group_ref INTEGER, person_ref INTEGER, active BOOLEAN);
+INSERT INTO group_member VALUES (1, 1, 1), (1, 3, 1), (2, 3, 1), (3, 1, 1), (3, 2, 1), (3, 3, 1);
+CREATE TABLE group_policy (group_ref INTEGER, workflow_id TEXT, code TEXT);
+INSERT INTO group_policy VALUES
+  (1, 'Tasks', 'MobileAllowSearch'), (1, 'Tasks', 'WLShowTotals'), (1, 'Tasks', 'WLShowPrices'), (1, 'Tasks', 'WLEditStartTime'),
+  (1, 'Tasks', 'WLEditDuration'), (2, 'Tasks', 'BillingShowCostRate'), (3, 'GroupAdministration', 'ViewGroups'),
+  (2, 'GroupAdministration', 'AllowModBeforeLockDate'), (3, 'ContactManagement', 'MobileAllowSearch'),
+  (3, 'CompanyManagement', 'MobileView'), (1, 'AssetManagement', 'MobileView');
+
+CREATE TABLE global_property (name TEXT PRIMARY KEY, value TEXT);
+INSERT INTO global_property VALUES
+  ('config.lastModifiedTicks', '638712864000000000'), ('android.currentUIVersion', '1.0.0'), ('ios.currentUIVersion', '1.0.0'),
+  ('application.clientId', 'torretor-demo'), ('wfengine.resource', '/CentralWFAdminSite/FormReport.aspx'),
+  ('mobile.newsLinkId', '1'), ('mobile.maxRelatedSearchResults', '50'), ('mobile.savedPasswordExpiryMins', '10080'),
+  ('mobile.globalTimeZone', 'Etc/UTC'), ('mobile.enforceLocationAccess', 'false'), ('mobile.autoSelectFirstTransition', 'true'),
+  ('mobile.autoSelectPrimaryAsset', 'true'), ('mobile.offClockTransitions', 'allow'), ('mobile.lockWorkLogWhenSigned', 'false'),
+  ('mobile.signatureOf.showAssigned', 'true'), ('mobile.signatureOf.showRaisedBy', 'true'), ('mobile.signatureOf.otherLabel', 'Other'),
+  ('Mobile.customWorklistQuery', 'AND tokens.currentPlace <> ''Closed'' '),
+  ('Billing.gstRate', '10'), ('Billing.DefaultInventoryLocationId', '1'), ('inventory.markupField', 'sellprice'), ('inventory.useItemMarkup', 'false'),
+  ('Tasks.billingMinuteIncrement', '15'), ('Tasks.DisplayOnBillWhenNotChargingClient', 'false'), ('Tasks.Billing.ChargeClientChecked', 'true'),
+  ('Tasks.worklogForm.allowFutureStartDate', 'false'), ('Tasks.worklogForm.rootCauseRequiredOnlyOnClose', 'true'),
+  ('Tasks.UpdateDurationWhenStartTimeIsChanged', 'true'), ('Tasks.mobile.checkWorklogPrivate', 'false'),
+  ('Tasks.StatusChangeIgnoreGuards', 'false'), ('Tasks.TOS.Enabled', 'false');
+
+-- Workflows: workflow (synced), their places (workflow_place_sort_order, synced), content tables, transitions
+CREATE TABLE workflow (workflow_id TEXT PRIMARY KEY, display_name TEXT, version TEXT);
+INSERT INTO workflow VALUES ('Tasks', 'Tasks', '3.2'), ('ContactManagement', 'Contacts', '1.4'), ('CompanyManagement', 'Companies', '1.3'),
+  ('AssetManagement', 'Assets', '2.0'), ('GroupAdministration', 'Groups', '1.0'), ('TimeLogs', 'Time Logs', '1.1');
+CREATE TABLE workflow_place_sort_order (sort_workflow TEXT, sort_place_id TEXT, sort_place_display_name TEXT, sort_order INTEGER,
+  sort_workflow_display_name TEXT, hidden BOOLEAN, owner TEXT, colour INTEGER, is_initial_place INTEGER);
+INSERT INTO workflow_place_sort_order VALUES
+  ('Tasks', 'Assigned', 'Assigned', 1, 'Tasks', 0, 'Technician', 3381759, 1), ('Tasks', 'InProgress', 'In Progress', 2, 'Tasks', 0, 'Technician', 16753920, 0),
+  ('Tasks', 'Closed', 'Closed', 3, 'Tasks', 0, 'Office', 8421504, 0), ('Tasks', 'Archived', 'Archived', 4, 'Tasks', 1, 'Office', 0, 0),
+  ('ContactManagement', 'Active', 'Active', 1, 'Contacts', 0, 'Office', 0, 1), ('CompanyManagement', 'Active', 'Active', 1, 'Companies', 0, 'Office', 0, 1),
+  ('AssetManagement', 'InService', 'In Service', 1, 'Assets', 0, 'Office', 0, 1), ('GroupAdministration', 'Active', 'Active', 1, 'Groups', 0, 'Office', 0, 1),
+  ('TimeLogs', 'Recorded', 'Recorded', 1, 'Time Logs', 1, 'Office', 0, 1);
+-- content tables of each workflow; key: the SQL giving a row's token id (token_id, or an expression for the survey tables)
+CREATE TABLE wf_table (workflow_id TEXT, table_name TEXT, key TEXT DEFAULT 'token_id', sort INTEGER);
+INSERT INTO wf_table (workflow_id, table_name, sort) VALUES
+  ('Tasks', 'task', 1), ('Tasks', 'task_app_field', 2), ('Tasks', 'task_raised_by', 3), ('Tasks', 'task_work_log', 4), ('Tasks', 'task_billing', 5),
+  ('Tasks', 'task_sub_task', 6), ('Tasks', 'task_related_asset', 7), ('ContactManagement', 'person', 1), ('ContactManagement', 'person_billing_cost_rate', 2),
+  ('CompanyManagement', 'company', 1), ('AssetManagement', 'asset', 1), ('TimeLogs', 'time_log', 1);
+INSERT INTO wf_table VALUES
+  ('Tasks', 'survey_response_detail', '(SELECT t.tokenId FROM tokens t WHERE t.workflow = survey_response_detail.workflow AND t.ref = survey_response_detail.item_ref)', 8),
+  ('Tasks', 'survey_response', '(SELECT t.tokenId FROM survey_response_detail d JOIN tokens t ON t.workflow = d.workflow AND t.ref = d.item_ref WHERE d.id = survey_response.survey_response_detail_id)', 9),
+  ('AssetManagement', 'survey_response_detail', '(SELECT t.tokenId FROM tokens t WHERE t.workflow = survey_response_detail.workflow AND t.ref = survey_response_detail.item_ref)', 2),
+  ('AssetManagement', 'survey_response', '(SELECT t.tokenId FROM survey_response_detail d JOIN tokens t ON t.workflow = d.workflow AND t.ref = d.item_ref WHERE d.id = survey_response.survey_response_detail_id)', 3);
+-- from_place: a place, '*' for any, NULL for a transition that creates a token (AddToken); to_place NULL: the token stays
+CREATE TABLE transitions (workflow_id TEXT, id TEXT, display_name TEXT, from_place TEXT, to_place TEXT, transition_type INTEGER, sort INTEGER);
+INSERT INTO transitions VALUES
+  ('Tasks', 'StartWork', 'Start Work', 'Assigned', 'InProgress', 0, 1), ('Tasks', 'WorkLog', 'Add Work Log', '*', NULL, 0, 2),
+  ('Tasks', 'Complete', 'Complete', 'InProgress', 'Closed', 0, 3), ('Tasks', 'Reopen', 'Reopen', 'Closed', 'Assigned', 0, 4),
+  ('Tasks', 'CreateTaskMobile', 'Create Task', NULL, 'Assigned', 0, 5),
+  ('TimeLogs', 'CreateTimeLogMobile', 'Create Time Log', NULL, 'Recorded', 0, 1), ('TimeLogs', 'UpdateViaMobile', 'Update', '*', NULL, 0, 2),
+  ('AssetManagement', 'UpdateViaMobile', 'Update', '*', NULL, 0, 1), ('ContactManagement', 'UpdateViaMobile', 'Update', '*', NULL, 0, 1);
+CREATE TABLE transition_property (workflow_id TEXT, transition_id TEXT, name TEXT, value TEXT);
+INSERT INTO transition_property VALUES
+  ('Tasks', 'StartWork', 'allow_mobile_ui', 'true'), ('Tasks', 'StartWork', 'transition_type', 'normal'),
+  ('Tasks', 'StartWork', 'transition_is_visible_in_work_log_status_change', 'true'),
+  ('Tasks', 'WorkLog', 'allow_mobile_ui', 'true'), ('Tasks', 'WorkLog', 'mobile_form', 'worklog'), ('Tasks', 'WorkLog', 'transition_type', 'normal'),
+  ('Tasks', 'WorkLog', 'status_change_visible_in_work_log', 'true'), ('Tasks', 'WorkLog', 'transition_is_visible_in_work_log_status_change', 'true'),
+  ('Tasks', 'Complete', 'allow_mobile_ui', 'true'), ('Tasks', 'Complete', 'mobile_form', 'worklog'), ('Tasks', 'Complete', 'transition_type', 'close'),
+  ('Tasks', 'Complete', 'transition_is_visible_in_work_log_status_change', 'true'),
+  ('Tasks', 'Reopen', 'allow_desktop_ui', 'true'), ('Tasks', 'Reopen', 'allow_mobile_ui', 'false'), ('Tasks', 'Reopen', 'transition_type', 'reopen'),
+  ('TimeLogs', 'UpdateViaMobile', 'allow_mobile_ui', 'false'), ('AssetManagement', 'UpdateViaMobile', 'allow_mobile_ui', 'false');
+CREATE TABLE transition_log (id INTEGER PRIMARY KEY, tokenId INTEGER, wfUser INTEGER, wfUser_name TEXT, workflow TEXT, workflowDN TEXT,
+  transition TEXT, transitionDN TEXT, status TEXT, transitionTime DATETIME, previousOwner INTEGER, currentOwner INTEGER, previousPlace TEXT,
+  currentPlace TEXT, previousWfVersion TEXT, currentWfVersion TEXT, additionalInfo TEXT, isAutoTransition BOOLEAN, itemId BIGINT, timeTrackId BIGINT);
+INSERT INTO transition_log VALUES
+  (1, 101, 1, 'Dana Demo', 'Tasks', 'Tasks', 'CreateTaskMobile', 'Create Task', 'ok', '2025-01-06 08:00:00', 0, 1, NULL, 'Assigned', '3.2', '3.2', '', 0, 0, 0),
+  (2, 102, 1, 'Dana Demo', 'Tasks', 'Tasks', 'CreateTaskMobile', 'Create Task', 'ok', '2025-01-07 08:00:00', 0, 1, NULL, 'Assigned', '3.2', '3.2', '', 0, 0, 0),
+  (3, 102, 1, 'Dana Demo', 'Tasks', 'Tasks', 'StartWork', 'Start Work', 'ok', '2025-01-08 09:00:00', 1, 1, 'Assigned', 'InProgress', '3.2', '3.2', '', 0, 0, 0);
+
+-- Tokens: tokenId, ref, workflow, currentPlace, owner (a user ref), displayName, lastModified, createdDate, lastUser
+CREATE TABLE tokens (tokenId INTEGER PRIMARY KEY, ref INTEGER, workflow TEXT, currentPlace TEXT, owner INTEGER, displayName TEXT,
+  lastModified DATETIME, createdDate DATETIME, lastUser INTEGER);
+INSERT INTO tokens VALUES
+  (101, 1001, 'Tasks', 'Assigned', 1, 'Replace air filter', '2025-01-06 08:00:00', '2025-01-06 08:00:00', 1),
+  (102, 1002, 'Tasks', 'InProgress', 1, 'Inspect fire extinguishers', '2025-01-08 09:00:00', '2025-01-07 08:00:00', 1),
+  (103, 1003, 'Tasks', 'Assigned', 3, 'Quarterly maintenance visit', '2025-01-09 10:00:00', '2025-01-09 10:00:00', 3),
+  (104, 1004, 'Tasks', 'Closed', 1, 'Fix leaking tap', '2025-01-03 15:00:00', '2025-01-02 11:00:00', 1),
+  (201, 1, 'ContactManagement', 'Active', 1, 'Dana Demo', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (202, 2, 'ContactManagement', 'Active', 1, 'Nora Noaccess', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (203, 3, 'ContactManagement', 'Active', 1, 'Sam Smith', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (204, 4, 'ContactManagement', 'Active', 1, 'Carol Customer', '2024-12-02 09:00:00', '2024-12-02 09:00:00', 1),
+  (301, 1, 'CompanyManagement', 'Active', 1, 'Acme Facilities', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (302, 2, 'CompanyManagement', 'Active', 1, 'Best Supplies', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (401, 1, 'AssetManagement', 'InService', 1, 'Air handler AHU-1', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1),
+  (402, 2, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-7', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1);
+
+-- Content tables
+CREATE TABLE task (token_id INTEGER, ref INTEGER, workflow_id TEXT, description TEXT, details TEXT, priority TEXT, perform_date DATETIME,
+  due_date DATETIME, assigned_user_ref INTEGER, assigned_group_ref INTEGER, responded INTEGER, bill_to_type TEXT, bill_to INTEGER,
+  invoice_type TEXT, billing_tax_inclusive BOOLEAN, rootcause_category_id INTEGER, action_required_category_id INTEGER, action_required_comment TEXT);
+INSERT INTO task VALUES
+  (101, 1001, 'Tasks', 'Replace air filter', 'Replace the filter of AHU-1 on level 2.', 'Normal', '2025-01-10 09:00:00', '2025-01-12 17:00:00', 1, 1, 0, 'company', 1, 'Actual', 0, NULL, NULL, ''),
+  (102, 1002, 'Tasks', 'Inspect fire extinguishers', 'Yearly inspection of all extinguishers.', 'High', '2025-01-08 09:00:00', '2025-01-09 17:00:00', 1, 1, 1, 'company', 1, 'Actual', 0, NULL, NULL, ''),
+  (103, 1003, 'Tasks', 'Quarterly maintenance visit', 'Routine visit.', 'Low', '2025-01-15 09:00:00', '2025-01-20 17:00:00', 3, 1, 0, 'company', 1, 'Quoted', 0, NULL, NULL, ''),
+  (104, 1004, 'Tasks', 'Fix leaking tap', 'Kitchen tap drips.', 'Normal', '2025-01-03 09:00:00', '2025-01-03 17:00:00', 1, 1, 1, 'person', 4, 'Actual', 1, 5, NULL, '');
+CREATE TABLE task_app_field (token_id INTEGER, nature_id INTEGER, scheduled_time DATETIME, duration REAL);
+INSERT INTO task_app_field VALUES (101, 11, '2025-01-10 09:00:00', 60), (102, 12, '2025-01-08 09:00:00', 120), (103, 11, '2025-01-15 09:00:00', 90), (104, 11, '2025-01-03 09:00:00', 30);
+CREATE TABLE task_raised_by (token_id INTEGER, person_ref INTEGER, company_ref INTEGER, location_ref INTEGER, location_type TEXT, is_primary BOOLEAN);
+INSERT INTO task_raised_by VALUES (101, 4, 1, 1, 'location', 1), (102, 4, 1, 1, 'location', 1), (103, 4, 1, 1, 'location', 1), (104, 4, 1, 1, 'person', 1);
+CREATE TABLE task_work_log (id BIGINT, token_id INTEGER, ref INTEGER, workflow_id TEXT, worker_ref INTEGER, start_time DATETIME, duration INTEGER,
+  log_html TEXT, log_plain TEXT, percentage_completed INTEGER, outcome_id INTEGER, signature TEXT, signature_of TEXT, payment_method_id INTEGER,
+  custom_category_id INTEGER, timestamp DATETIME, payment_amount REAL, is_private BOOLEAN, mint_payment_ref TEXT, travel_to_time INTEGER,
+  on_site_time INTEGER, travel_from_time INTEGER, asset_token_id INTEGER, worker_group_ref INTEGER, payment_exported BOOLEAN, modified_date DATETIME);
+INSERT INTO task_work_log VALUES
+  (63871000000000001, 102, 1002, 'Tasks', 1, '2025-01-08 09:00:00', 45, '<p>Checked level 1.</p>', 'Checked level 1.', 40, 0, '', '', 0, 0,
+   '2025-01-08 09:45:00', 0, 0, '', 10, 45, 10, 402, 1, 0, '2025-01-08 09:45:00'),
+  (63870000000000002, 104, 1004, 'Tasks', 1, '2025-01-03 09:00:00', 30, '<p>Replaced washer.</p>', 'Replaced washer.', 100, 0, '', '', 0, 0,
+   '2025-01-03 09:30:00', 0, 0, '', 0, 30, 0, 0, 1, 0, '2025-01-03 09:30:00');
+CREATE TABLE task_billing (id BIGINT, token_id INTEGER, ref INTEGER, workflow_id TEXT, date_occured DATETIME, billable_time INTEGER, category TEXT,
+  charge_rate REAL, purchase_name TEXT, purchase_id INTEGER, purchase_supplier_ref INTEGER, purchase_external_ref TEXT, purchase_serial_no TEXT,
+  purchase_quantity REAL, purchase_uom TEXT, purchase_sale_price REAL, purchase_location_id INTEGER, charge_client BOOLEAN, display_on_bill BOOLEAN,
+  comment TEXT, worker_ref INTEGER, purchase_purchase_price REAL, cost_rate REAL, purchase_sys_serial_no INTEGER, asset_token_id INTEGER,
+  cost_center_code_id INTEGER, tax_inclusive BOOLEAN, tax_exempt BOOLEAN, modified_date DATETIME, end_time DATETIME, related_worklog_id BIGINT,
+  worker_group_ref INTEGER, force_template_prices BOOLEAN, order_ref INTEGER, quote_ref INTEGER, related_billing_id BIGINT, pre_paid_package_id INTEGER,
+  purchase_sale_price_inclusive REAL, purchase_sale_tax_exclusive REAL, purchase_sale_tax_inclusive REAL, charge_rate_inclusive REAL,
+  charge_rate_tax_inclusive REAL, charge_rate_tax_exclusive REAL, line_total REAL, discount_percent REAL, discount_amount REAL, group_id BIGINT,
+  billing_category_id INTEGER, actual_billable_time INTEGER, actual_billable_time_recorded BOOLEAN);
+INSERT INTO task_billing VALUES
+  (63870000000000003, 104, 1004, 'Tasks', '2025-01-03 09:00:00', 30, 'Labour', 90, '', 0, 0, '', '', 0, '', 0, 0, 1, 1, 'Replaced washer', 1, 0, 45, 0, 0,
+   1, 0, 0, '2025-01-03 09:30:00', '2025-01-03 09:30:00', 63870000000000002, 1, 0, 0, 0, 0, 0, 0, 0, 0, 99, 4.5, 4.09, 45, 0, 0, 0, 1, 30, 1);
+CREATE TABLE task_sub_task (token_id INTEGER, sub_token_id INTEGER);
+INSERT INTO task_sub_task VALUES (103, 101);
+CREATE TABLE task_related_asset (token_id INTEGER, asset_token_id INTEGER, is_primary BOOLEAN);
+INSERT INTO task_related_asset VALUES (101, 401, 1), (102, 402, 1);
+CREATE TABLE person (token_id INTEGER, ref INTEGER, workflow_id TEXT, first_name TEXT, surname TEXT, email TEXT, phone TEXT, comp_ref INTEGER,
+  inventory_markup_scale_id INTEGER, charge_markup_scale_id INTEGER, inventory_location_id INTEGER);
+INSERT INTO person VALUES
+  (201, 1, 'ContactManagement', 'Dana', 'Demo', 'dana@example.com', '0400 000 001', 0, 0, 0, 1),
+  (202, 2, 'ContactManagement', 'Nora', 'Noaccess', 'nora@example.com', '0400 000 002', 0, 0, 0, 0),
+  (203, 3, 'ContactManagement', 'Sam', 'Smith', 'sam@example.com', '0400 000 003', 0, 0, 0, 2),
+  (204, 4, 'ContactManagement', 'Carol', 'Customer', 'carol@acme.example', '02 9000 0004', 1, 1, 1, 0);
+CREATE TABLE person_billing_cost_rate (token_id INTEGER, billing_category_id INTEGER, cost_rate REAL);
+INSERT INTO person_billing_cost_rate VALUES (201, 1, 48), (203, 1, 42);
+CREATE TABLE company (token_id INTEGER, ref INTEGER, workflow_id TEXT, name TEXT, phone TEXT, is_supplier BOOLEAN,
+  inventory_markup_scale_id INTEGER, charge_markup_scale_id INTEGER);
+INSERT INTO company VALUES (301, 1, 'CompanyManagement', 'Acme Facilities', '02 9000 0000', 0, 1, 1), (302, 2, 'CompanyManagement', 'Best Supplies', '02 9000 1111', 1, 0, 0);
+CREATE TABLE asset (token_id INTEGER, ref INTEGER, workflow_id TEXT, name TEXT, type_id INTEGER, serial_no TEXT, model TEXT, code TEXT,
+  purchase_date DATETIME, company_ref INTEGER);
+INSERT INTO asset VALUES (401, 1, 'AssetManagement', 'Air handler AHU-1', 1, 'AHU-0001', 'AirMax 300', 'AHU-1', '2020-03-01 00:00:00', 1),
+  (402, 2, 'AssetManagement', 'Fire extinguisher FE-7', 2, 'FE-0007', 'Extin 9kg', 'FE-7', '2022-06-15 00:00:00', 1);
+CREATE TABLE survey_response_detail (id BIGINT, survey_type_id INTEGER, item_ref INTEGER, workflow TEXT, user_ref INTEGER, display_form TEXT,
+  task_token_id INTEGER, inspection_result INTEGER, work_log_id BIGINT, time_stamp DATETIME, modified_date DATETIME);
+INSERT INTO survey_response_detail VALUES (63871000000000010, 2, 2, 'AssetManagement', 1, 'worklog', 102, 1, 63871000000000001, '2025-01-08 09:40:00', '2025-01-08 09:40:00');
+CREATE TABLE survey_response (id BIGINT, survey_response_detail_id BIGINT, survey_type_id INTEGER, section_id INTEGER, question_id INTEGER,
+  option_id INTEGER, text TEXT, int_value INTEGER, date_time DATETIME, item_ref INTEGER, workflow TEXT);
+INSERT INTO survey_response VALUES (1, 63871000000000010, 2, 21, 201, 2011, 'Pass', 0, NULL, 2, 'AssetManagement');
+CREATE TABLE time_log (token_id INTEGER, workflow_id TEXT, ref INTEGER, type_id INTEGER, person_token_id INTEGER, start_time DATETIME, end_time DATETIME,
+  notes TEXT, location TEXT, task_token_id INTEGER, duration INTEGER, break_minutes INTEGER, cost_center_code_id INTEGER, uid GUID);
+
+-- Attachments (attachment_file holds the bytes: token_id 0 and a path for uploads not yet attached)
+CREATE TABLE attachment (id INTEGER PRIMARY KEY, token_id INTEGER, workflow_id TEXT, file_name TEXT, description TEXT, hidden BOOLEAN,
+  uploaded_date DATETIME, user_ref INTEGER);
+INSERT INTO attachment VALUES (1, 101, 'Tasks', 'filter.png', 'Filter label', 0, '2025-01-06 08:05:00', 1);
+CREATE TABLE attachment_type (attachment_id INTEGER, type_id INTEGER);
+INSERT INTO attachment_type VALUES (1, 1);
+CREATE TABLE attachment_file (token_id INTEGER, file_name TEXT, data BLOB);
+INSERT INTO attachment_file VALUES (101, 'filter.png', X'89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8dfc0000004010180c52a185d0000000049454e44ae426082');
+CREATE TABLE auth_code (code TEXT PRIMARY KEY, token_id INTEGER, file_name TEXT, meta_data TEXT, expires DATETIME);
+
+-- Crm, billing and inventory data
+CREATE TABLE company_location (company_ref INTEGER, id INTEGER, full_address TEXT);
+INSERT INTO company_location VALUES (1, 1, '1 Main Street, Sydney NSW 2000'), (2, 1, '5 Depot Road, Botany NSW 2019');
+CREATE TABLE person_address (person_ref INTEGER, id INTEGER, full_address TEXT);
+INSERT INTO person_address VALUES (4, 1, '12 Home Avenue, Newtown NSW 2042');
+CREATE TABLE markup_charge_rate (scale_id INTEGER, billing_category_id INTEGER, charge_rate REAL);
+INSERT INTO markup_charge_rate VALUES (1, 1, 95);
+CREATE TABLE markup_percentage (scale_id INTEGER, inv_type_id INTEGER, percentage REAL);
+INSERT INTO markup_percentage VALUES (1, 1, 20);
+CREATE TABLE billing_time_track (id BIGINT, token_id INTEGER, time_tracker_settings_id INTEGER, billed BOOLEAN, billing_category_id INTEGER,
+  billing_category TEXT, cost_center_code_id INTEGER);
+CREATE TABLE billing_category_inv_item (billing_category_id INTEGER, inventory_item_id INTEGER, charge_client BOOLEAN);
+INSERT INTO billing_category_inv_item VALUES (2, 1, 1);
+CREATE TABLE inv_item (id INTEGER, in_use BOOLEAN, name TEXT, description TEXT, external_ref TEXT, type_id INTEGER, serialized BOOLEAN,
+  last_purchase_price REAL, purchase_uom TEXT, purchase_no_items_per_unit INTEGER, purchase_gst_inclusive BOOLEAN, purchase_tax_exempt BOOLEAN,
+  selling_price REAL, selling_uom TEXT, selling_no_items_per_unit INTEGER, selling_gst_inclusive BOOLEAN, selling_tax_exempt BOOLEAN, barcode TEXT,
+  supplier_ref INTEGER, last_user_ref INTEGER, last_modified DATETIME, supplier_part_no TEXT, stocked BOOLEAN, diminishing BOOLEAN,
+  safety_stock INTEGER, cost_price REAL, represents_labour BOOLEAN, code TEXT, manufacturer_ref INTEGER, model TEXT, cost_center_code_id INTEGER);
+INSERT INTO inv_item VALUES
+  (1, 1, 'Air filter F7', 'Pleated filter 592x592', 'AF-F7', 1, 0, 28, 'each', 1, 0, 0, 45, 'each', 1, 0, 0, '9300000000017', 2, 1, '2024-11-01 00:00:00', 'BS-AF7', 1, 1, 4, 28, 0, 'AF7', 0, 'F7', 2),
+  (2, 1, 'Tap washer', 'Rubber washer 15mm', 'TW-15', 1, 0, 0.2, 'bag', 50, 0, 0, 1.5, 'each', 1, 0, 0, '9300000000024', 2, 1, '2024-11-01 00:00:00', 'BS-TW15', 1, 1, 50, 0.2, 0, 'TW15', 0, '15mm', 2);
+CREATE TABLE inv_item_supplier (inv_item_id INTEGER, supplier_ref INTEGER, supplier_part_no TEXT, purchase_price REAL, is_primary BOOLEAN);
+INSERT INTO inv_item_supplier VALUES (1, 2, 'BS-AF7', 28, 1), (2, 2, 'BS-TW15', 10, 1);
+CREATE TABLE inv_location (id INTEGER, name TEXT);
+INSERT INTO inv_location VALUES (1, 'Main Warehouse'), (2, 'Van 2');
+CREATE TABLE inv_item_location (inv_item_id INTEGER, location_id INTEGER, quantity REAL);
+INSERT INTO inv_item_location VALUES (1, 1, 12), (2, 1, 200), (2, 2, 20);
+CREATE TABLE survey_response_link (survey_type_id INTEGER, question_id INTEGER, option_id INTEGER, linked_survey_type_id INTEGER);
+INSERT INTO survey_response_link VALUES (2, 201, 2012, 1);
+
+CREATE TABLE news (id INTEGER PRIMARY KEY, title TEXT, posted DATETIME, body TEXT);
+INSERT INTO news VALUES
+  (1, 'Welcome to Torretor Mobile', '2025-01-02 08:00:00', '<p>Your tasks, clock and work logs are one tap away. See the <a href="https://help.example/mobile">mobile guide</a>.</p>'),
+  (2, 'Fire safety month', '2025-01-06 08:00:00', '<p>All extinguishers are to be inspected by the end of January.</p>');
+
+-- Tables the app syncs (LocalDb), column order as DbClasses.cs; mobile_* are served under that name and stored without the prefix
+CREATE TABLE mobile_custom_view (Id INTEGER, Context TEXT, element_view_id INTEGER, Workflow TEXT, "Order" INTEGER, Name TEXT, form_id TEXT);
+INSERT INTO mobile_custom_view VALUES
+  (1, 'detail', 6, 'Tasks', 1, 'Title', NULL), (2, 'detail', 9, 'Tasks', 2, 'State', NULL), (3, 'detail', 2, 'Tasks', 3, 'Details', NULL),
+  (4, 'detail', 47, 'Tasks', 4, 'Raised By', NULL), (5, 'detail', 18, 'Tasks', 5, 'Attachments', NULL),
+  (6, 'worklog_1', 16, 'Tasks', 1, 'Status', 'status'), (7, 'worklog_1', 14, 'Tasks', 2, 'Start Time', 'start_time'),
+  (8, 'worklog_1', 15, 'Tasks', 3, 'Duration', 'duration'), (9, 'worklog_2', 11, 'Tasks', 1, 'Work Log', 'log_plain'),
+  (10, 'detail', 6, 'ContactManagement', 1, 'Name', NULL), (11, 'detail', 7, 'ContactManagement', 2, 'Email', NULL), (12, 'detail', 8, 'ContactManagement', 3, 'Phone', NULL);
+CREATE TABLE mobile_custom_view_binding (custom_view_id INTEGER, Type TEXT, Binding_element TEXT, view_transform TEXT);
+INSERT INTO mobile_custom_view_binding VALUES
+  (1, 'text', 'task.description', 'default'), (2, 'text', 'currentPlace', 'default'), (3, 'text', 'task.details', 'default'), (3, 'hard_text', 'Details', 'default'),
+  (5, 'custom_view_name', 'attachments', 'default'), (7, 'text', 'start_time', 'default'), (8, 'text', 'duration', 'default'), (9, 'text', 'log_plain', 'default'),
+  (10, 'text', 'person.first_name', 'default'), (11, 'text', 'person.email', 'default'), (12, 'text', 'person.phone', 'default');
+CREATE TABLE mobile_workflow_order_option (WorkflowId TEXT, Name TEXT, "Column" TEXT, "Desc" INTEGER, is_default INTEGER, view_transform_sort TEXT,
+  view_transform_major TEXT, view_transform_minor TEXT, View_Column TEXT);
+INSERT INTO mobile_workflow_order_option VALUES
+  ('Tasks', 'Perform Date', 'perform_date', 0, 1, 'default', 'date', 'default', 'perform_date'),
+  ('Tasks', 'State', 'token_current_place', 0, 0, 'default', 'default', 'default', 'token_current_place'),
+  ('ContactManagement', 'Name', 'token_display_name', 0, 1, 'default', 'default', 'default', 'token_display_name');
+CREATE TABLE mobile_workflow_prefix (WorkflowId TEXT, Prefix TEXT);
+INSERT INTO mobile_workflow_prefix VALUES ('Tasks', 'TSK'), ('ContactManagement', 'CON'), ('CompanyManagement', 'COM'), ('AssetManagement', 'AST'), ('TimeLogs', 'TL');
+CREATE TABLE mobile_appstate_int_server ("Key" TEXT, Value INTEGER);
+INSERT INTO mobile_appstate_int_server VALUES ('worklist_page_size', 50);
+CREATE TABLE mobile_appstate_string_server ("Key" TEXT, Value TEXT);
+INSERT INTO mobile_appstate_string_server VALUES ('support_email', 'support@example.com');
+CREATE TABLE survey_link (id TEXT, workflow_id TEXT, nature_id INTEGER, survey_type_id INTEGER, required BOOLEAN, display_form TEXT, display_tab TEXT,
+  display_tab_status TEXT, display_order INTEGER, display_occurance TEXT, display_mobile BOOLEAN, display_desktop BOOLEAN, read_only BOOLEAN,
+  task_nature_id INTEGER, apply_subcategories BOOLEAN, task_nature_apply_subcategories BOOLEAN);
+INSERT INTO survey_link VALUES ('1', 'Tasks', 11, 1, 1, 'worklog', 'Checklist', '', 1, 'every', 1, 1, 0, 11, 0, 0),
+  ('2', 'AssetManagement', 2, 2, 0, 'worklog', 'Inspection', '', 2, 'every', 1, 1, 0, 12, 0, 0);
+CREATE TABLE survey_type (id INTEGER, workflow TEXT, description TEXT, name TEXT, index_type TEXT, help_file TEXT, is_sub_survey BOOLEAN,
+  show_fa_link BOOLEAN, editable BOOLEAN);
+INSERT INTO survey_type VALUES (1, 'Tasks', 'Site safety checklist', 'Safety Checklist', '', '', 0, 0, 1), (2, 'AssetManagement', 'Extinguisher inspection', 'Extinguisher Inspection', '', '', 0, 0, 1);
+CREATE TABLE survey_section (id INTEGER, survey_type_id INTEGER, name TEXT, description TEXT, number INTEGER, image_id INTEGER, clone_id INTEGER);
+INSERT INTO survey_section VALUES (11, 1, 'Before work', '', 1, 0, 0), (21, 2, 'Condition', '', 1, 0, 0);
+CREATE TABLE survey_question (survey_type_id INTEGER, id INTEGER, question TEXT, response_type TEXT, section_id INTEGER, is_required BOOLEAN,
+  number INTEGER, categorisation_type_id INTEGER, index_table_name TEXT, index_field_name TEXT, index_field_type TEXT, index_ref_field TEXT,
+  index_use_workflow_also_as_key BOOLEAN, index_workflow_field TEXT, index_audited_field_name_id INTEGER, tip TEXT, attachment_type_id INTEGER,
+  group_name TEXT, group_highlight BOOLEAN, group_valid_option_id INTEGER, word_mapping_text TEXT, use_token_display_name BOOLEAN,
+  conditional_group_id TEXT, derived_response_expression TEXT, prefix_section_name BOOLEAN);
+INSERT INTO survey_question VALUES
+  (1, 101, 'Area made safe?', 'checkbox', 11, 1, 1, 0, '', '', '', '', 0, '', 0, 'Tick when the area is barricaded', 0, '', 0, 0, '', 0, '', '', 0),
+  (1, 102, 'Hazards noted', 'text', 11, 0, 2, 0, '', '', '', '', 0, '', 0, '', 0, '', 0, 0, '', 0, '', '', 0),
+  (2, 201, 'Result', 'option', 21, 1, 1, 0, '', '', '', '', 0, '', 0, '', 0, '', 0, 0, '', 0, '', '', 0);
+CREATE TABLE survey_option (survey_type_id INTEGER, survey_question_id INTEGER, id INTEGER, text TEXT, is_default BOOLEAN, text_value TEXT,
+  highlight_colour TEXT, recommendation1 TEXT, cost1 REAL, price1 REAL, recommendation2 TEXT, cost2 REAL, price2 REAL, display_order INTEGER);
+INSERT INTO survey_option VALUES (2, 201, 2011, 'Pass', 1, 'pass', '#00AA00', '', 0, 0, '', 0, 0, 1), (2, 201, 2012, 'Fail', 0, 'fail', '#CC0000', 'Replace unit', 80, 120, '', 0, 0, 2);
+CREATE TABLE survey_conditional_question_condition (survey_type_id INTEGER, conditional_group_id BIGINT, question_id INTEGER, option_id INTEGER);
+INSERT INTO survey_conditional_question_condition VALUES (2, 1, 201, 2012);
+CREATE TABLE survey_conditional_question_group (survey_type_id INTEGER, id BIGINT, condition_type TEXT, name TEXT);
+INSERT INTO survey_conditional_question_group VALUES (2, 1, 'any', 'On failure');
+CREATE TABLE categorisation_type (id INTEGER, name TEXT, allow_delete BOOLEAN);
+INSERT INTO categorisation_type VALUES (1, 'Root Cause', 0), (2, 'Action Required', 0);
+CREATE TABLE categorisation_item (categorisation_type_id INTEGER, id INTEGER, parent_id INTEGER, name TEXT, full_path TEXT, description TEXT,
+  selectable INTEGER, deleted BOOLEAN);
+INSERT INTO categorisation_item VALUES (1, 4, 0, 'Wear', 'Wear', '', 0, 0), (1, 5, 4, 'Worn washer', 'Wear/Worn washer', '', 1, 0),
+  (1, 6, 0, 'Misuse', 'Misuse', '', 1, 0), (2, 7, 0, 'Quote required', 'Quote required', '', 1, 0);
+CREATE TABLE central_required_fields (workflow_id TEXT, table_name TEXT, field_name TEXT, required BOOLEAN, workflow_display_name TEXT, field_display_name TEXT);
+INSERT INTO central_required_fields VALUES ('Tasks', 'task_work_log', 'log_plain', 1, 'Tasks', 'Work Log');
+CREATE TABLE billing_category (id INTEGER, category_name TEXT, charge_rate REAL, parent_id INTEGER, path TEXT, cost_rate REAL, cost_center_code_id INTEGER,
+  link_type TEXT, link_id INTEGER, is_quantity BOOLEAN, unit TEXT, hidden BOOLEAN, is_labour BOOLEAN);
+INSERT INTO billing_category VALUES (1, 'Labour', 90, 0, 'Labour', 45, 1, '', 0, 0, 'hour', 0, 1), (2, 'Call-out Fee', 60, 0, 'Call-out Fee', 0, 1, '', 0, 1, 'each', 0, 0),
+  (3, 'Travel', 50, 0, 'Travel', 25, 1, '', 0, 0, 'hour', 0, 1);
+CREATE TABLE cost_center_code (id INTEGER, name TEXT, external_ref TEXT, invoice_line_text TEXT);
+INSERT INTO cost_center_code VALUES (1, 'Service', 'CC-100', 'Service'), (2, 'Parts', 'CC-200', 'Parts');
+CREATE TABLE work_log_time_track_settings (workflow_id TEXT, state TEXT, include_in_total INTEGER, id INTEGER);
+INSERT INTO work_log_time_track_settings VALUES ('Tasks', 'InProgress', 1, 1);
+CREATE TABLE billing_time_track_settings (id INTEGER, billing_category_id INTEGER, charge_client BOOLEAN);
+INSERT INTO billing_time_track_settings VALUES (1, 1, 1);
+CREATE TABLE billing_time_track_states (id INTEGER, state TEXT, workflow_id TEXT);
+INSERT INTO billing_time_track_states VALUES (1, 'InProgress', 'Tasks');
+CREATE TABLE desktop_link (id INTEGER, name TEXT, url TEXT, type TEXT, is_help BOOLEAN);
+INSERT INTO desktop_link VALUES (1, 'Latest News', '~/news', 'ext_news', 0), (2, 'Mobile Guide', 'https://help.example/mobile', 'ext_help', 1);
+CREATE TABLE locking_period_groups (group_name TEXT, display_name TEXT, active BOOLEAN, date_field TEXT, lock_date TEXT);
+INSERT INTO locking_period_groups VALUES ('WorkLogsStart', 'Work Logs', 1, 'start_time', '2024-12-31'), ('BillingItemsOccurred', 'Billing', 1, 'date_occured', '2024-12-31');
+CREATE TABLE central_images (id INTEGER, imagedata BLOB, filename TEXT, name TEXT);
+INSERT INTO central_images VALUES (1, X'89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8dfc0000004010180c52a185d0000000049454e44ae426082', 'logo.png', 'Logo');
+CREATE TABLE related_search_queries (id INTEGER, workflow TEXT, name TEXT, related_workflow TEXT, query TEXT, icon INTEGER, code_name TEXT);
+INSERT INTO related_search_queries VALUES
+  (1, 'AssetManagement', 'Tasks for this asset', 'Tasks', 'SELECT token_id FROM task_related_asset WHERE asset_token_id IN ({0})', 1, 'asset_tasks'),
+  (2, 'ContactManagement', 'Tasks raised', 'Tasks', 'SELECT r.token_id FROM task_raised_by r JOIN tokens p ON p.ref = r.person_ref AND p.workflow = ''ContactManagement'' WHERE p.tokenId IN ({0})', 2, 'contact_tasks');
+CREATE TABLE form_report (id INTEGER, workflow_id TEXT, report_file_name TEXT, report_display_name TEXT, format TEXT, group_by TEXT, show_portal BOOLEAN, description TEXT);
+INSERT INTO form_report VALUES (1, 'Tasks', 'TaskSummary.rpt', 'Task Summary', 'html', '', 1, 'A summary of the task');
+CREATE TABLE form_report_parameter (form_report_id INTEGER, id INTEGER, parameter_name TEXT, parameter_value TEXT);
+INSERT INTO form_report_parameter VALUES (1, 1, 'token_id', 'token_id'), (1, 2, 'workflow', 'workflow');
+CREATE TABLE time_log_type (id INTEGER, name TEXT, allow_timesheet BOOLEAN, allow_time_log BOOLEAN, accounting_payroll_category TEXT, is_work_log BOOLEAN,
+  allocate_resource BOOLEAN, is_time_point BOOLEAN, is_break BOOLEAN);
+INSERT INTO time_log_type VALUES (1, 'Clock On', 1, 0, 'ORD', 0, 0, 1, 0), (2, 'Clock Off', 1, 0, 'ORD', 0, 0, 1, 0), (3, 'Lunch', 1, 1, 'BRK', 0, 0, 0, 1),
+  (4, 'Training', 1, 1, 'ORD', 0, 1, 0, 0);
+
+-- When each synced table last changed (a table whose row is newer than the app's copy is synced again)
+CREATE TABLE table_modified_status (table_name TEXT PRIMARY KEY, last_modified DATETIME);
+INSERT INTO table_modified_status SELECT name, '2025-01-01 00:00:00' FROM sqlite_master WHERE type = 'table' AND name IN
+  ('mobile_custom_view', 'mobile_custom_view_binding', 'mobile_workflow_order_option', 'mobile_workflow_prefix', 'mobile_appstate_int_server',
+   'mobile_appstate_string_server', 'workflow_place_sort_order', 'survey_link', 'survey_type', 'survey_section', 'survey_question', 'survey_option',
+   'survey_conditional_question_condition', 'survey_conditional_question_group', 'categorisation_item', 'categorisation_type', 'workflow',
+   'central_required_fields', 'billing_category', 'cost_center_code', 'work_log_time_track_settings', 'billing_time_track_settings',
+   'billing_time_track_states', 'desktop_link', 'locking_period_groups', 'central_images', 'related_search_queries', 'form_report',
+   'form_report_parameter', 'time_log_type');
