@@ -19,7 +19,7 @@ namespace Central.Mobile.Main
 
         public App()
         {
-            var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorretorMobile");
+            var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TorretorMobile");
             Directory.CreateDirectory(dataFolder);
 
             Services.Instance = new Services();
