@@ -5,6 +5,11 @@ using Central.Mobile.Main.Database;
 using Central.Mobile.Main.Forms;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Utilities.AppLifecycle;
+using Central.Mobile.Main.Webservices.ContentEngine;
+using Central.Mobile.Main.Webservices.CrmDataAccess;
+using Central.Mobile.Main.Webservices.DataAccess;
+using Central.Mobile.Main.Webservices.MiscData;
+using Central.Mobile.Main.Webservices.WorkflowEngine;
 using Xamarin.Forms;
 using static Central.Mobile.Main.Database.DbClasses;
 
@@ -38,11 +43,18 @@ namespace Central.Mobile.Main
             Services.DeviceInfo = new InstallDeviceInfo(Path.Combine(dataFolder, "device.guid"));
             Services.FileHelper = new FileHelper();
             Services.ThreadingHelper = new FormsThreadingHelper();
+            Services.ModalLoadingDisplayFactory = new PopupLoadingDisplayFactory();
+            Services.OfflineIndicator = new ToolbarOfflineIndicator();
             Services.Util = new MiscUtils();
             Services.Analytics = new Analytics();
             Services.Location = new Location();
             Services.CentralInstance = new CentralInstance();
             Services.Clock = new Clock();
+            Services.WorkflowEngine = new WorkflowEngineClient();
+            Services.ContentEngine = new ContentEngineClient();
+            Services.DataAccess = new DataAccessClient();
+            Services.MiscDataAccess = new MiscDataClient();
+            Services.CrmDataAccess = new CrmDataAccessClient();
 
             TempFileManager.DeleteOldTempFiles();
 

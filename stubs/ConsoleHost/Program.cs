@@ -158,7 +158,7 @@ namespace ConsoleHost
             var page = Host.TopPage;
             _shown = new List<Element>();
             Console.WriteLine($"== {page?.Title ?? page?.GetType().Name} ==");
-            foreach (var element in Walk(page).Skip(1))
+            foreach (var element in page.ToolbarItems.Concat(Walk(page).Skip(1)))
             {
                 var text = Describe(element);
                 if (text == null)
@@ -190,6 +190,8 @@ namespace ConsoleHost
                     return $"[{i.Text}]";
                 case Button b:
                     return $"<{b.Text}>";
+                case ToolbarItem t:
+                    return $"<{t.Text}>";
                 case Switch s:
                     return s.IsToggled ? "(on)" : "(off)";
                 case CheckBox c:
