@@ -51,7 +51,7 @@ namespace Xamarin.Forms
         static readonly ConcurrentQueue<Action> _queue = new ConcurrentQueue<Action>();
         static readonly AutoResetEvent _signal = new AutoResetEvent(false);
 
-        public static Action<Uri> OpenUri { get; set; } = u => Console.WriteLine("OPEN " + u);
+        public static Action<Uri> OpenUri { get; set; } = u => Console.WriteLine("OPEN " + u.OriginalString);
         public static (double Latitude, double Longitude)? Gps { get; set; }
         public static SynchronizationContext MainContext { get; } = new MainLoop();
         public static event Action<Question> Asked;

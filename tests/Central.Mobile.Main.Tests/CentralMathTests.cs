@@ -19,7 +19,7 @@ namespace Central.Mobile.Main.Tests
         }
 
         [Theory]
-        [InlineData(5, 15, 15)]   // below one increment: a whole increment is charged
+        [InlineData(0, 15, 15)]   // under one increment, even nothing: a whole increment is charged
         [InlineData(30, 15, 30)]  // exact multiple stays
         [InlineData(31, 15, 45)]  // anything over rounds up to the next increment
         public void RoundUpMinutes_RoundsUpToTheIncrement(double minutes, int increment, int expected)
@@ -27,12 +27,11 @@ namespace Central.Mobile.Main.Tests
             Assert.Equal(expected, CentralMath.RoundUpMinutes(minutes, increment));
         }
 
-        // 15% of 10.01 is 1.5015: for totals the tax is rounded to cents before it is added,
-        // for other purposes the unrounded tax is added.
+        // 15% of 10.01 is 1.5015: a total comes out in cents, a price keeps 4 decimals.
         [Theory]
         [InlineData(RoundingFor.Total, 11.51)]
         [InlineData(RoundingFor.Price, 11.5115)]
-        public void AddGstToAmount_RoundsTaxToCentsOnlyForTotals(RoundingFor purpose, double expected)
+        public void AddGstToAmount_AddsTaxRoundedForPurpose(RoundingFor purpose, double expected)
         {
             Assert.Equal(expected, CentralMath.AddGstToAmount(10.01, 15, purpose));
         }

@@ -7,18 +7,30 @@ using Xunit;
 
 namespace Central.Mobile.Main.Tests
 {
-    public class ViewTransformTests
+    public class ViewTransformTests : IDisposable
     {
+        private readonly Services _previousServices;
+
         // The date transforms show times in the user's zone, read from the global config
         // "mobile.globalTimeZone" (NZDT is UTC+13 in January).
         public ViewTransformTests()
         {
+            _previousServices = Services.Instance;
             Services.Instance = new Services();
             Services.GlobalConfig = new Dictionary<string, string>
             {
                 { "mobile.globalTimeZone", "Pacific/Auckland" }
             };
             DateHelpers.Init();
+        }
+
+        public void Dispose()
+        {
+            Services.Instance = _previousServices;
+            if (_previousServices != null && Services.GlobalConfig != null)
+            {
+                DateHelpers.Init();
+            }
         }
 
         [Fact]

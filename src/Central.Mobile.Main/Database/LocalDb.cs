@@ -479,6 +479,7 @@ namespace Central.Mobile.Main.Database
             var sql = $@"INSERT INTO central_images VALUES (?,?,?,?)";
             var dataResult = Services.DataAccess.GetTableData(new[] { "central_images" });
             var data = dataResult.GetValue();
+            connection.Execute("DELETE FROM central_images");
             foreach (var row in data.Tables[0].Rows)
             {
                 string imageData = Convert.ToBase64String((byte[])row["imagedata"]);

@@ -1,0 +1,113 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using CentralServer;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
+using Xamarin.Forms;
+using Xunit;
+
+// The app keeps its services in statics: its tests run one at a time. xunit waits for the async void
+// handlers a test starts, so each test answers the questions its app asks.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Central.Mobile.Main.Tests
+{
+    // Plays the user through the stand-in's host hooks, as the console host does.
+    public static class Phone
+    {
+        public static string NewDataFolder()
+        {
+            return Path.Combine(Path.GetTempPath(), "torretor-test-" + Guid.NewGuid().ToString("N"));
+        }
+
+        public static App Start(string dataFolder = null)
+        {
+            foreach (var question in Host.Questions)
+            {
+                question.Answer(null);
+            }
+            Host.WaitIdle();
+            Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder ?? NewDataFolder());
+            var app = new App();
+            Host.Start(app);
+            Host.WaitIdle();
+            return app;
+        }
+
+        public static IEnumerable<Element> Elements(Element element = null)
+        {
+            element ??= Host.TopPage;
+            return new[] { element }.Concat(Host.Children(element).SelectMany(Elements));
+        }
+
+        public static T Find<T>(string name) where T : Element
+        {
+            return Elements().OfType<T>().First(e => e.StyleId == name);
+        }
+
+        public static void Type(string name, string text)
+        {
+            Host.Type(Find<InputView>(name), text);
+            Host.WaitIdle();
+        }
+
+        public static void Tap(string name)
+        {
+            Host.Tap(Find<Element>(name));
+            Host.WaitIdle();
+        }
+
+        public static Question WaitForQuestion()
+        {
+            Assert.True(WaitFor(() => Host.Questions.Count > 0), "no question was asked");
+            return Host.Questions[0];
+        }
+
+        public static bool WaitFor(Func<bool> condition, int ms = 30000)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(ms);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > end)
+                {
+                    return false;
+                }
+                Host.WaitIdle(50, 200);
+            }
+            return true;
+        }
+
+        public static void LogIn(string server, string username, string password)
+        {
+            Type("ServerEntry", server);
+            Type("UsernameEntry", username);
+            Type("PasswordEntry", password);
+            Tap("LoginButton");
+        }
+    }
+
+    // The Central server stand-in on a loopback port, new for each test class.
+    public sealed class Server : IAsyncLifetime
+    {
+        public WebApplication App { get; private set; }
+        public string Address => new Uri(App.Urls.First()).Authority;
+
+        public async Task InitializeAsync()
+        {
+            App = await CentralServerProgram.Start().ConfigureAwait(false);
+        }
+
+        public void Execute(string sql)
+        {
+            App.Services.GetRequiredService<CentralServer.Central>().Execute(sql);
+        }
+
+        public async Task DisposeAsync()
+        {
+            await App.DisposeAsync().ConfigureAwait(false);
+        }
+    }
+}
