@@ -55,6 +55,7 @@ namespace Central.Mobile.Main
             Services.DataAccess = new DataAccessClient();
             Services.MiscDataAccess = new MiscDataClient();
             Services.CrmDataAccess = new CrmDataAccessClient();
+            Services.WorkflowObjectFactory = new WorkflowObjectFactory();
 
             TempFileManager.DeleteOldTempFiles();
 
@@ -66,6 +67,23 @@ namespace Central.Mobile.Main
             MessagingCenter.Subscribe<object>(this, Login.Messages.LoginSuccessful, sender =>
             {
                 Device.BeginInvokeOnMainThread(async () => await _navigation.PushAsync(new Dashboard()));
+            });
+            MessagingCenter.Subscribe<object, Dashboard.WorklistArgs>(this, Dashboard.Messages.OpenWorklist, (sender, args) =>
+            {
+                Device.BeginInvokeOnMainThread(async () =>
+                {
+                    var dashboard = _navigation.CurrentPage as Dashboard;
+                    await _navigation.PushAsync(new Worklist(args));
+                    if (dashboard != null)
+                    {
+                        dashboard.LoadingTasks = false;
+                    }
+                });
+            });
+            MessagingCenter.Subscribe<object, int>(this, AssetInspections.Messages.OpenAssetDetails, (sender, assetTokenId) =>
+            {
+                Device.BeginInvokeOnMainThread(async () =>
+                    await TokenDetail.Open(_navigation.CurrentPage, Services.WorkflowObjectFactory.GetNewFromTokenId(assetTokenId, "AssetManagement")));
             });
         }
     }

@@ -51,7 +51,7 @@ INSERT INTO workflow_place_sort_order VALUES
 CREATE TABLE wf_table (workflow_id TEXT, table_name TEXT, key TEXT DEFAULT 'token_id', sort INTEGER);
 INSERT INTO wf_table (workflow_id, table_name, sort) VALUES
   ('Tasks', 'task', 1), ('Tasks', 'task_app_field', 2), ('Tasks', 'task_raised_by', 3), ('Tasks', 'task_work_log', 4), ('Tasks', 'task_billing', 5),
-  ('Tasks', 'task_sub_task', 6), ('Tasks', 'task_related_asset', 7), ('ContactManagement', 'person', 1), ('ContactManagement', 'person_billing_cost_rate', 2),
+  ('Tasks', 'task_sub_task', 6), ('Tasks', 'task_related_asset', 7), ('Tasks', 'task_site', 10), ('ContactManagement', 'person', 1), ('ContactManagement', 'person_billing_cost_rate', 2),
   ('CompanyManagement', 'company', 1), ('AssetManagement', 'asset', 1), ('TimeLogs', 'time_log', 1);
 INSERT INTO wf_table VALUES
   ('Tasks', 'survey_response_detail', '(SELECT t.tokenId FROM tokens t WHERE t.workflow = survey_response_detail.workflow AND t.ref = survey_response_detail.item_ref)', 8),
@@ -136,9 +136,15 @@ INSERT INTO task_billing VALUES
   (63870000000000003, 104, 1004, 'Tasks', '2025-01-03 09:00:00', 30, 'Labour', 90, '', 0, 0, '', '', 0, '', 0, 0, 1, 1, 'Replaced washer', 1, 0, 45, 0, 0,
    1, 0, 0, '2025-01-03 09:30:00', '2025-01-03 09:30:00', 63870000000000002, 1, 0, 0, 0, 0, 0, 0, 0, 0, 99, 4.5, 4.09, 45, 0, 0, 0, 1, 30, 1);
 CREATE TABLE task_sub_task (token_id INTEGER, sub_token_id INTEGER);
-INSERT INTO task_sub_task VALUES (103, 101);
+INSERT INTO task_sub_task VALUES (103, 101), (102, 101);
 CREATE TABLE task_related_asset (token_id INTEGER, asset_token_id INTEGER, is_primary BOOLEAN);
-INSERT INTO task_related_asset VALUES (101, 401, 1), (102, 402, 1);
+INSERT INTO task_related_asset VALUES (101, 401, 1), (102, 402, 1), (102, 401, 0);
+-- the site of a task: its contact (a ContactManagement ref) and address
+CREATE TABLE task_site (token_id INTEGER, contact_ref INTEGER, contact_name TEXT, contact_email TEXT, contact_phone TEXT, site_address TEXT);
+INSERT INTO task_site VALUES (101, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000'),
+  (102, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000'),
+  (103, 3, 'Sam Smith', 'sam@example.com', '0400 000 003', '5 Depot Road, Botany NSW 2019'),
+  (104, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '12 Home Avenue, Newtown NSW 2042');
 CREATE TABLE person (token_id INTEGER, ref INTEGER, workflow_id TEXT, first_name TEXT, surname TEXT, email TEXT, phone TEXT, comp_ref INTEGER,
   inventory_markup_scale_id INTEGER, charge_markup_scale_id INTEGER, inventory_location_id INTEGER);
 INSERT INTO person VALUES
@@ -212,16 +218,53 @@ INSERT INTO news VALUES
 -- Tables the app syncs (LocalDb), column order as DbClasses.cs; mobile_* are served under that name and stored without the prefix
 CREATE TABLE mobile_custom_view (Id INTEGER, Context TEXT, element_view_id INTEGER, Workflow TEXT, "Order" INTEGER, Name TEXT, form_id TEXT);
 INSERT INTO mobile_custom_view VALUES
-  (1, 'detail', 6, 'Tasks', 1, 'Title', NULL), (2, 'detail', 9, 'Tasks', 2, 'State', NULL), (3, 'detail', 2, 'Tasks', 3, 'Details', NULL),
-  (4, 'detail', 47, 'Tasks', 4, 'Raised By', NULL), (5, 'detail', 18, 'Tasks', 5, 'Attachments', NULL),
-  (6, 'worklog_1', 16, 'Tasks', 1, 'Status', 'status'), (7, 'worklog_1', 14, 'Tasks', 2, 'Start Time', 'start_time'),
-  (8, 'worklog_1', 15, 'Tasks', 3, 'Duration', 'duration'), (9, 'worklog_2', 11, 'Tasks', 1, 'Work Log', 'log_plain'),
+  (1, 'detail', 6, 'Tasks', 1, 'Title', NULL), (2, 'detail', 9, 'Tasks', 2, 'State', NULL), (3, 'detail', 3, 'Tasks', 3, 'Details', NULL),
+  (4, 'detail', 47, 'Tasks', 6, 'Raised By', NULL), (5, 'detail', 18, 'Tasks', 15, 'Attachments', NULL),
+  (101, 'detail', 2, 'Tasks', 4, 'Priority', NULL), (102, 'detail', 1, 'Tasks', 5, 'Due', NULL), (103, 'detail', 4, 'Tasks', 7, 'Site Contact', NULL),
+  (104, 'detail', 7, 'Tasks', 8, 'Email', NULL), (105, 'detail', 8, 'Tasks', 9, 'Phone', NULL), (106, 'detail', 10, 'Tasks', 10, 'Site Address', NULL),
+  (107, 'detail', 51, 'Tasks', 11, 'Last Work Log', NULL), (108, 'detail', 40, 'Tasks', 12, 'Related', NULL), (109, 'detail', 49, 'Tasks', 13, 'Sub Tasks', NULL),
+  (110, 'detail', 50, 'Tasks', 14, 'Related Assets', NULL), (111, 'detail', 18, 'Tasks', 16, 'Work Logs', NULL),
+  (112, 'detail', 53, 'Tasks', 17, 'Report', NULL), (113, 'detail', 48, 'Tasks', 18, 'Company Logo', NULL),
+  (121, 'detail', 6, 'AssetManagement', 1, 'Name', NULL), (122, 'detail', 9, 'AssetManagement', 2, 'State', NULL),
+  (123, 'detail', 2, 'AssetManagement', 3, 'Serial No', NULL), (124, 'detail', 1, 'AssetManagement', 4, 'Model', NULL),
+  (128, 'detail', 5, 'AssetManagement', 5, 'Code', NULL), (125, 'detail', 40, 'AssetManagement', 6, 'History', NULL),
+  (126, 'detail', 52, 'AssetManagement', 7, 'Tasks for this asset', NULL), (127, 'detail', 18, 'AssetManagement', 8, 'Inspections', NULL),
   (10, 'detail', 6, 'ContactManagement', 1, 'Name', NULL), (11, 'detail', 7, 'ContactManagement', 2, 'Email', NULL), (12, 'detail', 8, 'ContactManagement', 3, 'Phone', NULL);
 CREATE TABLE mobile_custom_view_binding (custom_view_id INTEGER, Type TEXT, Binding_element TEXT, view_transform TEXT);
 INSERT INTO mobile_custom_view_binding VALUES
-  (1, 'text', 'task.description', 'default'), (2, 'text', 'currentPlace', 'default'), (3, 'text', 'task.details', 'default'), (3, 'hard_text', 'Details', 'default'),
-  (5, 'custom_view_name', 'attachments', 'default'), (7, 'text', 'start_time', 'default'), (8, 'text', 'duration', 'default'), (9, 'text', 'log_plain', 'default'),
+  (1, 'text', 'task.description', 'default'), (2, 'text', 'token.current_place_display_name', 'default'), (3, 'text', 'task.details', 'default'),
+  (101, 'text', 'task.priority', 'default'), (102, 'text', 'task.due_date', 'datetime'), (103, 'text', 'task_site.contact_name', 'default'),
+  (103, 'ref', 'task_site.contact_ref', 'default'), (103, 'workflow', 'ContactManagement', 'default'), (104, 'text', 'task_site.contact_email', 'default'),
+  (105, 'text', 'task_site.contact_phone', 'default'), (106, 'text', 'task_site.site_address', 'default'), (107, 'text', 'task_work_log.log_html', 'default'),
+  (111, 'custom_view_name', 'work_logs', 'default'), (112, 'form_report_id', '1', 'default'), (113, 'hard_text', '1', 'default'),
+  (121, 'text', 'asset.name', 'default'), (122, 'text', 'token.current_place_display_name', 'default'), (123, 'text', 'asset.serial_no', 'default'),
+  (124, 'text', 'asset.model', 'default'), (126, 'related_search_id', '1', 'default'), (126, 'related_search_sort_column', 'token_id', 'default'),
+  (126, 'related_search_sort_order', 'DESC', 'default'), (127, 'custom_view_name', 'inspections', 'default'), (128, 'text', 'asset.code', 'default'),
+  (5, 'custom_view_name', 'attachments', 'default'),
   (10, 'text', 'person.first_name', 'default'), (11, 'text', 'person.email', 'default'), (12, 'text', 'person.phone', 'default');
+-- The work log form (Worklog.cs): worklog_1 (status, times, root cause, outcome, action required), worklog_2 (log, related asset,
+-- the other input elements, next appointment, signature, accept); Worklog finds them by form_id (and "status"/"Root Cause"/
+-- "Related Asset" by name). Category types: 1 root cause, 2 action required, 3 outcome, 4 hazard (multiple mode).
+INSERT INTO mobile_custom_view VALUES
+  (601, 'worklog_1', 16, 'Tasks', 1, 'status', 'status'), (602, 'worklog_1', 14, 'Tasks', 2, 'Start Time', 'start_time'),
+  (603, 'worklog_1', 14, 'Tasks', 3, 'End Time', 'end_time'), (604, 'worklog_1', 15, 'Tasks', 4, 'Duration', 'duration'),
+  (605, 'worklog_1', 26, 'Tasks', 5, 'Root Cause', 'root_cause'), (606, 'worklog_1', 26, 'Tasks', 6, 'Outcome', 'outcome'),
+  (607, 'worklog_1', 26, 'Tasks', 7, 'Action Required', 'action_required'),
+  (608, 'worklog_1', 25, 'Tasks', 8, 'Action Required Comment', 'action_required_comment'),
+  (621, 'worklog_2', 40, 'Tasks', 1, 'Work Done', NULL), (622, 'worklog_2', 11, 'Tasks', 2, 'Work Log', 'log'),
+  (623, 'worklog_2', 17, 'Tasks', 3, 'Related Asset', 'related_asset'), (624, 'worklog_2', 26, 'Tasks', 4, 'Hazards Found', 'hazards'),
+  (625, 'worklog_2', 22, 'Tasks', 5, 'Kilometres Travelled', 'km_travelled'), (626, 'worklog_2', 23, 'Tasks', 6, 'Meter Reading', 'meter_reading'),
+  (627, 'worklog_2', 27, 'Tasks', 7, 'Site Contact', 'site_contact'), (628, 'worklog_2', 28, 'Tasks', 8, 'Contractor', 'contractor'),
+  (629, 'worklog_2', 41, 'Tasks', 9, 'Follow-up Reason', 'follow_up_reason'), (630, 'worklog_2', 43, 'Tasks', 10, 'Hand Over To', 'hand_over_to'),
+  (631, 'worklog_2', 29, 'Tasks', 11, 'Date Arrived', 'arrival_date'), (632, 'worklog_2', 30, 'Tasks', 12, 'Time Arrived', 'arrival_time'),
+  (633, 'worklog_2', 40, 'Tasks', 13, 'Next Appointment', NULL), (634, 'worklog_2', 42, 'Tasks', 14, 'Set Next Appointment', 'set_next_app'),
+  (635, 'worklog_2', 32, 'Tasks', 15, 'Next Appointment Start', 'next_app_start_time'),
+  (636, 'worklog_2', 15, 'Tasks', 16, 'Next Appointment Duration', 'next_app_duration'),
+  (637, 'worklog_2', 33, 'Tasks', 17, 'Follow-up Date', 'follow_up_date'), (638, 'worklog_2', 34, 'Tasks', 18, 'Callback Time', 'callback_time'),
+  (639, 'worklog_2', 31, 'Tasks', 19, 'Customer Signature', 'signature'), (640, 'worklog_2', 12, 'Tasks', 20, 'Accept', 'save');
+INSERT INTO mobile_custom_view_binding VALUES
+  (605, 'category_type_id', '1', 'default'), (606, 'category_type_id', '3', 'default'), (607, 'category_type_id', '2', 'default'),
+  (624, 'category_type_id', '4', 'default'), (624, 'category_mode', 'Multiple', 'default'), (629, 'hard_text', 'Parts;Access;Quote;Other', 'default');
 CREATE TABLE mobile_workflow_order_option (WorkflowId TEXT, Name TEXT, "Column" TEXT, "Desc" INTEGER, is_default INTEGER, view_transform_sort TEXT,
   view_transform_major TEXT, view_transform_minor TEXT, View_Column TEXT);
 INSERT INTO mobile_workflow_order_option VALUES
@@ -266,6 +309,13 @@ CREATE TABLE categorisation_item (categorisation_type_id INTEGER, id INTEGER, pa
   selectable INTEGER, deleted BOOLEAN);
 INSERT INTO categorisation_item VALUES (1, 4, 0, 'Wear', 'Wear', '', 0, 0), (1, 5, 4, 'Worn washer', 'Wear/Worn washer', '', 1, 0),
   (1, 6, 0, 'Misuse', 'Misuse', '', 1, 0), (2, 7, 0, 'Quote required', 'Quote required', '', 1, 0);
+-- the work log form's categories (see its custom views above)
+INSERT INTO categorisation_type VALUES (3, 'Outcome', 0), (4, 'Hazard', 0);
+INSERT INTO categorisation_item VALUES (2, 301, 0, 'Return visit', 'Return visit', '', 1, 0), (2, 302, 0, 'Order parts', 'Order parts', '', 1, 0),
+  (3, 311, 0, 'Resolved', 'Resolved', '', 1, 0), (3, 312, 0, 'Not resolved', 'Not resolved', '', 0, 0),
+  (3, 313, 312, 'Awaiting parts', 'Not resolved/Awaiting parts', '', 1, 0), (3, 314, 312, 'No access', 'Not resolved/No access', '', 1, 0),
+  (4, 321, 0, 'Electrical', 'Electrical', '', 1, 0), (4, 322, 0, 'Working at heights', 'Working at heights', '', 1, 0),
+  (4, 323, 0, 'Confined space', 'Confined space', '', 1, 0);
 CREATE TABLE central_required_fields (workflow_id TEXT, table_name TEXT, field_name TEXT, required BOOLEAN, workflow_display_name TEXT, field_display_name TEXT);
 INSERT INTO central_required_fields VALUES ('Tasks', 'task_work_log', 'log_plain', 1, 'Tasks', 'Work Log');
 CREATE TABLE billing_category (id INTEGER, category_name TEXT, charge_rate REAL, parent_id INTEGER, path TEXT, cost_rate REAL, cost_center_code_id INTEGER,

@@ -1,0 +1,60 @@
+using System.Linq;
+using Central.Mobile.Main.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Central.Mobile.Main.Tests
+{
+    public class WorklistTests : IClassFixture<Server>
+    {
+        private readonly Server _server;
+
+        public WorklistTests(Server server)
+        {
+            _server = server;
+        }
+
+        private static Label Row(string text)
+        {
+            return Phone.Elements().OfType<Label>().FirstOrDefault(l => l.Text == text);
+        }
+
+        private void LogIn()
+        {
+            Phone.Start();
+            Phone.LogIn(_server.Address, "demo", "demo");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+        }
+
+        [Fact]
+        public void MyTasksListsTheUsersOpenTasks_AndATransitionWithoutAFormMovesTheTask()
+        {
+            LogIn();
+            Phone.Tap("TasksButton");
+            Assert.True(Phone.WaitFor(() => Row("TSK1001: Replace air filter (Assigned)") != null));
+            Assert.NotNull(Row("TSK1002: Inspect fire extinguishers (In Progress)"));
+            Assert.DoesNotContain(Phone.Elements().OfType<Label>(), l => l.Text.StartsWith("TSK1003") || l.Text.StartsWith("TSK1004"));
+
+            Host.Tap(Row("TSK1001: Replace air filter (Assigned)"));
+            Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail && Phone.Elements().OfType<Button>().Any(b => b.Text == "Start Work")));
+            Host.Tap(Phone.Elements().OfType<Button>().First(b => b.Text == "Start Work"));
+            Assert.True(Phone.WaitFor(() => Row("State: In Progress") != null));
+
+            Host.Back();
+            Assert.True(Phone.WaitFor(() => Row("TSK1001: Replace air filter (In Progress)") != null));
+        }
+
+        [Fact]
+        public void SearchShowsNothingUntilAFilterIsTyped_ThenTheTokensWhoseNameMatches()
+        {
+            LogIn();
+            Host.Tap(Phone.Find<View>("SearchButton"));
+            Phone.WaitForQuestion().Answer("Tasks");
+            Assert.True(Phone.WaitFor(() => Row("Type to search") != null));
+
+            Host.Type(Phone.Elements().OfType<Entry>().First(), "extinguish");
+            Assert.True(Phone.WaitFor(() => Row("TSK1002: Inspect fire extinguishers (In Progress)") != null));
+            Assert.Null(Row("TSK1001: Replace air filter (Assigned)"));
+        }
+    }
+}
