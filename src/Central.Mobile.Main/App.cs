@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading.Tasks;
 using Central.Mobile.Main.Database;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Utilities.AppLifecycle;
 using Central.Mobile.Main.Webservices.ContentEngine;
@@ -85,6 +87,44 @@ namespace Central.Mobile.Main
                 Device.BeginInvokeOnMainThread(async () =>
                     await TokenDetail.Open(_navigation.CurrentPage, Services.WorkflowObjectFactory.GetNewFromTokenId(assetTokenId, "AssetManagement")));
             });
+        }
+
+        protected override void OnSleep()
+        {
+            if (_navigation.CurrentPage is FormPage page)
+            {
+                using (var connection = Services.Database.GetConnection())
+                {
+                    connection.Execute("DELETE FROM saved_state");
+                    page.Save(new DatabaseSaver(connection));
+                }
+            }
+        }
+
+        protected override async void OnResume()
+        {
+            if (_navigation.CurrentPage is FormPage page)
+            {
+                using (var connection = Services.Database.GetConnection())
+                {
+                    _navigation.Navigation.InsertPageBefore(FormPage.Restore(new DatabaseLoader(connection)), page);
+                }
+                await _navigation.PopAsync();
+            }
+            if (Services.CentralInstance.LoggedInUser == null)
+            {
+                return;
+            }
+            if (!await Task.Run(() => Services.Util.CheckLoggedInUserAccess()))
+            {
+                Services.CentralInstance.LoggedInUser = null;
+                await _navigation.PopToRootAsync();
+                return;
+            }
+            if (_navigation.CurrentPage is Dashboard dashboard && await WebUtils.CheckNewsUpdate())
+            {
+                dashboard.LoadNewsPage();
+            }
         }
     }
 }

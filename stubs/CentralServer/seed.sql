@@ -44,7 +44,7 @@ CREATE TABLE workflow_place_sort_order (sort_workflow TEXT, sort_place_id TEXT, 
 INSERT INTO workflow_place_sort_order VALUES
   ('Tasks', 'Assigned', 'Assigned', 1, 'Tasks', 0, 'Technician', 3381759, 1), ('Tasks', 'InProgress', 'In Progress', 2, 'Tasks', 0, 'Technician', 16753920, 0),
   ('Tasks', 'Closed', 'Closed', 3, 'Tasks', 0, 'Office', 8421504, 0), ('Tasks', 'Archived', 'Archived', 4, 'Tasks', 1, 'Office', 0, 0),
-  ('ContactManagement', 'Active', 'Active', 1, 'Contacts', 0, 'Office', 0, 1), ('CompanyManagement', 'Active', 'Active', 1, 'Companies', 0, 'Office', 0, 1),
+  ('ContactManagement', 'InUse', 'In Use', 1, 'Contacts', 0, 'Office', 0, 1), ('CompanyManagement', 'Active', 'Active', 1, 'Companies', 0, 'Office', 0, 1),
   ('AssetManagement', 'InService', 'In Service', 1, 'Assets', 0, 'Office', 0, 1), ('GroupAdministration', 'Active', 'Active', 1, 'Groups', 0, 'Office', 0, 1),
   ('TimeLogs', 'Recorded', 'Recorded', 1, 'Time Logs', 1, 'Office', 0, 1);
 -- content tables of each workflow; key: the SQL giving a row's token id (token_id, or an expression for the survey tables)
@@ -92,10 +92,10 @@ INSERT INTO tokens VALUES
   (102, 1002, 'Tasks', 'InProgress', 1, 'Inspect fire extinguishers', '2025-01-08 09:00:00', '2025-01-07 08:00:00', 1),
   (103, 1003, 'Tasks', 'Assigned', 3, 'Quarterly maintenance visit', '2025-01-09 10:00:00', '2025-01-09 10:00:00', 3),
   (104, 1004, 'Tasks', 'Closed', 1, 'Fix leaking tap', '2025-01-03 15:00:00', '2025-01-02 11:00:00', 1),
-  (201, 1, 'ContactManagement', 'Active', 1, 'Dana Demo', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (202, 2, 'ContactManagement', 'Active', 1, 'Nora Noaccess', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (203, 3, 'ContactManagement', 'Active', 1, 'Sam Smith', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (204, 4, 'ContactManagement', 'Active', 1, 'Carol Customer', '2024-12-02 09:00:00', '2024-12-02 09:00:00', 1),
+  (201, 1, 'ContactManagement', 'InUse', 1, 'Dana Demo', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (202, 2, 'ContactManagement', 'InUse', 1, 'Nora Noaccess', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (203, 3, 'ContactManagement', 'InUse', 1, 'Sam Smith', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
+  (204, 4, 'ContactManagement', 'InUse', 1, 'Carol Customer', '2024-12-02 09:00:00', '2024-12-02 09:00:00', 1),
   (301, 1, 'CompanyManagement', 'Active', 1, 'Acme Facilities', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
   (302, 2, 'CompanyManagement', 'Active', 1, 'Best Supplies', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
   (401, 1, 'AssetManagement', 'InService', 1, 'Air handler AHU-1', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1),

@@ -997,7 +997,7 @@ namespace Xamarin.Forms
             set
             {
                 var old = Date;
-                if (Set(value.Date))
+                if (Set(value.Date) && old != value.Date)
                 {
                     DateSelected?.Invoke(this, new DateChangedEventArgs(old, value.Date));
                 }

@@ -92,12 +92,25 @@ namespace Central.Mobile.Main.Tests
     // The Central server stand-in on a loopback port, new for each test class.
     public sealed class Server : IAsyncLifetime
     {
+        private string _url;
+
         public WebApplication App { get; private set; }
         public string Address => new Uri(App.Urls.First()).Authority;
 
         public async Task InitializeAsync()
         {
             App = await CentralServerProgram.Start().ConfigureAwait(false);
+        }
+
+        public async Task Stop()
+        {
+            _url = App.Urls.First();
+            await App.DisposeAsync().ConfigureAwait(false);
+        }
+
+        public async Task StartAgain()
+        {
+            App = await CentralServerProgram.Start(_url).ConfigureAwait(false);
         }
 
         public void Execute(string sql)

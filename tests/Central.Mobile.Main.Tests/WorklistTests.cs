@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading.Tasks;
 using Central.Mobile.Main.Forms;
 using Xamarin.Forms;
 using Xunit;
@@ -55,6 +56,25 @@ namespace Central.Mobile.Main.Tests
             Host.Type(Phone.Elements().OfType<Entry>().First(), "extinguish");
             Assert.True(Phone.WaitFor(() => Row("TSK1002: Inspect fire extinguishers (In Progress)") != null));
             Assert.Null(Row("TSK1001: Replace air filter (Assigned)"));
+        }
+    
+        [Fact]
+        public async Task ATokenOpenedWhileTheServerIsDownShowsTheOfflineNotice_UntilTheServerIsBack()
+        {
+            LogIn();
+            Phone.Tap("TasksButton");
+            Assert.True(Phone.WaitFor(() => Row("TSK1002: Inspect fire extinguishers (In Progress)") != null));
+            await _server.Stop();
+            try
+            {
+                Host.Tap(Row("TSK1002: Inspect fire extinguishers (In Progress)"));
+                Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail && Host.TopPage.ToolbarItems.Any(t => t.Text == "Offline")));
+            }
+            finally
+            {
+                await _server.StartAgain();
+            }
+            Assert.True(Phone.WaitFor(() => !Host.TopPage.ToolbarItems.Any(t => t.Text == "Offline")));
         }
     }
 }

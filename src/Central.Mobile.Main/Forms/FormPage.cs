@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Ui;
 using Central.Mobile.Main.Ui.Forms;
+using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Webservices.WorkflowEngine;
 using Xamarin.Forms;
 
@@ -15,23 +16,20 @@ namespace Central.Mobile.Main.Forms
         private readonly StackLayout _actionsLayout = new StackLayout { Orientation = StackOrientation.Horizontal };
         private bool _leaving;
 
-        public FormPage(IWorkflowObject workflowObject, Form form, WorkflowTransitionMobile transition, Dictionary<string, string> props)
-            : base(workflowObject)
+        private FormPage(IWorkflowObject workflowObject, Form form) : base(workflowObject)
         {
             _form = form;
             Title = form.GetUiName();
             Content = new ScrollView { Content = new StackLayout { Children = { _actionsLayout, ElementsLayout } } };
             SetForm(form);
             form.SetContext(this);
-            form.Transition = transition;
-            form.OnLoad(props);
             foreach (var context in form is Worklog ? new[] { "worklog_1", "worklog_2" } : new[] { form.GetName() })
             {
                 AddSubcontext(context);
             }
             Disappearing += (s, e) =>
             {
-                if (Parent == null)
+                if (IsRemoved && _leaving)
                 {
                     _form.OnLeave();
                 }
@@ -45,7 +43,9 @@ namespace Central.Mobile.Main.Forms
             {
                 FormHelper.ParseMobileFormProps(formProps, props);
             }
-            var page = new FormPage(workflowObject, FormHelper.GetNewForm(formName), transition, props);
+            var page = new FormPage(workflowObject, FormHelper.GetNewForm(formName));
+            page._form.Transition = transition;
+            page._form.OnLoad(props);
             if (page._form.ShouldShow())
             {
                 page.Show();
@@ -78,6 +78,39 @@ namespace Central.Mobile.Main.Forms
                 _actionsLayout.Children.Add(button);
             }
             _form.OnShow();
+        }
+
+        // Saves the form, its elements and the context's data when the app goes to sleep.
+        public void Save(ISaver saver)
+        {
+            saver.PutString("FormName", _form.GetName());
+            saver.PutByteArray("WorkflowObject", WorkflowObject.Serialize());
+            saver.PutSerializable("PersistantData", GetPersistantData());
+            _form.Save(saver);
+            _form.OnPause();
+            foreach (var element in ViewElements)
+            {
+                element.Save(saver);
+            }
+        }
+
+        public static FormPage Restore(ILoader loader)
+        {
+            var page = new FormPage(Services.WorkflowObjectFactory.Deserialize(loader.GetByteArray("WorkflowObject")), FormHelper.GetNewForm(loader.GetString("FormName")));
+            foreach (var data in loader.GetSerializable<Dictionary<string, string>>("PersistantData"))
+            {
+                page.GetPersistantData()[data.Key] = data.Value;
+            }
+            page._form.Restore(loader);
+            page.Show();
+            foreach (var element in page.ViewElements)
+            {
+                element.Load(loader);
+            }
+            loader.Prefix = string.Empty;
+            page._form.OnResume();
+            page.InvalidateAndRefresh();
+            return page;
         }
 
         public override async Task<bool> OnConfirmPressed()

@@ -25,7 +25,7 @@ namespace Central.Mobile.Main.Forms
             };
             Disappearing += (s, e) =>
             {
-                if (Parent == null)
+                if (IsRemoved)
                 {
                     Services.CentralInstance.WorkflowViewStack.Remove(WorkflowObject);
                 }
@@ -43,10 +43,14 @@ namespace Central.Mobile.Main.Forms
         {
             IsBusy = true;
             var loader = new TransitionLoader();
+            var transitionsLoaded = false;
             var descriptors = await Task.Run(() =>
             {
-                WorkflowObject.GetContentData();
-                loader.LoadTransitions(WorkflowObject);
+                if (WorkflowObject.GetContentData() == null)
+                {
+                    Services.CentralInstance.SetOnline(false);
+                }
+                transitionsLoaded = loader.LoadTransitions(WorkflowObject);
                 return new ViewDescriptorSubcontextSource("detail", WorkflowObject.GetWorkflow()).GetDescriptors();
             });
             var token = WorkflowObject.GetToken();
@@ -56,7 +60,7 @@ namespace Central.Mobile.Main.Forms
             ShowViewElements();
             _transitionsLayout.Children.Clear();
             _transitionsLayout.Children.Add(new Label { Text = "State: " + (token?.CurrentPlaceDisplayName ?? token?.CurrentPlace) });
-            foreach (var transition in loader.GetTransitions() ?? new List<WorkflowTransitionMobile>())
+            foreach (var transition in (transitionsLoaded ? loader.GetTransitions() : null) ?? new List<WorkflowTransitionMobile>())
             {
                 var button = new Button { Text = transition.DisplayName };
                 button.Clicked += async (s, e) => await Perform(transition);
@@ -92,9 +96,9 @@ namespace Central.Mobile.Main.Forms
                 await DisplayAlert("Transition Failed", response.HasErrors() ? response.GetError().Description : response.GetValue().StatusMessage, "OK");
                 return;
             }
+            WorkflowObject.Invalidate();
             WorkflowObject.SetToken(response.GetValue().Token);
             WorkflowObject.SetShouldRefreshInListView(true);
-            WorkflowObject.Invalidate();
             Load();
         }
     }

@@ -26,6 +26,8 @@ namespace Central.Mobile.Main.Forms
             WorkflowObject = workflowObject;
         }
 
+        protected bool IsRemoved => !Navigation.NavigationStack.Contains(this);
+
         // Creates and initialises the behaviours of the descriptors; none is shown yet.
         protected void AddBehaviours(IEnumerable<ViewDescriptor> descriptors, IDataSource dataSource)
         {

@@ -61,6 +61,13 @@ namespace Central.Mobile.Main.Forms
                 }
                 _shown = true;
             };
+            if (args.WorkflowObjects != null)
+            {
+                _objects = args.WorkflowObjects;
+                _searchEntry.IsVisible = false;
+                ShowRows();
+                return;
+            }
             Load();
         }
 

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Central.Mobile.Main.Ui.Persistance;
 using Xamarin.Forms;
 
 namespace Central.Mobile.Main.Ui.ViewElements
@@ -10,6 +11,8 @@ namespace Central.Mobile.Main.Ui.ViewElements
         new Page Controller { get; set; }
         IViewElementContext Context { get; set; }
         View View { get; }
+        void Save(ISaver saver);
+        void Load(ILoader loader);
     }
 
     public abstract class FormsViewElement<TBehaviour> : ViewElement<TBehaviour, Page>, IFormsViewElement

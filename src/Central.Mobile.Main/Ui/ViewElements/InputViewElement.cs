@@ -6,7 +6,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
 {
     // An element that takes input: Fill sets its controls from the behaviour without echoing them back; a user edit
     // goes through Edit (or EditAsync for work that may call the server), which writes the behaviour, tells the form
-    // and refreshes the element.
+    // and refreshes the page's elements.
     public abstract class InputViewElement<TBehaviour> : FormsViewElement<TBehaviour> where TBehaviour : ViewElementBehaviour
     {
         private bool _filling;
@@ -55,11 +55,11 @@ namespace Central.Mobile.Main.Ui.ViewElements
             }
         }
 
+        // the form may have changed other behaviours too (e.g. the end time after the duration), so every element is refreshed
         private void Edited()
         {
             OnValueChanged();
-            Invalidate();
-            Refresh();
+            Context.InvalidateAndRefresh();
         }
 
         // Refreshes the element on the UI thread, e.g. when the behaviour has loaded something in the background.

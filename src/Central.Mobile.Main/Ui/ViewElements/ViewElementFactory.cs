@@ -90,7 +90,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
                 case OptionViewElementBehaviour _: return new OptionViewElement();
                 case GroupUserViewElementBehaviour _: return new GroupUserViewElement();
                 case AcceptButtonViewElementBehaviour _: return new AcceptButtonViewElement();
-                case SimpleTextViewElementBehaviour b when !(b is NumberInputViewElementBehaviour): return new SimpleTextViewElement();
+                case SimpleTextViewElementBehaviour _: return new SimpleTextViewElement();
                 case RaisedByViewElementBehaviour _: return new RaisedByViewElement();
                 case SubTasksViewElementBehaviour _:
                 case RelatedAssetsViewElementBehaviour _: return new TokenListViewElement();
