@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using CentralServer;
 using Microsoft.AspNetCore.Builder;
@@ -9,8 +10,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Xamarin.Forms;
 using Xunit;
 
-// The app keeps its services in statics: its tests run one at a time. xunit waits for the async void
-// handlers a test starts, so each test answers the questions its app asks.
+// The app keeps its services in statics: its tests run one at a time, each on the phone's main loop.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Central.Mobile.Main.Tests
@@ -30,6 +30,7 @@ namespace Central.Mobile.Main.Tests
                 question.Answer(null);
             }
             Host.WaitIdle();
+            SynchronizationContext.SetSynchronizationContext(Host.MainContext);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder ?? NewDataFolder());
             var app = new App();
             Host.Start(app);

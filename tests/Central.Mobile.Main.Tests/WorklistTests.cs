@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Forms;
@@ -43,6 +45,34 @@ namespace Central.Mobile.Main.Tests
 
             Host.Back();
             Assert.True(Phone.WaitFor(() => Row("TSK1001: Replace air filter (In Progress)") != null));
+        }
+
+        [Fact]
+        public void ATaskShowsItsDetails_AndEmailPhoneAndSubTaskOpenWhatTheyPointAt()
+        {
+            var opened = new List<Uri>();
+            Host.OpenUri = opened.Add;
+            try
+            {
+                LogIn();
+                Phone.Tap("TasksButton");
+                Assert.True(Phone.WaitFor(() => Row("TSK1002: Inspect fire extinguishers (In Progress)") != null));
+                Host.Tap(Row("TSK1002: Inspect fire extinguishers (In Progress)"));
+                Assert.True(Phone.WaitFor(() => Row("carol@acme.example") != null && Row("1 Main Street, Sydney NSW 2000") != null));
+
+                Host.Tap(Row("carol@acme.example"));
+                Host.Tap(Row("02 9000 0004"));
+                Assert.True(Phone.WaitFor(() => opened.Count == 2));
+                Assert.Equal("mailto:carol@acme.example?subject=&body=", opened[0].OriginalString);
+                Assert.Equal("tel:0290000004", opened[1].OriginalString);
+
+                Host.Tap(Row("TSK1001: Replace air filter (Assigned)"));
+                Assert.True(Phone.WaitFor(() => Host.TopPage.Title == "TSK1001: Replace air filter"));
+            }
+            finally
+            {
+                Host.OpenUri = u => Console.WriteLine("OPEN " + u.OriginalString);
+            }
         }
 
         [Fact]
