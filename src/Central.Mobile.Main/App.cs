@@ -4,6 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Database;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui.CustomViewInitialisers;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Utilities.AppLifecycle;
@@ -58,6 +59,7 @@ namespace Central.Mobile.Main
             Services.MiscDataAccess = new MiscDataClient();
             Services.CrmDataAccess = new CrmDataAccessClient();
             Services.WorkflowObjectFactory = new WorkflowObjectFactory();
+            Services.CustomViewFactory = new PageCustomViewFactory();
 
             TempFileManager.DeleteOldTempFiles();
 
