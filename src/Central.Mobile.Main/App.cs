@@ -4,10 +4,12 @@ using System.IO;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Database;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui.Checklists;
 using Central.Mobile.Main.Ui.CustomViewInitialisers;
 using Central.Mobile.Main.Ui.Persistance;
 using Central.Mobile.Main.Utilities;
 using Central.Mobile.Main.Utilities.AppLifecycle;
+using Central.Mobile.Main.Utilities.DeviceSpecific;
 using Central.Mobile.Main.Webservices.ContentEngine;
 using Central.Mobile.Main.Webservices.CrmDataAccess;
 using Central.Mobile.Main.Webservices.DataAccess;
@@ -60,6 +62,9 @@ namespace Central.Mobile.Main
             Services.CrmDataAccess = new CrmDataAccessClient();
             Services.WorkflowObjectFactory = new WorkflowObjectFactory();
             Services.CustomViewFactory = new PageCustomViewFactory();
+            Services.MobileBarcodeScannerFactory = new ZXingMobileBarcodeScannerFactory();
+            Services.FormActionFactory = new Ui.PageFormActionFactory();
+            Services.AttachmentHelper = new HttpAttachmentHelper();
 
             TempFileManager.DeleteOldTempFiles();
 
@@ -88,6 +93,24 @@ namespace Central.Mobile.Main
             {
                 Device.BeginInvokeOnMainThread(async () =>
                     await TokenDetail.Open(_navigation.CurrentPage, Services.WorkflowObjectFactory.GetNewFromTokenId(assetTokenId, "AssetManagement")));
+            });
+            // an inspection of the work log (its first section), or a past one read-only over the asset whose history lists it
+            MessagingCenter.Subscribe<object, AssetInspection>(this, AssetInspections.Messages.OpenInspection, (sender, inspection) =>
+            {
+                if ((_navigation.CurrentPage as TaskInspections)?.GetViewContext() is Ui.IViewElementContext context)
+                {
+                    Device.BeginInvokeOnMainThread(async () =>
+                        await _navigation.PushAsync(new ChecklistSection(context.GetWorkflowObject(), context.GetForm(), inspection.Section, inspection.AssetRef)));
+                }
+            });
+            MessagingCenter.Subscribe<object, AssetInspectionHistory.Inspection>(this, AssetInspectionHistory.Messages.OpenInspection, (sender, inspection) =>
+            {
+                var stack = _navigation.Navigation.NavigationStack;
+                if (_navigation.CurrentPage is AssetInspectionHistory && stack[stack.Count - 2] is Ui.IViewElementContext asset)
+                {
+                    Device.BeginInvokeOnMainThread(async () =>
+                        await _navigation.PushAsync(new ChecklistSection(asset.GetWorkflowObject(), null, inspection.Section, 0, inspection.DetailId)));
+                }
             });
         }
 

@@ -603,9 +603,11 @@ namespace Central.Mobile.Main.Ui.Checklists
             saver.PutString(keyName + ".LinkWorkflow", _linkWorkflow);
             saver.PutInt(keyName + ".LinkTypeId", _linkTypeId);
             saver.PutString(keyName + ".LinkDisplayForm", _linkDisplayForm);
+            saver.PutSerializable(keyName + ".Inspections", _inspections?.Select(i => i.ResponseSet).ToList());
         }
 
-        public void Restore(ILoader loader, string keyName = "Checklists")
+        // contentDS: the task's, to set up its inspections again with their saved answers
+        public void Restore(ILoader loader, string keyName = "Checklists", IDataSetMobile contentDS = null)
         {
             _responses = loader.GetSerializable<List<ResponseSet>>(keyName + ".Responses");
             _linkWorkflow = loader.GetString(keyName + ".LinkWorkflow");
@@ -616,6 +618,21 @@ namespace Central.Mobile.Main.Ui.Checklists
             {
                 _requiredQuestions = new List<QuestionKey>();
                 LoadLinks(_linkWorkflow, _linkTypeId, _linkDisplayForm);
+            }
+
+            _inspections = new List<AssetInspection>();
+            if (contentDS != null && contentDS.TableHasRows("task_related_asset") && contentDS.TableHasRows("task_app_field"))
+            {
+                LoadInspectionResponseSets(contentDS["task_related_asset"].Rows.Select(r => (int)r["asset_token_id"]), (int)contentDS["task"].Rows[0]["token_id"], (int)(contentDS["task_app_field"].Rows[0]["nature_id"] ?? 0), 0);
+                foreach (ResponseSet saved in loader.GetSerializable<List<ResponseSet>>(keyName + ".Inspections") ?? new List<ResponseSet>())
+                {
+                    ResponseSet set = _inspections.FirstOrDefault(i => i.AssetRef == saved.ItemRef && i.ResponseSet.SurveyTypeId == saved.SurveyTypeId)?.ResponseSet;
+                    if (set != null)
+                    {
+                        set.Detail = saved.Detail;
+                        set.Responses = saved.Responses;
+                    }
+                }
             }
         }
 

@@ -46,6 +46,8 @@ public sealed class Central
         app.MapPost("/CentralPortal/Upload.ashx", Upload);
         app.MapGet("/CentralPortal/Download.ashx", Download);
         app.MapGet("/news", News);
+        app.MapGet("/tos", () => Results.Content("<html><head><title>Terms of Service</title></head><body><h1>Terms of Service</h1><p>By signing you "
+            + "confirm that the work described was carried out to your satisfaction and agree to be invoiced for it.</p></body></html>", "text/html"));
         app.MapGet(Run(c => (string)c.Scalar("SELECT value FROM global_property WHERE name = 'wfengine.resource'")), FormReport);
     }
 
@@ -95,7 +97,8 @@ public sealed class Central
             ["GetTableData"] = GetTableData,
             ["GetAttachments"] = Q(("attachment", "SELECT * FROM attachment WHERE token_id = @tokenId"),
                 ("attachment_type", "SELECT * FROM attachment_type WHERE attachment_id IN (SELECT id FROM attachment WHERE token_id = @tokenId) "
-                    + "AND (COALESCE(@typeId, 0) = 0 OR type_id = @typeId)")),
+                    + "AND (COALESCE(@typeId, 0) = 0 OR type_id = @typeId)"),
+                ("attachment_access_right", "SELECT * FROM attachment_access_right WHERE attachment_id IN (SELECT id FROM attachment WHERE token_id = @tokenId)")),
             ["CreateAuthCode"] = c =>
             {
                 var code = Guid.NewGuid().ToString("N");
@@ -301,7 +304,24 @@ public sealed class Central
         Attach(c, t, p.GetValueOrDefault("attachmentsToProcess"));
         c.Exec("UPDATE tokens SET currentPlace = @p0, lastModified = @p1, lastUser = @me WHERE tokenId = @p2", tr[0].To, DateTime.UtcNow, tokenId);
         Log(c, tokenId, id, tr[0].Name, t.CurrentPlace, t.Owner, p);
+        TimeTrack(c, tokenId, p);
         return new(true, "", Token(c, tokenId), []);
+    }
+
+    // The billing of the state a transition leaves (time_track_billing form, the work log's time-track category): a billing_time_track
+    // row that the transition's log entry points at (timeTrackId); "timeTrackItemsBilled" marks the rows a work log billed.
+    static void TimeTrack(Call c, int tokenId, Dictionary<string, string> p)
+    {
+        if (int.TryParse(p.GetValueOrDefault("billingCategoryId"), out var category) && category > 0)
+        {
+            var id = Convert.ToInt64(c.Scalar("SELECT COALESCE(MAX(id), 0) + 1 FROM billing_time_track"));
+            c.Exec("INSERT INTO billing_time_track VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6)", id, tokenId,
+                int.TryParse(p.GetValueOrDefault("settingsId"), out var settings) ? settings : 0, p.GetValueOrDefault("billed") == "true", category,
+                p.GetValueOrDefault("billingCategory") ?? "", int.TryParse(p.GetValueOrDefault("costCenterCodeId"), out var code) ? code : 0);
+            c.Exec("UPDATE transition_log SET timeTrackId = @p0 WHERE id = (SELECT MAX(id) FROM transition_log WHERE tokenId = @p1)", id, tokenId);
+        }
+        c.Exec("UPDATE billing_time_track SET billed = 1 WHERE token_id = @p0 AND id IN (SELECT value FROM json_each('[' || @p1 || ']'))",
+            tokenId, p.GetValueOrDefault("timeTrackItemsBilled") ?? "");
     }
 
     static object DoManyTransitions(Call c)
@@ -399,6 +419,13 @@ public sealed class Central
             {
                 c.Exec("INSERT INTO attachment_type VALUES (@p0, @p1)", id, (int)type);
             }
+            // AccessRights: the app's AttachmentAccessLevel (None, List, View, Update, Delete) by number or name; none given: everyone may view.
+            foreach (var r in a["AccessRights"]?.AsArray() ?? [new JsonObject { ["PersonRef"] = 0, ["AccessLevel"] = "View" }])
+            {
+                var level = r["AccessLevel"]?.ToString();
+                c.Exec("INSERT INTO attachment_access_right VALUES (@p0, @p1, @p2)", id, (int)r["PersonRef"],
+                    int.TryParse(level, out var n) ? new[] { "None", "List", "View", "Update", "Delete" }[n] : level);
+            }
         }
     }
 
@@ -429,7 +456,7 @@ public sealed class Central
         return ds;
     }
 
-    static object GlobalProperties(Call c) => Xml(c.Fill(new DataSet(), "global_property", "SELECT name, value FROM global_property"));
+    static object GlobalProperties(Call c) => Xml(Absolute(c, c.Fill(new DataSet(), "global_property", "SELECT name, value FROM global_property")));
 
     static object GetTableData(Call c)
     {
@@ -442,6 +469,12 @@ public sealed class Central
             }
             c.Fill(ds, name, $"SELECT * FROM \"{name}\"");
         }
+        return Xml(Absolute(c, ds));
+    }
+
+    // "~/..." cells become urls on this server.
+    static DataSet Absolute(Call c, DataSet ds)
+    {
         foreach (var row in ds.Tables.Cast<DataTable>().SelectMany(t => t.Rows.Cast<DataRow>()))
         {
             foreach (DataColumn col in row.Table.Columns)
@@ -452,7 +485,7 @@ public sealed class Central
                 }
             }
         }
-        return Xml(ds);
+        return ds;
     }
 
     static Func<Call, object> Q(params (string Table, string Sql)[] queries) =>

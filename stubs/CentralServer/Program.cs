@@ -27,7 +27,8 @@
 //   DoTransition prop "attachmentsToProcess" (the app's JSON) attaches them. GET /CentralPortal/Download.ashx?authcode=<code from
 //   CreateAuthCode>&file=<name> answers the bytes (a missing "<name>_thumb.jpg" falls back to the file itself), else 404 "ERROR: ...".
 // - GET /news: the news page (desktop_link ext_news is "~/news"; GetTableData serves "~/" as this server's base url);
-//   GET /news?do=export_md5: the page's MD5 (hex). GET <wfengine.resource>?authcode=..&report=<file>&token_id=..: a form report page.
+//   GET /news?do=export_md5: the page's MD5 (hex). GET /tos: the terms a signature shows (Tasks.TOS.NavigateUrl "~/tos"; global
+//   properties, like GetTableData cells, have "~/" made this server's url). GET <wfengine.resource>?authcode=..&report=<file>&token_id=..: a form report page.
 namespace CentralServer;
 
 public static class CentralServerProgram

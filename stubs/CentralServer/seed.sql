@@ -140,6 +140,10 @@ INSERT INTO task_sub_task VALUES (103, 101), (102, 101);
 CREATE TABLE task_related_asset (token_id INTEGER, asset_token_id INTEGER, is_primary BOOLEAN);
 INSERT INTO task_related_asset VALUES (101, 401, 1), (102, 402, 1), (102, 401, 0);
 -- the site of a task: its contact (a ContactManagement ref) and address
+-- the task's multi-value and audited custom fields (rows share an id; the app drops that column before it sends them back)
+CREATE TABLE multi_field_value (id INTEGER, token_id INTEGER, field_name TEXT, value TEXT);
+CREATE TABLE audited_field_value (id INTEGER, token_id INTEGER, field_name TEXT, value TEXT, changed_date DATETIME);
+INSERT INTO wf_table (workflow_id, table_name, sort) VALUES ('Tasks', 'multi_field_value', 11), ('Tasks', 'audited_field_value', 12);
 CREATE TABLE task_site (token_id INTEGER, contact_ref INTEGER, contact_name TEXT, contact_email TEXT, contact_phone TEXT, site_address TEXT);
 INSERT INTO task_site VALUES (101, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000'),
   (102, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000'),
@@ -161,23 +165,25 @@ CREATE TABLE asset (token_id INTEGER, ref INTEGER, workflow_id TEXT, name TEXT, 
   purchase_date DATETIME, company_ref INTEGER);
 INSERT INTO asset VALUES (401, 1, 'AssetManagement', 'Air handler AHU-1', 1, 'AHU-0001', 'AirMax 300', 'AHU-1', '2020-03-01 00:00:00', 1),
   (402, 2, 'AssetManagement', 'Fire extinguisher FE-7', 2, 'FE-0007', 'Extin 9kg', 'FE-7', '2022-06-15 00:00:00', 1);
-CREATE TABLE survey_response_detail (id BIGINT, survey_type_id INTEGER, item_ref INTEGER, workflow TEXT, user_ref INTEGER, display_form TEXT,
-  task_token_id INTEGER, inspection_result INTEGER, work_log_id BIGINT, time_stamp DATETIME, modified_date DATETIME);
-INSERT INTO survey_response_detail VALUES (63871000000000010, 2, 2, 'AssetManagement', 1, 'worklog', 102, 1, 63871000000000001, '2025-01-08 09:40:00', '2025-01-08 09:40:00');
-CREATE TABLE survey_response (id BIGINT, survey_response_detail_id BIGINT, survey_type_id INTEGER, section_id INTEGER, question_id INTEGER,
-  option_id INTEGER, text TEXT, int_value INTEGER, date_time DATETIME, item_ref INTEGER, workflow TEXT);
-INSERT INTO survey_response VALUES (1, 63871000000000010, 2, 21, 201, 2011, 'Pass', 0, NULL, 2, 'AssetManagement');
 CREATE TABLE time_log (token_id INTEGER, workflow_id TEXT, ref INTEGER, type_id INTEGER, person_token_id INTEGER, start_time DATETIME, end_time DATETIME,
   notes TEXT, location TEXT, task_token_id INTEGER, duration INTEGER, break_minutes INTEGER, cost_center_code_id INTEGER, uid GUID);
 
--- Attachments (attachment_file holds the bytes: token_id 0 and a path for uploads not yet attached)
+-- Attachments (attachment_file holds the bytes: token_id 0 and a path for uploads not yet attached). attachment_type.type_id: a
+-- categorisation item (type 5, below); attachment_access_right.access_level: an AttachmentView.AccessType name, person_ref 0 everyone.
 CREATE TABLE attachment (id INTEGER PRIMARY KEY, token_id INTEGER, workflow_id TEXT, file_name TEXT, description TEXT, hidden BOOLEAN,
-  uploaded_date DATETIME, user_ref INTEGER);
-INSERT INTO attachment VALUES (1, 101, 'Tasks', 'filter.png', 'Filter label', 0, '2025-01-06 08:05:00', 1);
+  uploaded_date DATETIME, user_ref INTEGER, location_type TEXT DEFAULT 'File', location_text TEXT DEFAULT '');
+INSERT INTO attachment VALUES (1, 101, 'Tasks', 'filter.png', 'Filter label', 0, '2025-01-06 08:05:00', 1, 'File', ''),
+  (2, 101, 'Tasks', '', 'AHU-1 manual', 0, '2025-01-06 08:06:00', 1, 'URL', 'https://help.example/manuals/ahu-1'),
+  (3, 101, 'Tasks', 'quote.txt', 'Supplier quote', 0, '2025-01-06 08:07:00', 3, 'File', ''),
+  (4, 101, 'Tasks', 'old-filter.png', 'Replaced photo', 1, '2025-01-06 08:08:00', 1, 'File', ''),
+  (5, 101, 'Tasks', 'site-plan.txt', 'Site plan', 0, '2025-01-06 08:09:00', 1, 'File', '');
 CREATE TABLE attachment_type (attachment_id INTEGER, type_id INTEGER);
-INSERT INTO attachment_type VALUES (1, 1);
+INSERT INTO attachment_type VALUES (1, 501), (2, 502), (3, 503), (4, 501), (5, 502), (5, 501);
+CREATE TABLE attachment_access_right (attachment_id INTEGER, person_ref INTEGER, access_level TEXT);
+INSERT INTO attachment_access_right VALUES (1, 0, 'View'), (2, 0, 'List'), (3, 0, 'View'), (3, 1, 'None'), (4, 0, 'View'), (5, 1, 'View');
 CREATE TABLE attachment_file (token_id INTEGER, file_name TEXT, data BLOB);
-INSERT INTO attachment_file VALUES (101, 'filter.png', X'89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8dfc0000004010180c52a185d0000000049454e44ae426082');
+INSERT INTO attachment_file VALUES (101, 'filter.png', X'89504e470d0a1a0a0000000d4948445200000001000000010802000000907753de0000000c49444154789c63f8dfc0000004010180c52a185d0000000049454e44ae426082'),
+  (101, 'quote.txt', CAST('Quote: 2 filters, $90' AS BLOB)), (101, 'site-plan.txt', CAST('Level 2, plant room B' AS BLOB));
 CREATE TABLE auth_code (code TEXT PRIMARY KEY, token_id INTEGER, file_name TEXT, meta_data TEXT, expires DATETIME);
 
 -- Crm, billing and inventory data
@@ -201,14 +207,13 @@ CREATE TABLE inv_item (id INTEGER, in_use BOOLEAN, name TEXT, description TEXT, 
 INSERT INTO inv_item VALUES
   (1, 1, 'Air filter F7', 'Pleated filter 592x592', 'AF-F7', 1, 0, 28, 'each', 1, 0, 0, 45, 'each', 1, 0, 0, '9300000000017', 2, 1, '2024-11-01 00:00:00', 'BS-AF7', 1, 1, 4, 28, 0, 'AF7', 0, 'F7', 2),
   (2, 1, 'Tap washer', 'Rubber washer 15mm', 'TW-15', 1, 0, 0.2, 'bag', 50, 0, 0, 1.5, 'each', 1, 0, 0, '9300000000024', 2, 1, '2024-11-01 00:00:00', 'BS-TW15', 1, 1, 50, 0.2, 0, 'TW15', 0, '15mm', 2);
-CREATE TABLE inv_item_supplier (inv_item_id INTEGER, supplier_ref INTEGER, supplier_part_no TEXT, purchase_price REAL, is_primary BOOLEAN);
-INSERT INTO inv_item_supplier VALUES (1, 2, 'BS-AF7', 28, 1), (2, 2, 'BS-TW15', 10, 1);
+CREATE TABLE inv_item_supplier (inv_item_id INTEGER, supplier_ref INTEGER, supplier_part_no TEXT, supplier_purchase_price REAL, is_primary BOOLEAN,
+  last_user_ref INTEGER, last_modified DATETIME, purchase_gst_exempt BOOLEAN, purchase_gst_inclusive BOOLEAN);
+INSERT INTO inv_item_supplier VALUES (1, 2, 'BS-AF7', 28, 1, 1, '2024-11-01 00:00:00', 0, 0), (2, 2, 'BS-TW15', 10, 1, 1, '2024-11-01 00:00:00', 0, 0);
 CREATE TABLE inv_location (id INTEGER, name TEXT);
 INSERT INTO inv_location VALUES (1, 'Main Warehouse'), (2, 'Van 2');
 CREATE TABLE inv_item_location (inv_item_id INTEGER, location_id INTEGER, quantity REAL);
 INSERT INTO inv_item_location VALUES (1, 1, 12), (2, 1, 200), (2, 2, 20);
-CREATE TABLE survey_response_link (survey_type_id INTEGER, question_id INTEGER, option_id INTEGER, linked_survey_type_id INTEGER);
-INSERT INTO survey_response_link VALUES (2, 201, 2012, 1);
 
 CREATE TABLE news (id INTEGER PRIMARY KEY, title TEXT, posted DATETIME, body TEXT);
 INSERT INTO news VALUES
@@ -277,32 +282,6 @@ CREATE TABLE mobile_appstate_int_server ("Key" TEXT, Value INTEGER);
 INSERT INTO mobile_appstate_int_server VALUES ('worklist_page_size', 50);
 CREATE TABLE mobile_appstate_string_server ("Key" TEXT, Value TEXT);
 INSERT INTO mobile_appstate_string_server VALUES ('support_email', 'support@example.com');
-CREATE TABLE survey_link (id TEXT, workflow_id TEXT, nature_id INTEGER, survey_type_id INTEGER, required BOOLEAN, display_form TEXT, display_tab TEXT,
-  display_tab_status TEXT, display_order INTEGER, display_occurance TEXT, display_mobile BOOLEAN, display_desktop BOOLEAN, read_only BOOLEAN,
-  task_nature_id INTEGER, apply_subcategories BOOLEAN, task_nature_apply_subcategories BOOLEAN);
-INSERT INTO survey_link VALUES ('1', 'Tasks', 11, 1, 1, 'worklog', 'Checklist', '', 1, 'every', 1, 1, 0, 11, 0, 0),
-  ('2', 'AssetManagement', 2, 2, 0, 'worklog', 'Inspection', '', 2, 'every', 1, 1, 0, 12, 0, 0);
-CREATE TABLE survey_type (id INTEGER, workflow TEXT, description TEXT, name TEXT, index_type TEXT, help_file TEXT, is_sub_survey BOOLEAN,
-  show_fa_link BOOLEAN, editable BOOLEAN);
-INSERT INTO survey_type VALUES (1, 'Tasks', 'Site safety checklist', 'Safety Checklist', '', '', 0, 0, 1), (2, 'AssetManagement', 'Extinguisher inspection', 'Extinguisher Inspection', '', '', 0, 0, 1);
-CREATE TABLE survey_section (id INTEGER, survey_type_id INTEGER, name TEXT, description TEXT, number INTEGER, image_id INTEGER, clone_id INTEGER);
-INSERT INTO survey_section VALUES (11, 1, 'Before work', '', 1, 0, 0), (21, 2, 'Condition', '', 1, 0, 0);
-CREATE TABLE survey_question (survey_type_id INTEGER, id INTEGER, question TEXT, response_type TEXT, section_id INTEGER, is_required BOOLEAN,
-  number INTEGER, categorisation_type_id INTEGER, index_table_name TEXT, index_field_name TEXT, index_field_type TEXT, index_ref_field TEXT,
-  index_use_workflow_also_as_key BOOLEAN, index_workflow_field TEXT, index_audited_field_name_id INTEGER, tip TEXT, attachment_type_id INTEGER,
-  group_name TEXT, group_highlight BOOLEAN, group_valid_option_id INTEGER, word_mapping_text TEXT, use_token_display_name BOOLEAN,
-  conditional_group_id TEXT, derived_response_expression TEXT, prefix_section_name BOOLEAN);
-INSERT INTO survey_question VALUES
-  (1, 101, 'Area made safe?', 'checkbox', 11, 1, 1, 0, '', '', '', '', 0, '', 0, 'Tick when the area is barricaded', 0, '', 0, 0, '', 0, '', '', 0),
-  (1, 102, 'Hazards noted', 'text', 11, 0, 2, 0, '', '', '', '', 0, '', 0, '', 0, '', 0, 0, '', 0, '', '', 0),
-  (2, 201, 'Result', 'option', 21, 1, 1, 0, '', '', '', '', 0, '', 0, '', 0, '', 0, 0, '', 0, '', '', 0);
-CREATE TABLE survey_option (survey_type_id INTEGER, survey_question_id INTEGER, id INTEGER, text TEXT, is_default BOOLEAN, text_value TEXT,
-  highlight_colour TEXT, recommendation1 TEXT, cost1 REAL, price1 REAL, recommendation2 TEXT, cost2 REAL, price2 REAL, display_order INTEGER);
-INSERT INTO survey_option VALUES (2, 201, 2011, 'Pass', 1, 'pass', '#00AA00', '', 0, 0, '', 0, 0, 1), (2, 201, 2012, 'Fail', 0, 'fail', '#CC0000', 'Replace unit', 80, 120, '', 0, 0, 2);
-CREATE TABLE survey_conditional_question_condition (survey_type_id INTEGER, conditional_group_id BIGINT, question_id INTEGER, option_id INTEGER);
-INSERT INTO survey_conditional_question_condition VALUES (2, 1, 201, 2012);
-CREATE TABLE survey_conditional_question_group (survey_type_id INTEGER, id BIGINT, condition_type TEXT, name TEXT);
-INSERT INTO survey_conditional_question_group VALUES (2, 1, 'any', 'On failure');
 CREATE TABLE categorisation_type (id INTEGER, name TEXT, allow_delete BOOLEAN);
 INSERT INTO categorisation_type VALUES (1, 'Root Cause', 0), (2, 'Action Required', 0);
 CREATE TABLE categorisation_item (categorisation_type_id INTEGER, id INTEGER, parent_id INTEGER, name TEXT, full_path TEXT, description TEXT,
@@ -349,6 +328,101 @@ CREATE TABLE time_log_type (id INTEGER, name TEXT, allow_timesheet BOOLEAN, allo
 INSERT INTO time_log_type VALUES (1, 'Clock On', 1, 0, 'ORD', 0, 0, 1, 0), (2, 'Clock Off', 1, 0, 'ORD', 0, 0, 1, 0), (3, 'Lunch', 1, 1, 'BRK', 0, 0, 0, 1),
   (4, 'Training', 1, 1, 'ORD', 0, 1, 0, 0);
 
+-- Checklists and asset inspections (Checklists.cs, Survey.cs, AssetInspection.cs). Task natures are categorisation type 9, asset types
+-- type 24. Tasks of nature 13 (task 105) get two checklists (links workflow Tasks, nature_id = the task nature): "Site Safety" (required,
+-- display_tab *_required, new each work log: "always") and "Job Record" (kept: "once"); their related assets get the inspection of
+-- their asset type (links workflow AssetManagement, nature_id = the asset type, task_nature_id = the task nature). Response types:
+-- ViewDescriptorChecklistQuestionSource; "passorfail" options are 1 Pass, 2 Fail, 3 N/A, 4 Rectified (AssetInspection.PassFailResult).
+-- Conditional groups: "one" or "all" of their conditions (question, option of the same section).
+INSERT INTO categorisation_type VALUES (9, 'Task Nature', 0), (24, 'Asset Type', 0);
+INSERT INTO categorisation_item VALUES (9, 11, 0, 'Maintenance', 'Maintenance', '', 1, 0), (9, 12, 0, 'Inspection', 'Inspection', '', 1, 0),
+  (9, 13, 0, 'Site inspection', 'Site inspection', '', 1, 0),
+  (24, 1, 0, 'HVAC', 'HVAC', '', 1, 0), (24, 2, 0, 'Fire equipment', 'Fire equipment', '', 1, 0);
+INSERT INTO tokens VALUES (105, 1005, 'Tasks', 'InProgress', 1, 'Site safety inspection', '2025-01-11 09:00:00', '2025-01-10 08:00:00', 1);
+INSERT INTO task (token_id, ref, workflow_id, description, details, priority, perform_date, due_date, assigned_user_ref, assigned_group_ref, responded,
+  bill_to_type, bill_to, invoice_type, billing_tax_inclusive, action_required_comment) VALUES (105, 1005, 'Tasks', 'Site safety inspection',
+  'Safety checks of the plant room and its equipment.', 'Normal', '2025-01-11 09:00:00', '2025-01-14 17:00:00', 1, 1, 0, 'company', 1, 'Actual', 0, '');
+INSERT INTO task_app_field VALUES (105, 13, '2025-01-11 09:00:00', 90);
+INSERT INTO task_raised_by VALUES (105, 4, 1, 1, 'location', 1);
+INSERT INTO task_site VALUES (105, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000');
+INSERT INTO task_related_asset VALUES (105, 402, 1), (105, 401, 0);
+INSERT INTO transition_log (tokenId, wfUser, wfUser_name, workflow, workflowDN, transition, transitionDN, status, transitionTime, previousOwner, currentOwner,
+  previousPlace, currentPlace, previousWfVersion, currentWfVersion, additionalInfo, isAutoTransition, itemId, timeTrackId) VALUES
+  (105, 1, 'Dana Demo', 'Tasks', 'Tasks', 'StartWork', 'Start Work', 'ok', '2025-01-11 09:00:00', 1, 1, 'Assigned', 'InProgress', '3.2', '3.2', '', 0, 0, 0);
+INSERT INTO transitions VALUES ('AssetManagement', 'SaveInspectionMobile', 'Save Inspection', '*', NULL, 0, 2);
+INSERT INTO transition_property VALUES ('AssetManagement', 'SaveInspectionMobile', 'allow_mobile_ui', 'false');
+INSERT INTO mobile_custom_view VALUES (641, 'worklog_2', 18, 'Tasks', 18, 'Checklists', NULL), (642, 'worklog_2', 18, 'Tasks', 18, 'Inspections', NULL);
+INSERT INTO mobile_custom_view_binding VALUES (641, 'custom_view_name', 'checklists', 'default'), (642, 'custom_view_name', 'inspections', 'default');
+UPDATE mobile_custom_view SET element_view_id = 56, Name = 'Inspection History' WHERE Id = 127;
+CREATE TABLE survey_link (id INTEGER, workflow_id TEXT, nature_id INTEGER, survey_type_id INTEGER, required BOOLEAN, display_form TEXT, display_tab TEXT,
+  display_tab_status TEXT, display_order INTEGER, display_occurance TEXT, display_mobile BOOLEAN, display_desktop BOOLEAN, read_only BOOLEAN,
+  task_nature_id INTEGER, apply_subcategories BOOLEAN, task_nature_apply_subcategories BOOLEAN);
+INSERT INTO survey_link VALUES (1, 'Tasks', 13, 1, 1, 'worklog', 'Checklists_required', '', 1, 'always', 1, 1, 0, 0, 0, 0),
+  (2, 'Tasks', 13, 2, 0, 'worklog', 'Checklists', '', 2, 'once', 1, 1, 0, 0, 0, 0),
+  (3, 'AssetManagement', 2, 3, 0, 'worklog', 'Inspections', '', 3, 'always', 1, 1, 0, 13, 0, 0),
+  (4, 'AssetManagement', 1, 4, 0, 'worklog', 'Inspections', '', 4, 'always', 1, 1, 0, 13, 0, 0);
+CREATE TABLE survey_type (id INTEGER, workflow TEXT, description TEXT, name TEXT, index_type TEXT, help_file TEXT, is_sub_survey BOOLEAN,
+  show_fa_link BOOLEAN, editable BOOLEAN);
+INSERT INTO survey_type VALUES (1, 'Tasks', 'Before and after work on site', 'Site Safety', '', '', 0, 0, 1),
+  (2, 'Tasks', 'Readings of the job', 'Job Record', '', '', 0, 0, 1),
+  (3, 'AssetManagement', 'Extinguisher inspection', 'Extinguisher Inspection', '', '', 0, 0, 1),
+  (4, 'AssetManagement', 'Air handler inspection', 'HVAC Inspection', '', '', 0, 0, 1);
+CREATE TABLE survey_section (id INTEGER, survey_type_id INTEGER, name TEXT, description TEXT, number INTEGER, image_id INTEGER, clone_id INTEGER);
+INSERT INTO survey_section VALUES (11, 1, 'Arrival', '', 1, 1, 0), (12, 1, 'Sign-off', '', 2, 0, 0), (21, 2, 'Readings', '', 1, 0, 0),
+  (31, 3, 'Condition', '', 1, 0, 0), (41, 4, 'Condition', '', 1, 0, 0);
+CREATE TABLE survey_question (survey_type_id INTEGER, id INTEGER, question TEXT, response_type TEXT, section_id INTEGER, is_required BOOLEAN,
+  number INTEGER, categorisation_type_id INTEGER, index_table_name TEXT, index_field_name TEXT, index_field_type TEXT, index_ref_field TEXT,
+  index_use_workflow_also_as_key BOOLEAN, index_workflow_field TEXT, index_audited_field_name_id INTEGER, tip TEXT, attachment_type_id INTEGER,
+  group_name TEXT, group_highlight BOOLEAN, group_valid_option_id INTEGER, word_mapping_text TEXT, use_token_display_name BOOLEAN,
+  conditional_group_id BIGINT, derived_response_expression TEXT, prefix_section_name BOOLEAN);
+INSERT INTO survey_question (survey_type_id, id, question, response_type, section_id, is_required, number, categorisation_type_id,
+  conditional_group_id, derived_response_expression) VALUES
+  (1, 101, 'Site conditions', 'separator', 11, 0, 1, 0, 0, ''), (1, 102, 'Area made safe', 'check', 11, 1, 2, 0, 0, ''),
+  (1, 103, 'Hazards present?', 'option', 11, 1, 3, 0, 0, ''), (1, 104, 'Describe the hazards', 'text_multi', 11, 1, 4, 0, 1, ''),
+  (1, 105, 'Hazard types', 'category', 11, 0, 5, 4, 0, ''), (1, 106, 'PPE worn', 'list', 11, 0, 6, 0, 0, ''),
+  (1, 107, 'Power isolated', 'check_note', 11, 0, 7, 0, 0, ''),
+  (1, 121, 'Site contact', 'contact', 12, 0, 1, 0, 0, ''), (1, 122, 'Contractor company', 'company', 12, 0, 2, 0, 0, ''),
+  (1, 123, 'Supervisor signature', 'signature', 12, 0, 3, 0, 0, ''), (1, 124, 'Risk rating', 'derived', 12, 0, 4, 0, 0, 'Low'),
+  (2, 201, 'Equipment tag', 'text_single', 21, 0, 1, 0, 0, ''), (2, 202, 'Units serviced', 'int', 21, 0, 2, 0, 0, ''),
+  (2, 203, 'Pressure (kPa)', 'float', 21, 0, 3, 0, 0, ''), (2, 204, 'Last service date', 'date', 21, 0, 4, 0, 0, ''),
+  (2, 205, 'Time finished', 'time', 21, 0, 5, 0, 0, ''), (2, 206, 'Next service due', 'datetime', 21, 0, 6, 0, 0, ''),
+  (2, 207, 'Overall result', 'passorfail', 21, 0, 7, 0, 0, ''),
+  (3, 301, 'Result', 'passorfail', 31, 1, 1, 0, 0, ''), (3, 302, 'Fault found', 'text_single', 31, 0, 2, 0, 2, ''),
+  (3, 303, 'Gauge in the green', 'check', 31, 0, 3, 0, 0, ''),
+  (4, 401, 'Result', 'passorfail', 41, 1, 1, 0, 0, ''), (4, 402, 'Filter condition', 'option', 41, 0, 2, 0, 0, '');
+UPDATE survey_question SET index_table_name = '', index_field_name = '', index_field_type = '', index_ref_field = '', index_use_workflow_also_as_key = 0,
+  index_workflow_field = '', index_audited_field_name_id = 0, tip = '', attachment_type_id = 0, group_name = '', group_highlight = 0,
+  group_valid_option_id = 0, word_mapping_text = '', use_token_display_name = 0, prefix_section_name = 0;
+CREATE TABLE survey_option (survey_type_id INTEGER, survey_question_id INTEGER, id INTEGER, text TEXT, is_default BOOLEAN, text_value TEXT,
+  highlight_colour TEXT, recommendation1 TEXT, cost1 REAL, price1 REAL, recommendation2 TEXT, cost2 REAL, price2 REAL, display_order INTEGER);
+INSERT INTO survey_option (survey_type_id, survey_question_id, id, text, display_order) VALUES
+  (1, 103, 1031, 'Yes', 1), (1, 103, 1032, 'No', 2), (1, 106, 1061, 'Gloves', 1), (1, 106, 1062, 'Helmet', 2), (1, 106, 1063, 'Boots', 3),
+  (1, 106, 1064, 'Goggles', 4), (4, 402, 4021, 'Clean', 1), (4, 402, 4022, 'Dirty', 2),
+  (2, 207, 1, 'Pass', 1), (2, 207, 2, 'Fail', 2), (2, 207, 3, 'N/A', 3), (2, 207, 4, 'Rectified', 4),
+  (3, 301, 1, 'Pass', 1), (3, 301, 2, 'Fail', 2), (3, 301, 3, 'N/A', 3), (3, 301, 4, 'Rectified', 4),
+  (4, 401, 1, 'Pass', 1), (4, 401, 2, 'Fail', 2), (4, 401, 3, 'N/A', 3), (4, 401, 4, 'Rectified', 4);
+UPDATE survey_option SET is_default = 0, text_value = lower(text), highlight_colour = '', recommendation1 = '', cost1 = 0, price1 = 0,
+  recommendation2 = '', cost2 = 0, price2 = 0;
+CREATE TABLE survey_conditional_question_condition (survey_type_id INTEGER, conditional_group_id BIGINT, question_id INTEGER, option_id INTEGER);
+INSERT INTO survey_conditional_question_condition VALUES (1, 1, 103, 1031), (3, 2, 301, 2), (3, 2, 301, 4);
+CREATE TABLE survey_conditional_question_group (survey_type_id INTEGER, id BIGINT, condition_type TEXT, name TEXT);
+INSERT INTO survey_conditional_question_group VALUES (1, 1, 'one', 'Hazards present'), (3, 2, 'one', 'Failed or rectified');
+CREATE TABLE survey_response_link (survey_type_id INTEGER, question_id INTEGER, option_id INTEGER, linked_survey_type_id INTEGER);
+INSERT INTO survey_response_link VALUES (1, 103, 1031, 2);
+-- Filled-in checklists (content of the item's token): the assets' past inspections, made in task 104
+CREATE TABLE survey_response_detail (id BIGINT, survey_type_id INTEGER, item_ref INTEGER, workflow TEXT, user_ref INTEGER, display_form TEXT,
+  task_token_id INTEGER, inspection_result INTEGER, work_log_id BIGINT, time_stamp DATETIME, modified_date DATETIME);
+INSERT INTO survey_response_detail VALUES
+  (63860000000000011, 3, 2, 'AssetManagement', 1, 'worklog', 104, 1, 63870000000000002, '2024-07-01 09:00:00', '2024-07-01 09:00:00'),
+  (63860000000000012, 4, 1, 'AssetManagement', 1, 'worklog', 104, 2, 63870000000000002, '2024-07-01 09:20:00', '2024-07-01 09:20:00');
+CREATE TABLE survey_response (survey_response_detail_id BIGINT, survey_type_id INTEGER, section_id INTEGER, question_id INTEGER, option_id INTEGER,
+  item_ref INTEGER, workflow TEXT, text_response TEXT, int_response INTEGER, datetime_response DATETIME);
+INSERT INTO survey_response VALUES
+  (63860000000000011, 3, 31, 301, 1, 2, 'AssetManagement', 'Pass', 0, '1753-01-01 00:00:00'),
+  (63860000000000011, 3, 31, 303, 1, 2, 'AssetManagement', '', 0, '1753-01-01 00:00:00'),
+  (63860000000000012, 4, 41, 401, 2, 1, 'AssetManagement', 'Fail', 0, '1753-01-01 00:00:00'),
+  (63860000000000012, 4, 41, 402, 4022, 1, 'AssetManagement', 'Dirty', 0, '1753-01-01 00:00:00');
+
 -- When each synced table last changed (a table whose row is newer than the app's copy is synced again)
 CREATE TABLE table_modified_status (table_name TEXT PRIMARY KEY, last_modified DATETIME);
 INSERT INTO table_modified_status SELECT name, '2025-01-01 00:00:00' FROM sqlite_master WHERE type = 'table' AND name IN
@@ -358,3 +432,46 @@ INSERT INTO table_modified_status SELECT name, '2025-01-01 00:00:00' FROM sqlite
    'central_required_fields', 'billing_category', 'cost_center_code', 'work_log_time_track_settings', 'billing_time_track_settings',
    'billing_time_track_states', 'desktop_link', 'locking_period_groups', 'central_images', 'related_search_queries', 'form_report',
    'form_report_parameter', 'time_log_type');
+
+-- Signature, attachments and the work logs view: attachment types; the terms the signature shows (~/ is this server); the work log
+-- form's signature with terms and its attachment count; the read-only work log (context work_log_view) and a signed log to read.
+INSERT INTO categorisation_type VALUES (5, 'Attachment Type', 0);
+INSERT INTO categorisation_item VALUES (5, 501, 0, 'Photos', 'Photos', '', 1, 0), (5, 502, 0, 'Plans and Manuals', 'Plans and Manuals', '', 1, 0),
+  (5, 503, 0, 'Quotes', 'Quotes', '', 1, 0);
+UPDATE global_property SET value = 'true' WHERE name = 'Tasks.TOS.Enabled';
+INSERT INTO global_property VALUES ('Tasks.TOS.NavigateUrl', '~/tos'), ('Tasks.TOS.AgreeButtonText', 'I Agree');
+UPDATE mobile_custom_view SET element_view_id = 19 WHERE Id = 639;
+INSERT INTO mobile_custom_view VALUES (650, 'worklog_2', 57, 'Tasks', 19, 'Attachments', 'attachment_controls'),
+  (651, 'work_log_view', 2, 'Tasks', 1, 'Start Time', NULL), (652, 'work_log_view', 2, 'Tasks', 2, 'Duration', NULL),
+  (653, 'work_log_view', 3, 'Tasks', 3, 'Work Log', NULL), (654, 'work_log_view', 19, 'Tasks', 4, 'Customer Signature', 'signature');
+INSERT INTO mobile_custom_view_binding VALUES (651, 'text', 'start_time', 'datetime'), (652, 'text', 'duration', 'duration'),
+  (653, 'text', 'log_plain', 'default');
+UPDATE task_work_log SET signature = 'iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP438AAAAQBAYDFKhhdAAAAAElFTkSuQmCC', signature_of = 'Carol Customer'
+  WHERE id = 63871000000000001;
+
+-- Form actions and billing on the work log: the billing form (context billing; BillingForm shows the fields of the line's kind),
+-- the inventory search (inv_search), the time-track billing form (time_track_billing) before Pause Work leaves the billable In Progress,
+-- the work log's time-track category and cost centre and its billing list; inventory prices marked up by the bill-to's scale;
+-- negative billing disabled for the field technicians.
+INSERT INTO group_policy VALUES (1, 'Tasks', 'DisableNegativeBilling');
+UPDATE global_property SET value = 'true' WHERE name = 'inventory.useItemMarkup';
+INSERT INTO transitions VALUES ('Tasks', 'PauseWork', 'Pause Work', 'InProgress', 'Assigned', 0, 6);
+INSERT INTO transition_property VALUES ('Tasks', 'PauseWork', 'allow_mobile_ui', 'true'), ('Tasks', 'PauseWork', 'mobile_form', 'time_track_billing'),
+  ('Tasks', 'PauseWork', 'transition_type', 'normal');
+INSERT INTO mobile_custom_view VALUES
+  (701, 'worklog_1', 35, 'Tasks', 4, 'Billing Category', 'category'), (702, 'worklog_1', 36, 'Tasks', 4, 'Cost Centre Code', 'cost_centre_code'),
+  (703, 'worklog_2', 39, 'Tasks', 2, 'Billing', 'billing'),
+  (711, 'billing', 35, 'Tasks', 1, 'Category', 'category'), (712, 'billing', 44, 'Tasks', 2, 'Inventory Item', 'inv_item'),
+  (713, 'billing', 25, 'Tasks', 3, 'Purchase', 'purchase'), (714, 'billing', 43, 'Tasks', 4, 'Worker', 'worker'),
+  (715, 'billing', 14, 'Tasks', 5, 'Start Time', 'start_time'), (716, 'billing', 14, 'Tasks', 6, 'End Time', 'end_time'),
+  (717, 'billing', 15, 'Tasks', 7, 'Billable Time', 'billable_time'), (718, 'billing', 23, 'Tasks', 8, 'Quantity', 'quantity'),
+  (719, 'billing', 23, 'Tasks', 9, 'Charge Rate', 'charge_rate'), (720, 'billing', 23, 'Tasks', 10, 'Sale Price', 'sale_price'),
+  (721, 'billing', 23, 'Tasks', 11, 'Cost Rate', 'cost_rate'), (722, 'billing', 23, 'Tasks', 12, 'Purchase Price', 'purchase_price'),
+  (723, 'billing', 23, 'Tasks', 13, 'Discount', 'discount'), (724, 'billing', 42, 'Tasks', 14, 'Tax Exempt', 'tax_exempt'),
+  (725, 'billing', 41, 'Tasks', 15, 'Charge Client', 'charge_client'), (726, 'billing', 36, 'Tasks', 16, 'Cost Centre Code', 'cost_centre_code'),
+  (727, 'billing', 17, 'Tasks', 17, 'Related Asset', 'related_asset'), (728, 'billing', 11, 'Tasks', 18, 'Comment', 'comment'),
+  (731, 'inv_search', 25, 'Tasks', 1, 'Name', 'name'), (732, 'inv_search', 45, 'Tasks', 2, 'Identifier', 'id'),
+  (733, 'inv_search', 46, 'Tasks', 3, 'Location', 'location'), (734, 'inv_search', 28, 'Tasks', 4, 'Supplier', 'supplier'),
+  (735, 'inv_search', 42, 'Tasks', 5, 'In Use', 'in_use'), (736, 'inv_search', 42, 'Tasks', 6, 'In Stock', 'in_stock'),
+  (741, 'time_track_billing', 37, 'Tasks', 1, 'Time in State', NULL), (742, 'time_track_billing', 35, 'Tasks', 2, 'Billing Category', 'category'),
+  (743, 'time_track_billing', 36, 'Tasks', 3, 'Cost Centre Code', 'cost_centre_code'), (744, 'time_track_billing', 38, 'Tasks', 4, 'Add', 'add');

@@ -216,11 +216,11 @@ namespace Xamarin.Forms.Xaml
 
         object Value(string text)
         {
-            text = text.Trim();
-            if (!text.StartsWith("{") || text.StartsWith("{}"))
+            if (!text.Trim().StartsWith("{") || text.StartsWith("{}"))
             {
                 return text.StartsWith("{}") ? text.Substring(2) : text;
             }
+            text = text.Trim();
             var inner = text.Substring(1, text.Length - 2).Trim();
             var sp = inner.IndexOf(' ');
             var name = sp < 0 ? inner : inner.Substring(0, sp);

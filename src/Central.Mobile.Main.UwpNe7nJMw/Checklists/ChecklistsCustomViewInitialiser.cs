@@ -196,6 +196,7 @@ namespace Central.Mobile.Main
         {
             var customView = Services.CustomViewFactory.GetChecklistView();
             customView.SetSurveyDataTask(_getSurveyDataTask);
+            customView.SetSurveyLinks(_surveys);
             return customView;
         }
     }

@@ -60,6 +60,16 @@ namespace Central.Mobile.Main.Forms
             Services.CentralInstance.TokenIdToReopen = workflowObject.GetTokenId();
         }
 
+        // A form opened by an action or an element (no transition), its properties already set, shown on top of from.
+        public static async Task<FormPage> Push(Page from, IWorkflowObject workflowObject, Form form)
+        {
+            var page = new FormPage(workflowObject, form);
+            form.OnLoad(new Dictionary<string, string>());
+            page.Show();
+            await from.Navigation.PushAsync(page);
+            return page;
+        }
+
         // Every behaviour is created and initialised before any is shown.
         private void Show()
         {
@@ -78,6 +88,7 @@ namespace Central.Mobile.Main.Forms
                 _actionsLayout.Children.Add(button);
             }
             _form.OnShow();
+            InvalidateAndRefresh();
         }
 
         // Saves the form, its elements and the context's data when the app goes to sleep.

@@ -485,6 +485,10 @@ namespace Central.Mobile.Main.Ui.Forms
             {
                 return _type == ItemType.Inventory;
             }
+            else if (new[] { "category", "billable_time", "end_time", "charge_rate", "cost_rate", "sale_price", "purchase_price" }.Contains(behaviour.Descriptor.FormId))
+            {
+                return (_type == ItemType.Time) != behaviour.Descriptor.FormId.EndsWith("_price");
+            }
             return base.ShouldShowViewElement(behaviour);
         }
 

@@ -1212,6 +1212,10 @@ namespace Central.Mobile.Main.Ui.Forms
           {
           return $"Required checklist not filled out.\n{Checklists.QuestionDescription(unansweredRequired)}";
           }
+        if (statusBehaviour.GetTransitionType() == "close" && !Checklists.RequiredChecklistsCompleted(refId, workflow, out var checklistName))
+          {
+          return $"Required checklist not completed: {checklistName}";
+          }
 
         Checklists.SaveToTask(data, workLog.Id);
         var changedContentData = false;
@@ -1551,7 +1555,7 @@ namespace Central.Mobile.Main.Ui.Forms
         _loadedWorkLog = BinarySerializer.Deserialize<WorkLog>(loader.GetByteArray("mLoadedWorkLog"));
         }
 
-      Checklists.Restore(loader, "Checklists");
+      Checklists.Restore(loader, "Checklists", Context.GetWorkflowObject().GetCachedContentData());
       _attachments = loader.GetSerializable<List<Attachment>>("Attachments");
 
       _workLogLocked = loader.GetBool("WorkLogLocked");

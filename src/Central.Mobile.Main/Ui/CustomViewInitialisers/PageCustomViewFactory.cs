@@ -7,22 +7,22 @@ namespace Central.Mobile.Main.Ui.CustomViewInitialisers
     {
         public override ICustomView GetAttachmentView()
         {
-            return null;
+            return new Main.Forms.Attachments();
         }
 
         public override IChecklistCustomView GetChecklistView()
         {
-            return null;
+            return new Main.Forms.TaskChecklists();
         }
 
         public override ICustomView GetWorkLogsView()
         {
-            return null;
+            return new Main.Forms.WorkLogs();
         }
 
         public override ICustomView GetInspectionsView()
         {
-            return null;
+            return new Main.Forms.TaskInspections();
         }
     }
 }

@@ -19,11 +19,15 @@ namespace Central.Mobile.Main.Ui.ViewElements
                 EditAsync(() => Behaviour.SetSelectedGroupIndex(index));
             };
             _users.SelectedIndexChanged += (s, e) => Edit(() => Behaviour.SetSelectedUserIndex(_users.SelectedIndex));
-            if (string.IsNullOrEmpty(Behaviour.Workflow))
+            // the groups load once the page is built (a restored page has loaded its behaviour's workflow by then)
+            Device.BeginInvokeOnMainThread(() =>
             {
-                var workflow = Context.GetWorkflowObject().GetWorkflow();
-                System.Threading.Tasks.Task.Run(() => Behaviour.Workflow = workflow).ContinueWith(t => RefreshLater());
-            }
+                if (string.IsNullOrEmpty(Behaviour.Workflow))
+                {
+                    var workflow = Context.GetWorkflowObject().GetWorkflow();
+                    System.Threading.Tasks.Task.Run(() => Behaviour.Workflow = workflow).ContinueWith(t => RefreshLater());
+                }
+            });
             return new StackLayout { Children = { TitleLabel, _groups, _users } };
         }
 

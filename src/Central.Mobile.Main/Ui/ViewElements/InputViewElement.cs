@@ -38,12 +38,11 @@ namespace Central.Mobile.Main.Ui.ViewElements
 
         protected void Edit(Action write)
         {
-            if (_filling)
+            if (!_filling)
             {
-                return;
+                write();
+                Edited();
             }
-            write();
-            Edited();
         }
 
         protected async void EditAsync(Action write)

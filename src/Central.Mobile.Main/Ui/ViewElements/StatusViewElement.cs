@@ -40,7 +40,8 @@ namespace Central.Mobile.Main.Ui.ViewElements
             {
                 selected = Behaviour.SelectedTransition;
             }
-            var transitions = Behaviour.Transitions?.ToList() ?? new List<WorkflowTransitionMobile>();
+            var fetching = Behaviour.TransitionFetch?.IsCompleted == false;
+            var transitions = fetching ? new List<WorkflowTransitionMobile>() : Behaviour.Transitions?.ToList() ?? new List<WorkflowTransitionMobile>();
             if (!transitions.Select(t => t.Id).SequenceEqual(_transitions.Select(t => t.Id)))
             {
                 _transitions = transitions;
@@ -48,7 +49,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
                 transitions.ForEach(t => _picker.Items.Add(t.DisplayName ?? t.Id));
             }
             _picker.SelectedIndex = _transitions.FindIndex(t => t.Id == selected?.Id);
-            _picker.Title = TitleText + (Behaviour.TransitionFetch?.IsCompleted == false ? " (loading...)" : "");
+            _picker.Title = TitleText + (fetching ? " (loading...)" : "");
             _picker.IsEnabled = Behaviour.IsEditable;
         }
     }

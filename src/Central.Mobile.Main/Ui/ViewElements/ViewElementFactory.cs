@@ -37,8 +37,8 @@ namespace Central.Mobile.Main.Ui.ViewElements
                 case ViewDescriptor.ID_STATUSPICKER: return new StatusViewElementBehaviour();
                 case ViewDescriptor.ID_DROPDOWNLIST: return new DropdownViewElementBehaviour();
                 case ViewDescriptor.ID_CUSTOMVIEWINITIALISER: return new CustomViewInitialiserViewElementBehaviour();
-                case ViewDescriptor.ID_SIGNATURE: return new SignatureViewElementBehaviour<ImageSource>(SignatureViewElementBehaviour.SignatureDetails.TermsOfContract, false);
-                case ViewDescriptor.ID_SIGNATURE_NO_TOC: return new SignatureViewElementBehaviour<ImageSource>(SignatureViewElementBehaviour.SignatureDetails.Custom, false);
+                case ViewDescriptor.ID_SIGNATURE: return new SignatureViewElementBehaviour<ImageSource>(SignatureViewElementBehaviour.SignatureDetails.TermsOfContract, true);
+                case ViewDescriptor.ID_SIGNATURE_NO_TOC: return new SignatureViewElementBehaviour<ImageSource>(SignatureViewElementBehaviour.SignatureDetails.Custom, true);
                 case ViewDescriptor.ID_LIST: return new ListViewElementBehaviour(ListViewElementBehaviour.SelectionTypeEnum.Multiple);
                 case ViewDescriptor.ID_CL_OPTION: return new ListViewElementBehaviour(ListViewElementBehaviour.SelectionTypeEnum.Single);
                 case ViewDescriptor.ID_NUMBER_INT: return new NumberInputViewElementBehaviour(NumberType.Integer);
@@ -99,6 +99,19 @@ namespace Central.Mobile.Main.Ui.ViewElements
                 case FormReportViewElementBehaviour _: return new FormReportViewElement();
                 case GroupSeparatorViewElementBehaviour _: return new GroupSeparatorViewElement();
                 case CustomViewInitialiserViewElementBehaviour _: return new CustomViewInitialiserViewElement();
+                case BillingListViewElementBehaviour _: return new BillingListViewElement();
+                case BillingCategoryViewElementBehaviour _: return new BillingCategoryViewElement();
+                case CostCentreCodeViewElementBehaviour _: return new CostCentreCodeViewElement();
+                case TimeTrackInfoViewElementBehaviour _: return new TimeTrackInfoViewElement();
+                case AddTimeBillingButtonViewElementBehaviour _: return new AddTimeBillingButtonViewElement();
+                case InventoryItemPickerViewElementBehaviour _: return new InventoryItemPickerViewElement();
+                case InventoryItemIdViewElementBehaviour _: return new InventoryItemIdViewElement();
+                case InventoryLocationViewElementBehaviour _: return new InventoryLocationViewElement();
+                case SignatureViewElementBehaviour<ImageSource> _: return new SignatureViewElement();
+                case AttachmentControlsViewElementBehaviour _: return new AttachmentControlsViewElement();
+                case ListViewElementBehaviour _: return new ListViewElement();
+                case ChecklistSectionButtonViewElementBehaviour _: return new ChecklistSectionButtonViewElement();
+                case AssetInspectionHistoryViewElementBehaviour _: return new AssetInspectionHistoryViewElement();
                 default: return null;
             }
         }

@@ -207,7 +207,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         {
             base.Save(saver);
 
-            saver.PutBillingArray("BillingItems", _billingItems.ToArray());
+            saver.PutSerializable("BillingItems", _billingItems);
             saver.PutBool("TaxInclusive", TaxInclusive);
             saver.PutBool("ShowPrices", ShowPrices);
             saver.PutBool("ShowTotals", ShowTotals);
@@ -222,7 +222,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         public override void Load(ILoader loader)
         {
             base.Load(loader);
-            _billingItems = new List<Model.Billing>(loader.GetBillingArray("BillingItems"));
+            _billingItems = loader.GetSerializable<List<Model.Billing>>("BillingItems");
             TaxInclusive = loader.GetBool("TaxInclusive");
             ShowPrices = loader.GetBool("ShowPrices");
             ShowTotals = loader.GetBool("ShowTotals");

@@ -25,6 +25,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             {
                 Services.Log.Error("CustomViewInitialiser", "CreateCustomViewFromName returned null. Input: " + CustomViewName);
             }
+            _customView?.Initialise(Context.GetWorkflowObject(), Context);
         }
 
         public override bool HasClick()

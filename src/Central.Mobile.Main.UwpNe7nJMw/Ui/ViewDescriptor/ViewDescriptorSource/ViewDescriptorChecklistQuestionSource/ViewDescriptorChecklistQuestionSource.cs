@@ -65,6 +65,11 @@ namespace Central.Mobile.Main
                     ElementView = GetElementViewIdFromResponseType(question.ResponseType),
                 };
 
+                if (question.ResponseType == "derived")
+                {
+                    descriptor.AddBinding(ViewDescriptor.BindingType.Text, new ViewDescriptor.Binding { Element = "derived_response_expression", ViewTransform = "default" });
+                }
+
                 if (descriptor.ElementView != int.MinValue)
                 {
                     descriptor.SubContext = new ChecklistViewDescriptorSubcontext(_section, AssetInspectionRef, SurveyResponseDetailId);
