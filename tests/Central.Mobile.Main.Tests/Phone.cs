@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CentralServer;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Xamarin.Forms;
 using Xunit;
@@ -112,6 +113,15 @@ namespace Central.Mobile.Main.Tests
         public async Task StartAgain()
         {
             App = await CentralServerProgram.Start(_url).ConfigureAwait(false);
+        }
+
+        public object Scalar(string sql)
+        {
+            using var connection = new SqliteConnection(App.Services.GetRequiredService<CentralServer.Central>().ConnectionString);
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            return command.ExecuteScalar();
         }
 
         public void Execute(string sql)

@@ -55,7 +55,7 @@ namespace Central.Mobile.Main.Ui.Persistance
             
             if(value != null)
             {
-                return value.Split(',');
+                return value.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
             }
 
             return new string[0];

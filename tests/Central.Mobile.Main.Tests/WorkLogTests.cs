@@ -1,0 +1,106 @@
+using System.Linq;
+using Central.Mobile.Main.Forms;
+using Xamarin.Forms;
+using Xunit;
+
+namespace Central.Mobile.Main.Tests
+{
+    public class WorkLogTests : IClassFixture<Server>
+    {
+        private readonly Server _server;
+
+        public WorkLogTests(Server server)
+        {
+            _server = server;
+        }
+
+        private static Button Button(string text)
+        {
+            return Phone.Elements().OfType<Button>().FirstOrDefault(b => b.Text == text);
+        }
+
+        private static Editor LogText => Phone.Elements().OfType<Editor>().First();
+
+        private void OpenWorkLog()
+        {
+            Phone.Start();
+            Phone.LogIn(_server.Address, "demo", "demo");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            Phone.Tap("TasksButton");
+            Assert.True(Phone.WaitFor(() => Phone.Elements().OfType<Label>().Any(l => l.Text == "TSK1002: Inspect fire extinguishers (In Progress)")));
+            Host.Tap(Phone.Elements().OfType<Label>().First(l => l.Text == "TSK1002: Inspect fire extinguishers (In Progress)"));
+            Assert.True(Phone.WaitFor(() => Button("Add Work Log") != null));
+            Host.Tap(Button("Add Work Log"));
+            Assert.True(Phone.WaitFor(() => Host.TopPage is FormPage && Button("Accept") != null));
+        }
+
+        private string LastLog()
+        {
+            return (string)_server.Scalar("SELECT log_plain FROM task_work_log WHERE token_id = 102 ORDER BY rowid DESC LIMIT 1");
+        }
+
+        [Fact]
+        public void AcceptSendsTheWorkLogWithTheTransition()
+        {
+            OpenWorkLog();
+            Host.Type(LogText, "Replaced two extinguishers");
+            Host.Tap(Button("Accept"));
+
+            Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
+            Assert.Equal("Replaced two extinguishers", LastLog());
+        }
+
+        [Fact]
+        public void ARootCauseRequiredOnCloseIsAskedFor_AndTheFormStaysOpen()
+        {
+            _server.Execute("INSERT INTO central_required_fields VALUES ('Tasks', 'task_work_log', 'root_cause', 1, 'Tasks', 'Root Cause'); UPDATE task SET rootcause_category_id = 0 WHERE token_id = 102");
+            try
+            {
+                OpenWorkLog();
+                var status = Phone.Elements().OfType<Picker>().First(p => p.Title == "Status");
+                Assert.True(Phone.WaitFor(() => status.Items.Contains("Complete")));
+                status.SelectedIndex = status.Items.IndexOf("Complete");
+                Host.Tap(Button("Accept"));
+                var question = Phone.WaitForQuestion();
+                Assert.Equal("Missing required field: Please provide a root cause", question.Message);
+                question.Answer("OK");
+                Assert.True(Phone.WaitFor(() => Host.TopPage is FormPage && Button("Accept").IsEnabled));
+            }
+            finally
+            {
+                _server.Execute("DELETE FROM central_required_fields WHERE field_name = 'root_cause'");
+            }
+        }
+
+        [Fact]
+        public void BackAsksBeforeAbandoningTheWorkLog()
+        {
+            OpenWorkLog();
+            Host.Back();
+            var question = Phone.WaitForQuestion();
+            Assert.Equal("Abandon Work Log?", question.Title);
+            question.Answer("No");
+            Host.WaitIdle();
+            Assert.IsType<FormPage>(Host.TopPage);
+
+            Host.Back();
+            Phone.WaitForQuestion().Answer("Yes");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
+        }
+
+        [Fact]
+        public void WhatWasEnteredComesBackAfterTheAppSleepsAndResumes()
+        {
+            OpenWorkLog();
+            Host.Type(LogText, "Checked pressure gauges");
+            var before = Host.TopPage;
+            Host.Sleep();
+            Host.Resume();
+
+            Assert.True(Phone.WaitFor(() => Host.TopPage is FormPage && Host.TopPage != before && LogText.Text == "Checked pressure gauges"));
+            Host.Tap(Button("Accept"));
+            Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
+            Assert.Equal("Checked pressure gauges", LastLog());
+        }
+    }
+}
