@@ -15,7 +15,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
 
         protected override async Task OnClick()
         {
-            var page = new AssetInspectionHistory();
+            var page = new AssetInspectionHistory { Title = Descriptor.Name };
             page.Setup(((IWorkflowObject)Behaviour.GetDataSource()).GetTokenId());
             await Controller.Navigation.PushAsync(page);
         }
