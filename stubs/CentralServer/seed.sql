@@ -329,7 +329,7 @@ INSERT INTO time_log_type VALUES (1, 'Clock On', 1, 0, 'ORD', 0, 0, 1, 0), (2, '
   (4, 'Training', 1, 1, 'ORD', 0, 1, 0, 0);
 
 -- Checklists and asset inspections (Checklists.cs, Survey.cs, AssetInspection.cs). Task natures are categorisation type 9, asset types
--- type 24. Tasks of nature 13 (task 105) get two checklists (links workflow Tasks, nature_id = the task nature): "Site Safety" (required,
+-- type 24. Tasks of nature 13 (task 150) get two checklists (links workflow Tasks, nature_id = the task nature): "Site Safety" (required,
 -- display_tab *_required, new each work log: "always") and "Job Record" (kept: "once"); their related assets get the inspection of
 -- their asset type (links workflow AssetManagement, nature_id = the asset type, task_nature_id = the task nature). Response types:
 -- ViewDescriptorChecklistQuestionSource; "passorfail" options are 1 Pass, 2 Fail, 3 N/A, 4 Rectified (AssetInspection.PassFailResult).
@@ -338,17 +338,23 @@ INSERT INTO categorisation_type VALUES (9, 'Task Nature', 0), (24, 'Asset Type',
 INSERT INTO categorisation_item VALUES (9, 11, 0, 'Maintenance', 'Maintenance', '', 1, 0), (9, 12, 0, 'Inspection', 'Inspection', '', 1, 0),
   (9, 13, 0, 'Site inspection', 'Site inspection', '', 1, 0),
   (24, 1, 0, 'HVAC', 'HVAC', '', 1, 0), (24, 2, 0, 'Fire equipment', 'Fire equipment', '', 1, 0);
-INSERT INTO tokens VALUES (105, 1005, 'Tasks', 'InProgress', 1, 'Site safety inspection', '2025-01-11 09:00:00', '2025-01-10 08:00:00', 1);
+INSERT INTO tokens VALUES (150, 1050, 'Tasks', 'InProgress', 1, 'Site safety inspection', '2025-01-11 09:00:00', '2025-01-10 08:00:00', 1);
 INSERT INTO task (token_id, ref, workflow_id, description, details, priority, perform_date, due_date, assigned_user_ref, assigned_group_ref, responded,
-  bill_to_type, bill_to, invoice_type, billing_tax_inclusive, action_required_comment) VALUES (105, 1005, 'Tasks', 'Site safety inspection',
+  bill_to_type, bill_to, invoice_type, billing_tax_inclusive, action_required_comment) VALUES (150, 1050, 'Tasks', 'Site safety inspection',
   'Safety checks of the plant room and its equipment.', 'Normal', '2025-01-11 09:00:00', '2025-01-14 17:00:00', 1, 1, 0, 'company', 1, 'Actual', 0, '');
-INSERT INTO task_app_field VALUES (105, 13, '2025-01-11 09:00:00', 90);
-INSERT INTO task_raised_by VALUES (105, 4, 1, 1, 'location', 1);
-INSERT INTO task_site VALUES (105, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000');
-INSERT INTO task_related_asset VALUES (105, 402, 1), (105, 401, 0);
+INSERT INTO task_app_field VALUES (150, 13, '2025-01-11 09:00:00', 90);
+INSERT INTO task_raised_by VALUES (150, 4, 1, 1, 'location', 1);
+INSERT INTO task_site VALUES (150, 4, 'Carol Customer', 'carol@acme.example', '02 9000 0004', '1 Main Street, Sydney NSW 2000');
+INSERT INTO task_related_asset VALUES (150, 402, 1), (150, 401, 0);
+-- ten more extinguishers of task 150, so that its inspections list has two pages
+WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 10)
+INSERT INTO tokens SELECT 449 + i, 2 + i, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-' || (100 + i), '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1 FROM n;
+INSERT INTO asset (token_id, ref, workflow_id, name, type_id, serial_no, model, code, purchase_date, company_ref)
+  SELECT tokenId, ref, workflow, displayName, 2, 'FE-0' || (ref + 98), 'Extin 2kg', 'FE-' || (ref + 98), '2023-03-01 00:00:00', 1 FROM tokens WHERE tokenId BETWEEN 450 AND 459;
+INSERT INTO task_related_asset SELECT 150, tokenId, 0 FROM tokens WHERE tokenId BETWEEN 450 AND 459;
 INSERT INTO transition_log (tokenId, wfUser, wfUser_name, workflow, workflowDN, transition, transitionDN, status, transitionTime, previousOwner, currentOwner,
   previousPlace, currentPlace, previousWfVersion, currentWfVersion, additionalInfo, isAutoTransition, itemId, timeTrackId) VALUES
-  (105, 1, 'Dana Demo', 'Tasks', 'Tasks', 'StartWork', 'Start Work', 'ok', '2025-01-11 09:00:00', 1, 1, 'Assigned', 'InProgress', '3.2', '3.2', '', 0, 0, 0);
+  (150, 1, 'Dana Demo', 'Tasks', 'Tasks', 'StartWork', 'Start Work', 'ok', '2025-01-11 09:00:00', 1, 1, 'Assigned', 'InProgress', '3.2', '3.2', '', 0, 0, 0);
 INSERT INTO transitions VALUES ('AssetManagement', 'SaveInspectionMobile', 'Save Inspection', '*', NULL, 0, 2);
 INSERT INTO transition_property VALUES ('AssetManagement', 'SaveInspectionMobile', 'allow_mobile_ui', 'false');
 INSERT INTO mobile_custom_view VALUES (641, 'worklog_2', 18, 'Tasks', 18, 'Checklists', NULL), (642, 'worklog_2', 18, 'Tasks', 18, 'Inspections', NULL);

@@ -11,17 +11,17 @@ using Xunit;
 
 namespace Central.Mobile.Main.Tests
 {
-    // The checklists and asset inspections of TSK1005 (seed: task nature 13, assets FE-7 and AHU-1) in its work log form.
+    // The checklists and asset inspections of TSK1050 (seed: task nature 13, AHU-1 and 11 extinguishers) in its work log form.
     public class ChecklistTests : IClassFixture<Server>
     {
-        private const string Task = "TSK1005: Site safety inspection (In Progress)";
+        private const string Task = "TSK1050: Site safety inspection (In Progress)";
         private readonly Server _server;
 
         public ChecklistTests(Server server)
         {
             _server = server;
-            _server.Execute("DELETE FROM survey_response WHERE survey_response_detail_id IN (SELECT id FROM survey_response_detail WHERE item_ref = 1005 "
-                + "OR task_token_id = 105); DELETE FROM survey_response_detail WHERE item_ref = 1005 OR task_token_id = 105");
+            _server.Execute("DELETE FROM survey_response WHERE survey_response_detail_id IN (SELECT id FROM survey_response_detail WHERE item_ref = 1050 "
+                + "OR task_token_id = 150); DELETE FROM survey_response_detail WHERE item_ref = 1050 OR task_token_id = 150");
         }
 
         private static Label Label(string text) => Phone.Elements().OfType<Label>().FirstOrDefault(l => l.Text == text);
@@ -181,7 +181,7 @@ namespace Central.Mobile.Main.Tests
                 "121:0:4", "122:0:1", "123:0:1", "201:0:FE-RACK-3", "202:0:12", "203:0:250.5", "204:0:2024-06-01", "205:0:930", "206:0:2025-07-01", "207:1:Pass" },
                 Rows("SELECT r.question_id || ':' || r.option_id || ':' || CASE WHEN r.question_id = 123 THEN length(r.text_response) > 100 "
                 + "WHEN r.question_id IN (204, 206) THEN substr(r.datetime_response, 1, 10) ELSE r.text_response END FROM survey_response r "
-                + "JOIN survey_response_detail d ON d.id = r.survey_response_detail_id WHERE d.item_ref = 1005 AND d.workflow = 'Tasks' ORDER BY r.question_id, r.option_id"));
+                + "JOIN survey_response_detail d ON d.id = r.survey_response_detail_id WHERE d.item_ref = 1050 AND d.workflow = 'Tasks' ORDER BY r.question_id, r.option_id"));
         }
 
         [Fact]
@@ -200,6 +200,10 @@ namespace Central.Mobile.Main.Tests
             Back();
             Assert.NotNull(Label("Fail"));
             Phone.Tap("CloseSearchImage");
+            Assert.Equal("Page 1/2", Phone.Find<Label>("PageLabel").Text);
+            Phone.Tap("NextPage");
+            Assert.Equal("Fail", ((Ui.Checklists.AssetInspection)list.ItemsSource.Cast<object>().Last()).InspectionResult);
+            Phone.Tap("PrevPage");
             Open(list, 0);
             Pick("Result *", "Pass");
             Back();
@@ -209,9 +213,9 @@ namespace Central.Mobile.Main.Tests
             Back();
             Assert.Null(Save());
 
-            Assert.Equal(new[] { "1|1", "2|2" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 105 ORDER BY item_ref"));
+            Assert.Equal(new[] { "1|1", "2|2" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 ORDER BY item_ref"));
             Assert.Equal(new[] { "Hose cracked" }, Rows("SELECT r.text_response FROM survey_response r JOIN survey_response_detail d ON d.id = r.survey_response_detail_id "
-                + "WHERE d.task_token_id = 105 AND r.question_id = 302"));
+                + "WHERE d.task_token_id = 150 AND r.question_id = 302"));
         }
 
         [Fact]
@@ -263,9 +267,9 @@ namespace Central.Mobile.Main.Tests
         [Fact]
         public void AOnceChecklistKeepsItsAnswers_AnAlwaysOneStartsAnewEachWorkLog()
         {
-            _server.Execute("INSERT INTO survey_response_detail VALUES (11, 2, 1005, 'Tasks', 1, 'worklog', 0, 0, 0, '2025-01-11 10:00:00', '2025-01-11 10:00:00'), "
-                + "(12, 1, 1005, 'Tasks', 1, 'worklog', 0, 0, 99, '2025-01-11 10:00:00', '2025-01-11 10:00:00'); INSERT INTO survey_response VALUES "
-                + "(11, 2, 21, 201, 0, 1005, 'Tasks', 'TAG-9', 0, '1753-01-01 00:00:00'), (12, 1, 11, 102, 1, 1005, 'Tasks', '', 0, '1753-01-01 00:00:00')");
+            _server.Execute("INSERT INTO survey_response_detail VALUES (11, 2, 1050, 'Tasks', 1, 'worklog', 0, 0, 0, '2025-01-11 10:00:00', '2025-01-11 10:00:00'), "
+                + "(12, 1, 1050, 'Tasks', 1, 'worklog', 0, 0, 99, '2025-01-11 10:00:00', '2025-01-11 10:00:00'); INSERT INTO survey_response VALUES "
+                + "(11, 2, 21, 201, 0, 1050, 'Tasks', 'TAG-9', 0, '1753-01-01 00:00:00'), (12, 1, 11, 102, 1, 1050, 'Tasks', '', 0, '1753-01-01 00:00:00')");
             OpenWorkLog();
             OpenSection("Readings");
             Assert.Equal("TAG-9", Under<Entry>("Equipment tag").Text);
@@ -283,7 +287,7 @@ namespace Central.Mobile.Main.Tests
             Type("Describe the hazards *", "Wet floor");
             Back(2);
             Tap("Inspections");
-            Open(Phone.Find<CollectionView>("InspectionsList"), 1);
+            Open(Phone.Find<CollectionView>("InspectionsList"), 0);
             Pick("Result *", "Rectified");
             Back(2);
             var form = Host.TopPage;
@@ -297,7 +301,7 @@ namespace Central.Mobile.Main.Tests
             Assert.Equal("Wet floor", Under<InputView>("Describe the hazards *").Text);
             Back(2);
             Assert.Null(Save());
-            Assert.Equal(new[] { "2|4" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 105 AND inspection_result > 0"));
+            Assert.Equal(new[] { "1|4" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND inspection_result > 0"));
         }
     }
 }

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using CentralServer;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Data.Sqlite;
+using Rg.Plugins.Popup.Services;
 using Microsoft.Extensions.DependencyInjection;
 using Xamarin.Forms;
 using Xunit;
@@ -31,6 +32,7 @@ namespace Central.Mobile.Main.Tests
                 question.Answer(null);
             }
             Host.WaitIdle();
+            PopupNavigation.Instance.PopAllAsync();
             SynchronizationContext.SetSynchronizationContext(Host.MainContext);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder ?? NewDataFolder());
             var app = new App();
