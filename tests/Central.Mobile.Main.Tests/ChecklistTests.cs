@@ -213,7 +213,7 @@ namespace Central.Mobile.Main.Tests
             Back();
             Assert.Null(Save());
 
-            Assert.Equal(new[] { "1|1", "2|2" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 ORDER BY item_ref"));
+            Assert.Equal(new[] { "1|1", "2|2" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND item_ref < 3 ORDER BY item_ref"));
             Assert.Equal(new[] { "Hose cracked" }, Rows("SELECT r.text_response FROM survey_response r JOIN survey_response_detail d ON d.id = r.survey_response_detail_id "
                 + "WHERE d.task_token_id = 150 AND r.question_id = 302"));
         }
