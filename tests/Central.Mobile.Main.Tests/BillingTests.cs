@@ -239,7 +239,7 @@ namespace Central.Mobile.Main.Tests
             Assert.StartsWith("The locking period group \"Billing\" is preventing you from saving this billing item.", Phone.WaitForQuestion().Message);
             Answer("OK");
             Assert.IsType<FormPage>(Host.TopPage);
-            Assert.True(Host.TopPage.ToolbarItems.Any(t => t.Text == "Add"));
+            Assert.Contains(Host.TopPage.ToolbarItems, t => t.Text == "Add");
         }
 
         [Fact]

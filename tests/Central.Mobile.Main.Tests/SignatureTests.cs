@@ -97,7 +97,7 @@ namespace Central.Mobile.Main.Tests
         [Fact]
         public void ASignatureQuestionOfAChecklist_SignedByANameTyped_IsSavedAsItsAnswer()
         {
-            OpenWorkLog(_server, "TSK1005: Site safety inspection (In Progress)");
+            OpenWorkLog(_server, "TSK1050: Site safety inspection (In Progress)");
             Assert.True(Phone.WaitFor(() => Under("Checklists") == "2"));
             Host.Tap(Row("Checklists"));
             Assert.True(Phone.WaitFor(() => Host.TopPage is TaskChecklists && Button("Arrival") != null));
