@@ -87,21 +87,6 @@ namespace Central.Mobile.Main.Tests
             }
         }
 
-        private List<string> Rows(string sql)
-        {
-            using var connection = new SqliteConnection(_server.App.Services.GetRequiredService<CentralServer.Central>().ConnectionString);
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = sql;
-            using var reader = command.ExecuteReader();
-            var rows = new List<string>();
-            while (reader.Read())
-            {
-                rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture))));
-            }
-            return rows;
-        }
-
         private void OpenWorkLog()
         {
             Phone.Start();
@@ -179,7 +164,7 @@ namespace Central.Mobile.Main.Tests
 
             Assert.Equal(new[] { "102:1:", "103:1031:Yes", "104:0:Loose cables", "105:0:321", "106:1061:Gloves", "106:1063:Boots", "107:1:Breaker off",
                 "121:0:4", "122:0:1", "123:0:1", "201:0:FE-RACK-3", "202:0:12", "203:0:250.5", "204:0:2024-06-01", "205:0:930", "206:0:2025-07-01", "207:1:Pass" },
-                Rows("SELECT r.question_id || ':' || r.option_id || ':' || CASE WHEN r.question_id = 123 THEN length(r.text_response) > 100 "
+                _server.Rows("SELECT r.question_id || ':' || r.option_id || ':' || CASE WHEN r.question_id = 123 THEN length(r.text_response) > 100 "
                 + "WHEN r.question_id IN (204, 206) THEN substr(r.datetime_response, 1, 10) ELSE r.text_response END FROM survey_response r "
                 + "JOIN survey_response_detail d ON d.id = r.survey_response_detail_id WHERE d.item_ref = 1050 AND d.workflow = 'Tasks' ORDER BY r.question_id, r.option_id"));
         }
@@ -213,8 +198,8 @@ namespace Central.Mobile.Main.Tests
             Back();
             Assert.Null(Save());
 
-            Assert.Equal(new[] { "1|1", "2|2" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND item_ref < 3 ORDER BY item_ref"));
-            Assert.Equal(new[] { "Hose cracked" }, Rows("SELECT r.text_response FROM survey_response r JOIN survey_response_detail d ON d.id = r.survey_response_detail_id "
+            Assert.Equal(new[] { "1|1", "2|2" }, _server.Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND item_ref < 3 ORDER BY item_ref"));
+            Assert.Equal(new[] { "Hose cracked" }, _server.Rows("SELECT r.text_response FROM survey_response r JOIN survey_response_detail d ON d.id = r.survey_response_detail_id "
                 + "WHERE d.task_token_id = 150 AND r.question_id = 302"));
         }
 
@@ -301,7 +286,7 @@ namespace Central.Mobile.Main.Tests
             Assert.Equal("Wet floor", Under<InputView>("Describe the hazards *").Text);
             Back(2);
             Assert.Null(Save());
-            Assert.Equal(new[] { "1|4" }, Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND inspection_result > 0"));
+            Assert.Equal(new[] { "1|4" }, _server.Rows("SELECT item_ref, inspection_result FROM survey_response_detail WHERE task_token_id = 150 AND inspection_result > 0"));
         }
     }
 }

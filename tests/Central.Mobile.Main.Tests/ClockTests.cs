@@ -38,23 +38,7 @@ namespace Central.Mobile.Main.Tests
                 + $"(token_id, workflow_id, ref, type_id, person_token_id, start_time, end_time) VALUES ({id}, 'TimeLogs', {id}, {type}, 201, '{start}', '{end}')");
         }
 
-        // Rows of the server's data, cells joined by '|'.
-        private static List<string> Rows(WebApplication server, string sql)
-        {
-            using var db = new SqliteConnection(server.Services.GetRequiredService<CentralServer.Central>().ConnectionString);
-            db.Open();
-            using var cmd = db.CreateCommand();
-            cmd.CommandText = sql;
-            using var r = cmd.ExecuteReader();
-            var rows = new List<string>();
-            while (r.Read())
-            {
-                rows.Add(string.Join("|", Enumerable.Range(0, r.FieldCount).Select(r.GetValue)));
-            }
-            return rows;
-        }
-
-        private List<string> TimeLogs() => Rows(_server.App, "SELECT type_id, end_time NOT LIKE '1753%' FROM time_log ORDER BY token_id");
+        private List<string> TimeLogs() => _server.Rows("SELECT type_id, end_time NOT LIKE '1753%' FROM time_log ORDER BY token_id");
 
         // The Dashboard's clock button: off (red), on (green) or break (goldenrod).
         private static string Button()
@@ -120,7 +104,7 @@ namespace Central.Mobile.Main.Tests
             Do("ClockButton");
             Assert.Equal("on", Button());
             Assert.Equal(new[] { "1|0" }, TimeLogs());
-            Assert.Equal(new[] { "Dana Demo - Clock On|Recorded" }, Rows(_server.App, "SELECT displayName, currentPlace FROM tokens WHERE workflow = 'TimeLogs'"));
+            Assert.Equal(new[] { "Dana Demo - Clock On|Recorded" }, _server.Rows("SELECT displayName, currentPlace FROM tokens WHERE workflow = 'TimeLogs'"));
         }
 
         [Fact]
@@ -145,7 +129,7 @@ namespace Central.Mobile.Main.Tests
             Do("BreakButton");
             Assert.Equal("on", Button());
             Assert.Equal(new[] { "1|0", "3|1" }, TimeLogs());
-            Assert.Equal(new[] { "CreateTimeLogMobile", "UpdateViaMobile" }, Rows(_server.App, "SELECT transition FROM transition_log WHERE workflow = 'TimeLogs'"));
+            Assert.Equal(new[] { "CreateTimeLogMobile", "UpdateViaMobile" }, _server.Rows("SELECT transition FROM transition_log WHERE workflow = 'TimeLogs'"));
         }
 
         [Fact]
@@ -166,7 +150,7 @@ namespace Central.Mobile.Main.Tests
             AnswerAlert("Added Time Log successfully");
             Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
             Assert.Equal("off", Button());
-            Assert.Equal(new[] { "4|2025-01-09 10:00:00|2025-01-09 12:00:00" }, Rows(_server.App, "SELECT type_id, start_time, end_time FROM time_log"));
+            Assert.Equal(new[] { "4|2025-01-09 10:00:00|2025-01-09 12:00:00" }, _server.Rows("SELECT type_id, start_time, end_time FROM time_log"));
         }
 
         [Fact]
@@ -228,9 +212,9 @@ namespace Central.Mobile.Main.Tests
                 Phone.LogIn(new Uri(url).Authority, "demo", "demo");
                 Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
                 Assert.Equal(new[] { "1|Dana Demo - Clock On", "3|Dana Demo - Lunch", "2|Dana Demo - Clock Off" },
-                    Rows(server, "SELECT type_id, displayName FROM time_log JOIN tokens ON tokenId = token_id ORDER BY start_time"));
+                    Server.Rows(server, "SELECT type_id, displayName FROM time_log JOIN tokens ON tokenId = token_id ORDER BY start_time"));
                 Assert.Equal(new[] { "CreateTimeLogMobile", "CreateTimeLogMobile", "UpdateViaMobile", "CreateTimeLogMobile" },
-                    Rows(server, "SELECT transition FROM transition_log WHERE workflow = 'TimeLogs' ORDER BY id"));
+                    Server.Rows(server, "SELECT transition FROM transition_log WHERE workflow = 'TimeLogs' ORDER BY id"));
                 using var db = Services.Database.GetConnection();
                 Assert.Equal(0, db.Table<OfflineClockEvent>().Count());
             }
@@ -254,7 +238,7 @@ namespace Central.Mobile.Main.Tests
                 Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail && Phone.Elements().OfType<Button>().Any(b => b.Text == "Start Work")));
                 Host.Tap(Phone.Elements().OfType<Button>().First(b => b.Text == "Start Work"));
                 AnswerAlert("Clock on before performing Start Work.");
-                Assert.Equal(new[] { "Assigned" }, Rows(_server.App, "SELECT currentPlace FROM tokens WHERE tokenId = 101"));
+                Assert.Equal(new[] { "Assigned" }, _server.Rows("SELECT currentPlace FROM tokens WHERE tokenId = 101"));
             }
             finally
             {

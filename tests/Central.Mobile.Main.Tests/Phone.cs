@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -124,6 +125,27 @@ namespace Central.Mobile.Main.Tests
             using var command = connection.CreateCommand();
             command.CommandText = sql;
             return command.ExecuteScalar();
+        }
+
+        // Rows of a server's data, cells joined by '|'.
+        public static List<string> Rows(WebApplication app, string sql)
+        {
+            using var connection = new SqliteConnection(app.Services.GetRequiredService<CentralServer.Central>().ConnectionString);
+            connection.Open();
+            using var command = connection.CreateCommand();
+            command.CommandText = sql;
+            using var reader = command.ExecuteReader();
+            var rows = new List<string>();
+            while (reader.Read())
+            {
+                rows.Add(string.Join("|", Enumerable.Range(0, reader.FieldCount).Select(i => Convert.ToString(reader.GetValue(i), CultureInfo.InvariantCulture))));
+            }
+            return rows;
+        }
+
+        public List<string> Rows(string sql)
+        {
+            return Rows(App, sql);
         }
 
         public void Execute(string sql)
