@@ -269,7 +269,7 @@ INSERT INTO mobile_custom_view VALUES
   (639, 'worklog_2', 31, 'Tasks', 19, 'Customer Signature', 'signature'), (640, 'worklog_2', 12, 'Tasks', 20, 'Accept', 'save');
 INSERT INTO mobile_custom_view_binding VALUES
   (605, 'category_type_id', '1', 'default'), (606, 'category_type_id', '3', 'default'), (607, 'category_type_id', '2', 'default'),
-  (624, 'category_type_id', '4', 'default'), (624, 'category_mode', 'Multiple', 'default'), (629, 'hard_text', 'Parts;Access;Quote;Other', 'default');
+  (624, 'category_type_id', '4', 'default'), (624, 'category_mode', 'Multiple', 'default');
 CREATE TABLE mobile_workflow_order_option (WorkflowId TEXT, Name TEXT, "Column" TEXT, "Desc" INTEGER, is_default INTEGER, view_transform_sort TEXT,
   view_transform_major TEXT, view_transform_minor TEXT, View_Column TEXT);
 INSERT INTO mobile_workflow_order_option VALUES
