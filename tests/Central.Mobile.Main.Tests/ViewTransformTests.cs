@@ -9,14 +9,14 @@ namespace Central.Mobile.Main.Tests
 {
     public class ViewTransformTests : IDisposable
     {
-        private readonly Services _previousServices;
+        private readonly Dictionary<string, string> _previousConfig;
 
         // The date transforms show times in the user's zone, read from the global config
-        // "mobile.globalTimeZone" (NZDT is UTC+13 in January).
+        // "mobile.globalTimeZone" (NZDT is UTC+13 in January). An app of an earlier test keeps its services.
         public ViewTransformTests()
         {
-            _previousServices = Services.Instance;
-            Services.Instance = new Services();
+            Services.Instance ??= new Services();
+            _previousConfig = Services.GlobalConfig;
             Services.GlobalConfig = new Dictionary<string, string>
             {
                 { "mobile.globalTimeZone", "Pacific/Auckland" }
@@ -26,8 +26,8 @@ namespace Central.Mobile.Main.Tests
 
         public void Dispose()
         {
-            Services.Instance = _previousServices;
-            if (_previousServices != null && Services.GlobalConfig != null)
+            Services.GlobalConfig = _previousConfig;
+            if (_previousConfig != null)
             {
                 DateHelpers.Init();
             }
