@@ -29,8 +29,6 @@ namespace Central.Mobile.Main
         private static readonly object CacheGate = new object();
         private static readonly Dictionary<string, IDataSetMobile> ContentCache = new Dictionary<string, IDataSetMobile>();
         private static object _cacheOwner;
-        // DataRowMobile keeps its table private; the search row's columns are needed to tell a null cell from no column.
-        private static readonly FieldInfo ParentTable = typeof(DataRowMobile).GetField("_parentTable", BindingFlags.NonPublic | BindingFlags.Instance);
 
         [DataMember] private int _tokenId;
         [DataMember] private int _ref;
@@ -374,7 +372,7 @@ namespace Central.Mobile.Main
         {
             _searchXml = null;
             var search = _searchData;
-            if (search?.Cells != null && FindTable(search) is DataTableMobile table)
+            if (search?.Cells != null && search.Table is DataTableMobile table)
             {
                 var ds = new DataSetMobile();
                 ds.AddEmptyTable("tokens", table.MColumns.Select(c => new DataColumnMobile(c.ColumnName, c.ColumnType)).ToArray());
@@ -535,7 +533,7 @@ namespace Central.Mobile.Main
                 return PickRow(table, descriptor)?[column];
             }
             var search = _searchData;
-            if (search != null && FindTable(search)?.HasColumn(element) == true)
+            if (search != null && search.Table?.HasColumn(element) == true)
             {
                 return search[element];
             }
@@ -550,7 +548,7 @@ namespace Central.Mobile.Main
                 return PickRow(contentTable, descriptor)?[element];
             }
             search = GetSearchData();
-            return search != null && FindTable(search)?.HasColumn(element) == true ? search[element] : null;
+            return search != null && search.Table?.HasColumn(element) == true ? search[element] : null;
         }
 
         private static bool SplitElement(string element, out string table, out string column)
@@ -682,11 +680,6 @@ namespace Central.Mobile.Main
         }
 
         // Helpers
-
-        private static DataTableMobile FindTable(DataRowMobile row)
-        {
-            return ParentTable?.GetValue(row) as DataTableMobile;
-        }
 
         private IEnumerable<string> CacheKeys()
         {

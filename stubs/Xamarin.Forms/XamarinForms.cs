@@ -376,6 +376,18 @@ namespace Xamarin.Forms
         {
         }
 
+        internal void SetChild<T>(T old, T value, [CallerMemberName] string name = null) where T : Element
+        {
+            if (Set(value, name))
+            {
+                if (old != null)
+                {
+                    old.Parent = null;
+                }
+                Adopt(value);
+            }
+        }
+
         internal void Adopt(Element child)
         {
             if (child != null)
@@ -649,18 +661,7 @@ namespace Xamarin.Forms
         public View Content
         {
             get => Get<View>();
-            set
-            {
-                var old = Content;
-                if (Set(value))
-                {
-                    if (old != null)
-                    {
-                        old.Parent = null;
-                    }
-                    Adopt(value);
-                }
-            }
+            set => SetChild(Content, value);
         }
 
         internal override IEnumerable<Element> LogicalChildren => Content == null ? base.LogicalChildren : base.LogicalChildren.Concat(new[] { Content });
@@ -1794,18 +1795,7 @@ namespace Xamarin.Forms
         public View Content
         {
             get => Get<View>();
-            set
-            {
-                var old = Content;
-                if (Set(value))
-                {
-                    if (old != null)
-                    {
-                        old.Parent = null;
-                    }
-                    Adopt(value);
-                }
-            }
+            set => SetChild(Content, value);
         }
 
         internal override IEnumerable<Element> LogicalChildren => Content == null ? base.LogicalChildren : new[] { Content };

@@ -52,11 +52,7 @@ namespace Central.Mobile.Main.Forms
                 await from.Navigation.PushAsync(page);
                 return;
             }
-            var response = await Task.Run(() => Services.WorkflowEngine.DoTransition(transition.Id, workflowObject.GetTokenId()));
-            if (response.HasErrors() || !response.GetValue().Succeeded)
-            {
-                await from.DisplayAlert("Transition Failed", response.HasErrors() ? response.GetError().Description : response.GetValue().StatusMessage, "OK");
-            }
+            await TokenDetail.DoTransition(from, transition, workflowObject);
             Services.CentralInstance.TokenIdToReopen = workflowObject.GetTokenId();
         }
 

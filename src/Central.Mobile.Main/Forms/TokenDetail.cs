@@ -69,6 +69,18 @@ namespace Central.Mobile.Main.Forms
             IsBusy = false;
         }
 
+        // Performs a transition without a form; tells the user why when it fails (null then).
+        public static async Task<WorkflowResponseMobile> DoTransition(Page page, WorkflowTransitionMobile transition, IWorkflowObject workflowObject)
+        {
+            var response = await Task.Run(() => Services.WorkflowEngine.DoTransition(transition.Id, workflowObject.GetTokenId()));
+            if (response.HasErrors() || !response.GetValue().Succeeded)
+            {
+                await page.DisplayAlert("Transition Failed", response.HasErrors() ? response.GetError().Description : response.GetValue().StatusMessage, "OK");
+                return null;
+            }
+            return response.GetValue();
+        }
+
         private async Task Perform(WorkflowTransitionMobile transition)
         {
             switch (Services.Clock.TransitionAllowed())
@@ -90,14 +102,13 @@ namespace Central.Mobile.Main.Forms
                 return;
             }
 
-            var response = await Task.Run(() => Services.WorkflowEngine.DoTransition(transition.Id, WorkflowObject.GetTokenId()));
-            if (response.HasErrors() || !response.GetValue().Succeeded)
+            var response = await DoTransition(this, transition, WorkflowObject);
+            if (response == null)
             {
-                await DisplayAlert("Transition Failed", response.HasErrors() ? response.GetError().Description : response.GetValue().StatusMessage, "OK");
                 return;
             }
             WorkflowObject.Invalidate();
-            WorkflowObject.SetToken(response.GetValue().Token);
+            WorkflowObject.SetToken(response.Token);
             WorkflowObject.SetShouldRefreshInListView(true);
             Load();
         }

@@ -14,6 +14,7 @@ namespace Central.Mobile.Main.Webservices.Data
         }
 
         public List<Object> Cells { get; set; }
+        public DataTableMobile Table => _parentTable;
 
         public Object this[String name]
         {
