@@ -27,9 +27,12 @@ namespace Central.Mobile.Main
 
         private readonly NavigationPage _navigation;
 
+        // The app's own data: database, log, device id, temp files and downloaded attachments.
+        public static string DataFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TorretorMobile");
+
         public App()
         {
-            var dataFolder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TorretorMobile");
+            var dataFolder = DataFolder;
             Directory.CreateDirectory(dataFolder);
 
             Services.Instance = new Services();

@@ -25,7 +25,7 @@ namespace Central.Mobile.Main
     [DataContract(IsReference = true)]
     public class WorkflowObject : IWorkflowObject
     {
-        private const string Tag = "WorkflowObject";
+        private const string TAG = "WorkflowObject";
         private static readonly object CacheGate = new object();
         private static readonly Dictionary<string, IDataSetMobile> ContentCache = new Dictionary<string, IDataSetMobile>();
         private static object _cacheOwner;
@@ -90,20 +90,13 @@ namespace Central.Mobile.Main
                 using (var connection = Services.Database.GetConnection())
                 {
                     var prefix = DbUtils.GetWorkflowPrefix(connection, _workflow);
-                    if (prefix == "")
-                    {
-                        foreach (var row in connection.Table<WorkflowPrefix>())
-                        {
-                            prefix = string.Equals(row.WorkflowId, _workflow, StringComparison.OrdinalIgnoreCase) ? row.Prefix ?? "" : prefix;
-                        }
-                    }
                     _prefix = prefix == "" ? null : prefix;
                     return prefix;
                 }
             }
             catch (Exception e)
             {
-                Services.Log.Error(Tag, $"No prefix for {_workflow}: {e.Message}");
+                Services.Log.Error(TAG, $"No prefix for {_workflow}: {e.Message}");
                 return "";
             }
         }
@@ -152,7 +145,7 @@ namespace Central.Mobile.Main
                 }
                 catch (Exception e)
                 {
-                    Services.Log.Error(Tag, "Token loading task failed: " + e.Message);
+                    Services.Log.Error(TAG, "Token loading task failed: " + e.Message);
                 }
             }
             if (_token != null)
@@ -467,7 +460,7 @@ namespace Central.Mobile.Main
             }
             catch (Exception e)
             {
-                Services.Log.Error(Tag, $"GetValue {descriptor?.Name} {valueType} of {Describe()}: {e}");
+                Services.Log.Error(TAG, $"GetValue {descriptor?.Name} {valueType} of {Describe()}: {e}");
                 return null;
             }
         }
@@ -489,7 +482,7 @@ namespace Central.Mobile.Main
             }
             catch (Exception e)
             {
-                Services.Log.Error(Tag, $"GetValueList {descriptor?.Name} {valueType} of {Describe()}: {e}");
+                Services.Log.Error(TAG, $"GetValueList {descriptor?.Name} {valueType} of {Describe()}: {e}");
                 return new List<object>();
             }
         }
@@ -674,7 +667,7 @@ namespace Central.Mobile.Main
             }
             catch (Exception e)
             {
-                Services.Log.Warning(Tag, $"Transform {binding.ViewTransform} of '{raw}' failed: {e.Message}");
+                Services.Log.Warning(TAG, $"Transform {binding.ViewTransform} of '{raw}' failed: {e.Message}");
                 return raw;
             }
         }
@@ -704,7 +697,7 @@ namespace Central.Mobile.Main
         {
             if (result == null || result.HasErrors())
             {
-                Services.Log.Error(Tag, $"Could not get the {what}: {(result == null ? "no answer" : result.GetError().Exception?.Message ?? result.GetError().Description)}");
+                Services.Log.Error(TAG, $"Could not get the {what}: {(result == null ? "no answer" : result.GetError().Exception?.Message ?? result.GetError().Description)}");
                 return default(T);
             }
             return result.GetValue();

@@ -55,7 +55,6 @@ public sealed class Central
     {
         [Engine + "workflowengine/WorkflowEngineWS.asmx"] = new()
         {
-            ["Connect"] = _ => true,
             ["Authenticate"] = Authenticate,
             ["GetWorkflows"] = c => c.Read("SELECT workflow_id, display_name, version FROM workflow")
                 .Select(r => new WorkflowMobile(r.GetString(0), r.GetString(1), float.Parse(r.GetString(2), CultureInfo.InvariantCulture), [])).ToList(),
@@ -66,25 +65,15 @@ public sealed class Central
             ["GetTransitions"] = GetTransitions,
             ["DoTransition"] = c => Transition(c, c.Str("transitionId"), c.Int("tokenId"), c.Args["props"]),
             ["DoManyTransitions"] = DoManyTransitions,
-            ["GetPlaces"] = c => c.Read("SELECT sort_place_display_name, hidden, sort_place_id, owner, (SELECT COUNT(*) FROM tokens t "
-                + "WHERE t.workflow = p.sort_workflow AND t.currentPlace = p.sort_place_id AND (NOT @checkIsOwner OR t.owner = @me)) "
-                + "FROM workflow_place_sort_order p WHERE sort_workflow = @workflowId AND (@includeHiddenPlaces OR NOT hidden) ORDER BY sort_order")
-                .Select(r => new PlaceMobile(r.GetString(0), r.GetBoolean(1), r.GetString(2), r.GetString(3), r.GetInt32(4), [])).ToList(),
             ["GetGlobalPropertiesIfModified"] = c => DateTime.Parse(c.Str("lastModifiedUTC"), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).Ticks
                 < long.Parse((string)c.Scalar("SELECT value FROM global_property WHERE name = 'config.lastModifiedTicks'")) ? GlobalProperties(c) : null,
             ["GetGlobalProperties"] = GlobalProperties,
             ["PollForConnection"] = _ => true,
             ["GetGlobalProperty"] = c => c.Scalar("SELECT value FROM global_property WHERE name = @propName"),
-            ["SendErrorInfo"] = c =>
-            {
-                Console.Error.WriteLine($"SendErrorInfo: {c.Str("subject")}\n{c.Str("body")}");
-                return true;
-            },
             ["AddToken"] = AddToken,
         },
         [Engine + "contentengine/ContentEngineWS.asmx"] = new()
         {
-            ["Connect"] = _ => true,
             ["GetDatabaseContent"] = c => Xml(Content(c, [Convert.ToInt32(c.Scalar("SELECT tokenId FROM tokens WHERE ref = @tokenRef AND workflow = @workflow")
                 ?? throw new InvalidOperationException($"No {c.Str("workflow")} token with ref {c.Int("tokenRef")}"))])),
             ["GetDatabaseContentByTokenId"] = c => Xml(Content(c, [Token(c, c.Int("tokenId")).TokenId])),
@@ -93,7 +82,6 @@ public sealed class Central
         },
         [Portal + "GeneralDataAccess.asmx"] = new()
         {
-            ["Connect"] = _ => true,
             ["GetTableData"] = GetTableData,
             ["GetAttachments"] = Q(("attachment", "SELECT * FROM attachment WHERE token_id = @tokenId"),
                 ("attachment_type", "SELECT * FROM attachment_type WHERE attachment_id IN (SELECT id FROM attachment WHERE token_id = @tokenId) "
@@ -105,33 +93,12 @@ public sealed class Central
                 c.Exec("INSERT INTO auth_code VALUES (@p0, @tokenId, @fileName, @metaData, @p1)", code, DateTime.UtcNow.AddDays(Math.Max(1, c.Int("expireInDays"))));
                 return code;
             },
-            ["SaveAttachment"] = c =>
-            {
-                var ds = Parse(c.Str("attachment"));
-                foreach (var name in new[] { "attachment", "attachment_type" }.Where(ds.Tables.Contains))
-                {
-                    Insert(c, name, ds.Tables[name], true, (_, v) => v);
-                }
-                return true;
-            },
             ["GetSurveyLink"] = Q(("survey_link", "SELECT * FROM survey_link WHERE workflow_id = @workflowId AND nature_id IN (0, @natureId) "
                 + "AND COALESCE(@displayForm, '') IN ('', display_form) ORDER BY display_order")),
-            ["GetSurveyTypes"] = Q(("survey_type", "SELECT * FROM survey_type")),
             ["GetSurveyType"] = Q(("survey_type", "SELECT * FROM survey_type WHERE id IN (SELECT value FROM json_each(@typeIds))")),
-            ["GetSurveyTypesForWorkflow"] = Q(("survey_type", "SELECT * FROM survey_type WHERE workflow = @workflow")),
             ["GetSurveySections"] = Q(("survey_section", "SELECT * FROM survey_section WHERE survey_type_id = @surveyType ORDER BY number")),
-            ["GetSurveyGroupQuestions"] = Q(("survey_question", "SELECT * FROM survey_question WHERE survey_type_id = @surveyType AND group_name = @questionGroup ORDER BY number")),
             ["GetSurveySectionQuestions"] = Q(("survey_question", "SELECT * FROM survey_question WHERE survey_type_id = @surveyType AND section_id = @surveySection ORDER BY number")),
-            ["GetSurveyTypeQuestions"] = Q(("survey_question", "SELECT * FROM survey_question WHERE survey_type_id = @surveyType ORDER BY section_id, number")),
-            ["GetSurveyQuestions"] = Q(("survey_question", "SELECT * FROM survey_question")),
-            ["GetSurveyResponseLink"] = Q(("survey_response_link", "SELECT * FROM survey_response_link WHERE survey_type_id = @surveyTypeId "
-                + "AND question_id = @questionId AND option_id = @optionId")),
             ["GetSurveyOptions"] = Q(("survey_option", "SELECT * FROM survey_option WHERE survey_type_id = @surveyType ORDER BY display_order")),
-            ["GetAllSurveyOptions"] = Q(("survey_option", "SELECT * FROM survey_option")),
-            ["GetSurveyResponse"] = Q(("survey_response", "SELECT * FROM survey_response WHERE survey_response_detail_id = CAST(@surveyResponseDetailId AS INTEGER)")),
-            ["GetBillingTimeTrackSettings"] = Q(("billing_time_track_settings", "SELECT * FROM billing_time_track_settings "
-                + "WHERE id IN (SELECT id FROM billing_time_track_states WHERE workflow_id = @workflowId)")),
-            ["GetBillingTimeTrack"] = Q(("billing_time_track", "SELECT * FROM billing_time_track WHERE token_id = @tokenId")),
             ["GetMarkupChargeRate"] = c => c.Scalar("SELECT charge_rate FROM markup_charge_rate WHERE scale_id = @chargeMarkupScaleId AND billing_category_id = @billingCategoryId"),
             ["GetMarkupPercentage"] = c => c.Scalar("SELECT COALESCE((SELECT percentage FROM markup_percentage WHERE scale_id = @markupScaleId AND inv_type_id = @invTypeId), 0.0)"),
             ["GetInventoryItemsById"] = Q(("inv_item", "SELECT * FROM inv_item WHERE @invItem AND id IN (SELECT value FROM json_each(@inventoryItemIds))"),
@@ -146,14 +113,11 @@ public sealed class Central
         },
         [Portal + "MiscDataAccess.asmx"] = new()
         {
-            ["Connect"] = _ => true,
             ["GetTransitionHistory"] = Q(("transition_log", "SELECT * FROM transition_log WHERE tokenId = @tokenId ORDER BY transitionTime")),
             ["GetParentTasks"] = Q(("task_sub_task", "SELECT token_id AS tokenId FROM task_sub_task WHERE sub_token_id = @tokenId")),
         },
         [Portal + "CrmDataAccess.asmx"] = new()
         {
-            ["Connect"] = _ => true,
-            ["IsGroupPolicyInEffect"] = c => Convert.ToBoolean(c.Scalar(PolicySql.Replace("DISTINCT p.code", "COUNT(*)") + " AND p.code = @propertyCodeName")),
             ["GetGroupPolicyCodesForUser"] = c => c.Read(PolicySql).Select(r => r.GetString(0)).ToArray(),
             ["GetCompanyInventoryMarkup"] = c => c.Scalar("SELECT COALESCE((SELECT inventory_markup_scale_id FROM company WHERE ref = @companyRef), 0)"),
             ["GetCompanyChargeMarkup"] = c => c.Scalar("SELECT COALESCE((SELECT charge_markup_scale_id FROM company WHERE ref = @companyRef), 0)"),
@@ -271,11 +235,11 @@ public sealed class Central
 
     static List<TokenMobile> Tokens(Call c, string where, params object[] ps) => c.Read(
             "SELECT t.tokenId, t.displayName, t.workflow, COALESCE(w.version, '1'), t.currentPlace, COALESCE(p.sort_place_display_name, t.currentPlace), "
-            + "t.lastModified, COALESCE(t.lastUser, t.owner), t.owner, t.ref, COALESCE(t.createdDate, t.lastModified) FROM tokens t "
+            + "t.lastModified, COALESCE(t.lastUser, t.owner), t.owner, t.ref, COALESCE(t.createdDate, t.lastModified), t.ownerType FROM tokens t "
             + "LEFT JOIN workflow w ON w.workflow_id = t.workflow LEFT JOIN workflow_place_sort_order p ON p.sort_workflow = t.workflow "
             + $"AND p.sort_place_id = t.currentPlace WHERE {where} ORDER BY t.tokenId", ps)
         .Select(r => new TokenMobile(r.GetInt32(0), r.GetString(1), r.GetString(2), float.Parse(r.GetString(3), CultureInfo.InvariantCulture),
-            r.GetString(4), r.GetString(5), r.GetDateTime(6).Ticks, r.GetInt32(7), r.GetInt32(8), 1, r.GetInt64(9).ToString(), null,
+            r.GetString(4), r.GetString(5), r.GetDateTime(6).Ticks, r.GetInt32(7), r.GetInt32(8), r.GetInt32(11), r.GetInt64(9).ToString(), null,
             r.GetDateTime(10).Ticks, 0, 0, false, 0, r.GetDateTime(6).Ticks.ToString("x"), r.GetDateTime(6).Ticks)).ToList();
 
     static TokenMobile Token(Call c, int tokenId) =>
@@ -345,7 +309,7 @@ public sealed class Central
         var p = Props(c.Args["props"]);
         var id = Convert.ToInt32(c.Scalar("SELECT COALESCE(MAX(tokenId), 0) + 1 FROM tokens"));
         var re = Convert.ToInt64(c.Scalar("SELECT COALESCE(MAX(ref), 0) + 1 FROM tokens WHERE workflow = @workflowId"));
-        c.Exec("INSERT INTO tokens VALUES (@p0, @p1, @workflowId, @p2, @me, @p3, @p4, @p4, @me)", id, re, tr[0].To,
+        c.Exec("INSERT INTO tokens VALUES (@p0, @p1, @workflowId, @p2, @me, @p3, @p4, @p4, @me, 1)", id, re, tr[0].To,
             p.GetValueOrDefault("displayName") ?? $"{workflow} {re}", DateTime.UtcNow);
         Store(c, workflow, id, p.GetValueOrDefault("contentData"), re);
         Log(c, id, c.Str("createId"), tr[0].Name, null, 0, p);
@@ -377,7 +341,7 @@ public sealed class Central
         }
         foreach (var (name, _) in tables)
         {
-            Insert(c, name, ds.Tables[name], false, (col, v) => col switch
+            Insert(c, name, ds.Tables[name], (col, v) => col switch
             {
                 "token_id" when v is DBNull || Convert.ToInt64(v) <= 0 => tokenId,
                 "ref" when newRef > 0 && (v is DBNull || Convert.ToInt64(v) <= 0) => newRef,
@@ -386,10 +350,10 @@ public sealed class Central
         }
     }
 
-    static void Insert(Call c, string table, DataTable data, bool replace, Func<string, object, object> fix)
+    static void Insert(Call c, string table, DataTable data, Func<string, object, object> fix)
     {
         var cols = Columns(c, table).Where(data.Columns.Contains).ToList();
-        var sql = $"INSERT {(replace ? "OR REPLACE " : "")}INTO \"{table}\" ({string.Join(", ", cols.Select(n => $"\"{n}\""))}) "
+        var sql = $"INSERT INTO \"{table}\" ({string.Join(", ", cols.Select(n => $"\"{n}\""))}) "
             + $"VALUES ({string.Join(", ", cols.Select((_, i) => "@p" + i))})";
         foreach (var row in data.Rows.Cast<DataRow>().Where(r => cols.Count > 0 && r.RowState != DataRowState.Deleted))
         {
@@ -665,8 +629,6 @@ record UserMobile(int Ref, string FirstName, string SurName, bool AllowDesktopAc
     int TimeZoneCountryId, int TimeZoneStateId, Dictionary<string, string[]> EnabledPolicies, Guid SessionUid);
 
 record WorkflowMobile(string Id, string DisplayName, float Version, object[] Properties);
-
-record PlaceMobile(string DisplayName, bool Hidden, string Id, string OwnerRole, int TokenCount, Dictionary<string, string> Properties);
 
 record WorkflowTransitionMobile(string DisplayName, string Id, Dictionary<string, string> Properties, int TransitionType, string WorkflowId);
 

@@ -84,22 +84,22 @@ INSERT INTO transition_log VALUES
   (2, 102, 1, 'Dana Demo', 'Tasks', 'Tasks', 'CreateTaskMobile', 'Create Task', 'ok', '2025-01-07 08:00:00', 0, 1, NULL, 'Assigned', '3.2', '3.2', '', 0, 0, 0),
   (3, 102, 1, 'Dana Demo', 'Tasks', 'Tasks', 'StartWork', 'Start Work', 'ok', '2025-01-08 09:00:00', 1, 1, 'Assigned', 'InProgress', '3.2', '3.2', '', 0, 0, 0);
 
--- Tokens: tokenId, ref, workflow, currentPlace, owner (a user ref), displayName, lastModified, createdDate, lastUser
+-- Tokens: tokenId, ref, workflow, currentPlace, owner (a user ref), displayName, lastModified, createdDate, lastUser, ownerType (0 group, 1 person)
 CREATE TABLE tokens (tokenId INTEGER PRIMARY KEY, ref INTEGER, workflow TEXT, currentPlace TEXT, owner INTEGER, displayName TEXT,
-  lastModified DATETIME, createdDate DATETIME, lastUser INTEGER);
+  lastModified DATETIME, createdDate DATETIME, lastUser INTEGER, ownerType INTEGER);
 INSERT INTO tokens VALUES
-  (101, 1001, 'Tasks', 'Assigned', 1, 'Replace air filter', '2025-01-06 08:00:00', '2025-01-06 08:00:00', 1),
-  (102, 1002, 'Tasks', 'InProgress', 1, 'Inspect fire extinguishers', '2025-01-08 09:00:00', '2025-01-07 08:00:00', 1),
-  (103, 1003, 'Tasks', 'Assigned', 3, 'Quarterly maintenance visit', '2025-01-09 10:00:00', '2025-01-09 10:00:00', 3),
-  (104, 1004, 'Tasks', 'Closed', 1, 'Fix leaking tap', '2025-01-03 15:00:00', '2025-01-02 11:00:00', 1),
-  (201, 1, 'ContactManagement', 'InUse', 1, 'Dana Demo', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (202, 2, 'ContactManagement', 'InUse', 1, 'Nora Noaccess', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (203, 3, 'ContactManagement', 'InUse', 1, 'Sam Smith', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (204, 4, 'ContactManagement', 'InUse', 1, 'Carol Customer', '2024-12-02 09:00:00', '2024-12-02 09:00:00', 1),
-  (301, 1, 'CompanyManagement', 'Active', 1, 'Acme Facilities', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (302, 2, 'CompanyManagement', 'Active', 1, 'Best Supplies', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1),
-  (401, 1, 'AssetManagement', 'InService', 1, 'Air handler AHU-1', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1),
-  (402, 2, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-7', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1);
+  (101, 1001, 'Tasks', 'Assigned', 1, 'Replace air filter', '2025-01-06 08:00:00', '2025-01-06 08:00:00', 1, 1),
+  (102, 1002, 'Tasks', 'InProgress', 1, 'Inspect fire extinguishers', '2025-01-08 09:00:00', '2025-01-07 08:00:00', 1, 1),
+  (103, 1003, 'Tasks', 'Assigned', 3, 'Quarterly maintenance visit', '2025-01-09 10:00:00', '2025-01-09 10:00:00', 3, 1),
+  (104, 1004, 'Tasks', 'Closed', 1, 'Fix leaking tap', '2025-01-03 15:00:00', '2025-01-02 11:00:00', 1, 1),
+  (201, 1, 'ContactManagement', 'InUse', 1, 'Dana Demo', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1, 1),
+  (202, 2, 'ContactManagement', 'InUse', 1, 'Nora Noaccess', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1, 1),
+  (203, 3, 'ContactManagement', 'InUse', 1, 'Sam Smith', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1, 1),
+  (204, 4, 'ContactManagement', 'InUse', 1, 'Carol Customer', '2024-12-02 09:00:00', '2024-12-02 09:00:00', 1, 1),
+  (301, 1, 'CompanyManagement', 'Active', 1, 'Acme Facilities', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1, 1),
+  (302, 2, 'CompanyManagement', 'Active', 1, 'Best Supplies', '2024-12-01 09:00:00', '2024-12-01 09:00:00', 1, 1),
+  (401, 1, 'AssetManagement', 'InService', 1, 'Air handler AHU-1', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1, 1),
+  (402, 2, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-7', '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1, 1);
 
 -- Content tables
 CREATE TABLE task (token_id INTEGER, ref INTEGER, workflow_id TEXT, description TEXT, details TEXT, priority TEXT, perform_date DATETIME,
@@ -338,7 +338,7 @@ INSERT INTO categorisation_type VALUES (9, 'Task Nature', 0), (24, 'Asset Type',
 INSERT INTO categorisation_item VALUES (9, 11, 0, 'Maintenance', 'Maintenance', '', 1, 0), (9, 12, 0, 'Inspection', 'Inspection', '', 1, 0),
   (9, 13, 0, 'Site inspection', 'Site inspection', '', 1, 0),
   (24, 1, 0, 'HVAC', 'HVAC', '', 1, 0), (24, 2, 0, 'Fire equipment', 'Fire equipment', '', 1, 0);
-INSERT INTO tokens VALUES (150, 1050, 'Tasks', 'InProgress', 1, 'Site safety inspection', '2025-01-11 09:00:00', '2025-01-10 08:00:00', 1);
+INSERT INTO tokens VALUES (150, 1050, 'Tasks', 'InProgress', 1, 'Site safety inspection', '2025-01-11 09:00:00', '2025-01-10 08:00:00', 1, 1);
 INSERT INTO task (token_id, ref, workflow_id, description, details, priority, perform_date, due_date, assigned_user_ref, assigned_group_ref, responded,
   bill_to_type, bill_to, invoice_type, billing_tax_inclusive, action_required_comment) VALUES (150, 1050, 'Tasks', 'Site safety inspection',
   'Safety checks of the plant room and its equipment.', 'Normal', '2025-01-11 09:00:00', '2025-01-14 17:00:00', 1, 1, 0, 'company', 1, 'Actual', 0, '');
@@ -348,7 +348,7 @@ INSERT INTO task_site VALUES (150, 4, 'Carol Customer', 'carol@acme.example', '0
 INSERT INTO task_related_asset VALUES (150, 402, 1), (150, 401, 0);
 -- ten more extinguishers of task 150, so that its inspections list has two pages
 WITH RECURSIVE n(i) AS (SELECT 1 UNION ALL SELECT i + 1 FROM n WHERE i < 10)
-INSERT INTO tokens SELECT 449 + i, 2 + i, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-' || (100 + i), '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1 FROM n;
+INSERT INTO tokens SELECT 449 + i, 2 + i, 'AssetManagement', 'InService', 1, 'Fire extinguisher FE-' || (100 + i), '2024-12-05 09:00:00', '2024-12-05 09:00:00', 1, 1 FROM n;
 INSERT INTO asset (token_id, ref, workflow_id, name, type_id, serial_no, model, code, purchase_date, company_ref)
   SELECT tokenId, ref, workflow, displayName, 2, 'FE-0' || (ref + 98), 'Extin 2kg', 'FE-' || (ref + 98), '2023-03-01 00:00:00', 1 FROM tokens WHERE tokenId BETWEEN 450 AND 459;
 INSERT INTO task_related_asset SELECT 150, tokenId, 0 FROM tokens WHERE tokenId BETWEEN 450 AND 459;
@@ -413,8 +413,6 @@ CREATE TABLE survey_conditional_question_condition (survey_type_id INTEGER, cond
 INSERT INTO survey_conditional_question_condition VALUES (1, 1, 103, 1031), (3, 2, 301, 2), (3, 2, 301, 4);
 CREATE TABLE survey_conditional_question_group (survey_type_id INTEGER, id BIGINT, condition_type TEXT, name TEXT);
 INSERT INTO survey_conditional_question_group VALUES (1, 1, 'one', 'Hazards present'), (3, 2, 'one', 'Failed or rectified');
-CREATE TABLE survey_response_link (survey_type_id INTEGER, question_id INTEGER, option_id INTEGER, linked_survey_type_id INTEGER);
-INSERT INTO survey_response_link VALUES (1, 103, 1031, 2);
 -- Filled-in checklists (content of the item's token): the assets' past inspections, made in task 104
 CREATE TABLE survey_response_detail (id BIGINT, survey_type_id INTEGER, item_ref INTEGER, workflow TEXT, user_ref INTEGER, display_form TEXT,
   task_token_id INTEGER, inspection_result INTEGER, work_log_id BIGINT, time_stamp DATETIME, modified_date DATETIME);

@@ -3,7 +3,7 @@
 //   Start(app) once, on the thread that is to be the main thread (it installs MainContext there, so awaits come back to
 //   the main loop); then per user command: Tap/Type/Complete/Select/Navigate/Sign/Back or set IsToggled, Picker.SelectedIndex,
 //   DatePicker.Date directly; then WaitIdle(). Questions the app asks (Kind: alert [cancel], confirm [accept, cancel],
-//   sheet [buttons], prompt [initial value], fingerprint [reason], camera, photo, barcode) wait in Questions (and raise Asked)
+//   sheet [buttons], prompt [initial value], fingerprint [reason], camera, photo, barcode) wait in Questions
 //   until Answer(text): alert/confirm take the button or yes/no, sheet the button or its 1-based number, fingerprint yes/no,
 //   camera/photo a file path, barcode the code; null or "" cancels. Gps is the position Geolocation reports (null: none).
 using System;
@@ -54,7 +54,6 @@ namespace Xamarin.Forms
         public static Action<Uri> OpenUri { get; set; } = u => Console.WriteLine("OPEN " + u.OriginalString);
         public static (double Latitude, double Longitude)? Gps { get; set; }
         public static SynchronizationContext MainContext { get; } = new MainLoop();
-        public static event Action<Question> Asked;
 
         public static IReadOnlyList<Question> Questions
         {
@@ -87,7 +86,6 @@ namespace Xamarin.Forms
             {
                 Pending.Add(q);
             }
-            Asked?.Invoke(q);
             _signal.Set();
             return q.Task;
         }

@@ -14,13 +14,13 @@ namespace Microsoft.AppCenter
 
     public class Device
     {
-        public string Model { get; set; } = "Console";
-        public string OemName { get; set; } = "Torretor";
-        public string OsName { get; set; } = "Android";
-        public string OsVersion { get; set; } = "10";
-        public string OsBuild { get; set; } = "stand-in";
-        public int? OsApiLevel { get; set; } = 29;
-        public string ScreenSize { get; set; } = "1080x1920";
+        public string Model { get; set; }
+        public string OemName { get; set; }
+        public string OsName { get; set; }
+        public string OsVersion { get; set; }
+        public string OsBuild { get; set; }
+        public int? OsApiLevel { get; set; }
+        public string ScreenSize { get; set; }
     }
 }
 
@@ -55,7 +55,7 @@ namespace Microsoft.AppCenter.Crashes
     public class ErrorReport
     {
         public string Id { get; set; }
-        public Device Device { get; set; } = new Device();
+        public Device Device { get; set; }
         public string StackTrace { get; set; }
     }
 }

@@ -899,7 +899,6 @@ namespace Xamarin.Forms
     {
         public static ImageSource FromFile(string file) => new FileImageSource { File = file };
         public static ImageSource FromStream(Func<Stream> stream) => new StreamImageSource { Stream = _ => Task.FromResult(stream()) };
-        public static ImageSource FromUri(Uri uri) => new UriImageSource { Uri = uri };
         public static implicit operator ImageSource(string source) => source == null ? null : FromFile(source);
     }
 
@@ -913,12 +912,6 @@ namespace Xamarin.Forms
     {
         public Func<CancellationToken, Task<Stream>> Stream { get; set; }
         public override string ToString() => "(image)";
-    }
-
-    public sealed class UriImageSource : ImageSource
-    {
-        public Uri Uri { get; set; }
-        public override string ToString() => Uri?.ToString();
     }
 
     public sealed class FontImageSource : ImageSource
@@ -1134,12 +1127,6 @@ namespace Xamarin.Forms
         public string Url { get; set; }
     }
 
-    public class HtmlWebViewSource : WebViewSource
-    {
-        public string Html { get; set; }
-        public string BaseUrl { get; set; }
-    }
-
     public class WebView : View
     {
         public WebViewSource Source
@@ -1149,13 +1136,12 @@ namespace Xamarin.Forms
             {
                 if (Set(value) && value != null)
                 {
-                    var url = (value as UrlWebViewSource)?.Url ?? (value as HtmlWebViewSource)?.BaseUrl;
+                    var url = (value as UrlWebViewSource)?.Url;
                     Host.Invoke(() => Navigate(url, value, true));
                 }
             }
         }
 
-        public bool CanGoBack => false;
         public event EventHandler<WebNavigatingEventArgs> Navigating;
         public event EventHandler<WebNavigatedEventArgs> Navigated;
 

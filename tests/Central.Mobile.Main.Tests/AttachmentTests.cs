@@ -95,6 +95,10 @@ namespace Central.Mobile.Main.Tests
             var photo = Path.Combine(Path.GetTempPath(), $"meter-{Guid.NewGuid():N}.png");
             File.WriteAllBytes(photo, (byte[])_server.Scalar("SELECT data FROM attachment_file WHERE file_name = 'filter.png'"));
             OpenWorkLog(_server, "TSK1002: Inspect fire extinguishers (In Progress)");
+            Host.Tap(Button("Add Attachment - Camera Roll"));
+            Phone.WaitForQuestion().Answer(typeof(AttachmentTests).Assembly.Location);
+            Assert.Equal("The photo could not be added: it is not a picture.", Phone.WaitForQuestion().Message);
+            Host.Questions[0].Answer("OK");
             Host.Tap(Button("Add Attachment - Take Photo"));
             Phone.WaitForQuestion().Answer(photo);
             Assert.True(Phone.WaitFor(() => Under("Attachments") == "0 attached, 1 new"));

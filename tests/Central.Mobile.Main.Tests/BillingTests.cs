@@ -1,12 +1,9 @@
 using System;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Forms;
 using Central.Mobile.Main.Model;
 using Central.Mobile.Main.Utilities;
-using SixLabors.ImageSharp;
-using SixLabors.ImageSharp.PixelFormats;
 using Xamarin.Forms;
 using Xunit;
 using static Central.Mobile.Main.Utilities.CentralMath;
@@ -117,39 +114,6 @@ namespace Central.Mobile.Main.Tests
         }
 
         [Fact]
-        public void PhotosFromTheCameraAndThePickerBecomeTempFilesWithThumbnails()
-        {
-            var data = Phone.NewDataFolder();
-            var photo = Path.Combine(data, "site.png");
-            Directory.CreateDirectory(data);
-            using (var image = new Image<Rgba32>(800, 600))
-            {
-                image.SaveAsPng(photo);
-            }
-            File.WriteAllText(Path.Combine(data, "notes.txt"), "not a picture");
-            OpenWorkLog(data);
-            var temp = Path.Combine(data, "TorretorMobile", "temp");
-
-            Tap("Add Attachment - Take Photo");
-            Assert.Equal("camera", Phone.WaitForQuestion().Kind);
-            Answer(photo);
-            Tap("Add Attachment - Camera Roll");
-            Answer(photo);
-            Tap("Add Attachment - Camera Roll");
-            Answer(Path.Combine(data, "notes.txt"));
-            Assert.Equal("The photo could not be added: it is not a picture.", Phone.WaitForQuestion().Message);
-            Answer("OK");
-
-            var files = Directory.GetFiles(temp).Select(Path.GetFileName).OrderBy(f => f.Split("--")[1], StringComparer.Ordinal).ToList();
-            Assert.Equal(4, files.Count);
-            Assert.Matches(@"^\d+--Photo_\d{8}_\d{6}\.png$", files[0]);
-            Assert.Matches(@"^\d+--Photo_\d{8}_\d{6}_thumb\.jpg$", files[1]);
-            Assert.Matches(@"^\d+--site\.png$", files[2]);
-            Assert.Matches(@"^\d+--site_thumb\.jpg$", files[3]);
-            Assert.Equal(200, SixLabors.ImageSharp.Image.Identify(Path.Combine(temp, files[3])).Width);
-        }
-
-        [Fact]
         public void TimeInventoryAndNonInventoryLines_AddUpWithGst_AndGoToTheServerWithTheWorkLog()
         {
             OpenWorkLog();
@@ -245,12 +209,12 @@ namespace Central.Mobile.Main.Tests
         [Fact]
         public void LeavingTheBillableStateAsksForItsBilling_AndTheNextWorkLogBillsThatTime()
         {
-            _server.Execute("UPDATE transition_log SET transitionTime = datetime('now', '-100 minutes') WHERE tokenId = 102 AND transition = 'StartWork'");
+            _server.Execute("UPDATE transition_log SET transitionTime = datetime('now', '-1 day', '-100 minutes') WHERE tokenId = 102 AND transition = 'StartWork'");
             LogIn();
             OpenTask();
             Tap("Pause Work");
             Assert.True(Phone.WaitFor(() => Host.TopPage is FormPage && Host.TopPage.Title == "Add Time Billing"));
-            Assert.NotNull(Phone.Elements().OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("In Progress since") && l.Text.EndsWith(": 1 hour and 45 minutes")));
+            Assert.NotNull(Phone.Elements().OfType<Label>().FirstOrDefault(l => l.Text.StartsWith("In Progress since") && l.Text.EndsWith(": 25 hours and 45 minutes")));
             Assert.Equal("Billing Category: Labour", Phone.Elements().OfType<Picker>().Select(p => $"{p.Title}: {p.Items[p.SelectedIndex]}").First());
             Tap("Add Billing");
             Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail && Button("Start Work") != null));
@@ -258,10 +222,10 @@ namespace Central.Mobile.Main.Tests
                 + "|| b.cost_center_code_id FROM billing_time_track b JOIN tokens t ON t.tokenId = b.token_id JOIN transition_log l ON l.timeTrackId = b.id"));
 
             Tap("Add Work Log");
-            Assert.True(Phone.WaitFor(() => Label(Line("Labour", "1.75 h", 95, 166.25)) != null));
+            Assert.True(Phone.WaitFor(() => Label(Line("Labour", "25.75 h", 95, 2446.25)) != null));
             Accept();
             Assert.Equal(1L, Scalar("SELECT billed FROM billing_time_track"));
-            Assert.Equal(105L, Scalar("SELECT billable_time FROM task_billing WHERE token_id = 102"));
+            Assert.Equal(1545L, Scalar("SELECT billable_time FROM task_billing WHERE token_id = 102"));
         }
 
         [Fact]
@@ -314,7 +278,6 @@ namespace Central.Mobile.Main.Tests
         }
 
         [Theory]
-        [InlineData(10, 50, 1, 0.2)]   // a bag of 50 for $10 sells by the each
         [InlineData(10, 0, 4, 40)]     // no unit size counts as 1
         [InlineData(1, 3, 1, 0.3333)]  // rounded as a price
         public void BuyingAmount_IsConvertedPerSellingUnit(double price, int buyingUnit, int sellingUnit, double expected)

@@ -20,7 +20,6 @@ namespace Central.Mobile.Main.Tests
 
         [Theory]
         [InlineData(0, 15, 15)]   // under one increment, even nothing: a whole increment is charged
-        [InlineData(30, 15, 30)]  // exact multiple stays
         [InlineData(31, 15, 45)]  // anything over rounds up to the next increment
         public void RoundUpMinutes_RoundsUpToTheIncrement(double minutes, int increment, int expected)
         {

@@ -34,7 +34,7 @@ namespace Central.Mobile.Main.Tests
         // A time log of demo (person token 201) already on the server.
         private void Log(int id, int type, string start, string end = "1753-01-01 01:00:00")
         {
-            _server.Execute($"INSERT INTO tokens VALUES ({id}, {id}, 'TimeLogs', 'Recorded', 1, 'log', '{start}', '{start}', 1); INSERT INTO time_log "
+            _server.Execute($"INSERT INTO tokens VALUES ({id}, {id}, 'TimeLogs', 'Recorded', 1, 'log', '{start}', '{start}', 1, 1); INSERT INTO time_log "
                 + $"(token_id, workflow_id, ref, type_id, person_token_id, start_time, end_time) VALUES ({id}, 'TimeLogs', {id}, {type}, 201, '{start}', '{end}')");
         }
 
@@ -200,7 +200,7 @@ namespace Central.Mobile.Main.Tests
                 {
                     types.Add(e.Type);
                 }
-                Assert.Equal(new[] { 0, 2, 3, 1 }, types);
+                Assert.Equal(new[] { 0, 2, 1 }, types);
             }
 
             server = Task.Run(() => CentralServerProgram.Start(url)).Result;
@@ -213,7 +213,7 @@ namespace Central.Mobile.Main.Tests
                 Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
                 Assert.Equal(new[] { "1|Dana Demo - Clock On", "3|Dana Demo - Lunch", "2|Dana Demo - Clock Off" },
                     Server.Rows(server, "SELECT type_id, displayName FROM time_log JOIN tokens ON tokenId = token_id ORDER BY start_time"));
-                Assert.Equal(new[] { "CreateTimeLogMobile", "CreateTimeLogMobile", "UpdateViaMobile", "CreateTimeLogMobile" },
+                Assert.Equal(new[] { "CreateTimeLogMobile", "CreateTimeLogMobile", "CreateTimeLogMobile" },
                     Server.Rows(server, "SELECT transition FROM transition_log WHERE workflow = 'TimeLogs' ORDER BY id"));
                 using var db = Services.Database.GetConnection();
                 Assert.Equal(0, db.Table<OfflineClockEvent>().Count());

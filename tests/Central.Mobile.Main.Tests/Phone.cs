@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using CentralServer;
@@ -34,12 +35,33 @@ namespace Central.Mobile.Main.Tests
             }
             Host.WaitIdle();
             PopupNavigation.Instance.PopAllAsync();
+            if (Application.Current is App previous)
+            {
+                Leave(previous);
+            }
             SynchronizationContext.SetSynchronizationContext(Host.MainContext);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataFolder ?? NewDataFolder());
             var app = new App();
             Host.Start(app);
             Host.WaitIdle();
             return app;
+        }
+
+        // Ends an earlier test's app as the phone ends its process: the timers of its services, pages and forms stop, and so does its
+        // wait for the server (they would otherwise go on against the statics that the next app sets).
+        private static void Leave(App app)
+        {
+            var owners = new List<object> { Services.Database, Services.Clock };
+            owners.AddRange(app.MainPage.Navigation.NavigationStack);
+            owners.AddRange(owners.OfType<Ui.IViewElementContext>().Select(p => p.GetForm()).ToList());
+            foreach (var owner in owners.Where(o => o != null))
+            {
+                foreach (var field in owner.GetType().GetFields(BindingFlags.Instance | BindingFlags.NonPublic).Where(f => f.FieldType == typeof(System.Timers.Timer)))
+                {
+                    ((System.Timers.Timer)field.GetValue(owner))?.Dispose();
+                }
+            }
+            Services.CentralInstance.SetOnline(true);
         }
 
         public static IEnumerable<Element> Elements(Element element = null)

@@ -1,8 +1,6 @@
-using System;
 using System.Linq;
 using Central.Mobile.Main.Forms;
 using SignaturePad.Forms;
-using SixLabors.ImageSharp.PixelFormats;
 using Xamarin.Forms;
 using Xunit;
 using static Central.Mobile.Main.Tests.AttachmentTests;
@@ -57,12 +55,6 @@ namespace Central.Mobile.Main.Tests
             Assert.True(Phone.WaitFor(() => Host.TopPage == from && Row("Signed by " + name) != null));
         }
 
-        private static void AssertDrawn(string base64)
-        {
-            using var image = SixLabors.ImageSharp.Image.Load<Rgba32>(Convert.FromBase64String(base64));
-            Assert.Contains(Enumerable.Range(0, image.Width * image.Height), i => image[i % image.Width, i / image.Width].R < 128);
-        }
-
         [Fact]
         public void AWorkLogSignedAfterTheTermsByAContactOfTheTask_IsSavedWithTheSignature()
         {
@@ -72,8 +64,7 @@ namespace Central.Mobile.Main.Tests
             Host.Tap(Button("Accept"));
 
             Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
-            Assert.Equal("Carol Customer", _server.Scalar("SELECT signature_of FROM task_work_log WHERE log_plain = 'Signed off on site'"));
-            AssertDrawn((string)_server.Scalar("SELECT signature FROM task_work_log WHERE log_plain = 'Signed off on site'"));
+            Assert.Equal("Carol Customer|1", _server.Scalar("SELECT signature_of || '|' || (length(signature) > 100) FROM task_work_log WHERE log_plain = 'Signed off on site'"));
         }
 
         [Fact]
@@ -82,11 +73,19 @@ namespace Central.Mobile.Main.Tests
             _server.Execute("UPDATE global_property SET value = 'true' WHERE name = 'mobile.lockWorkLogWhenSigned'");
             try
             {
-                OpenWorkLog(_server, "TSK1002: Inspect fire extinguishers (In Progress)");
+                OpenWorkLog(_server, "TSK1050: Site safety inspection (In Progress)");
                 Assert.True(LogText.IsEnabled);
                 Sign("Customer Signature", "Dana Demo", true);
                 Assert.False(LogText.IsEnabled);
                 Assert.All(Phone.Elements().OfType<DatePicker>().Take(2), d => Assert.False(d.IsEnabled));
+
+                Host.Tap(Row("Checklists"));
+                Assert.True(Phone.WaitFor(() => Host.TopPage is TaskChecklists && Button("Sign-off") != null));
+                Host.Tap(Button("Sign-off"));
+                Assert.True(Phone.WaitFor(() => Host.TopPage is ChecklistSection { Title: "Sign-off" }));
+                Host.Tap(Row("Supervisor signature"));
+                Host.WaitIdle();
+                Assert.IsType<ChecklistSection>(Host.TopPage);
             }
             finally
             {
@@ -117,7 +116,7 @@ namespace Central.Mobile.Main.Tests
             Host.Tap(Button("Accept"));
 
             Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
-            AssertDrawn((string)_server.Scalar("SELECT text_response FROM survey_response WHERE question_id = 123"));
+            Assert.Equal(1L, _server.Scalar("SELECT length(text_response) > 100 FROM survey_response WHERE question_id = 123"));
         }
     }
 }

@@ -93,6 +93,9 @@ namespace Central.Mobile.Main.Tests
         {
             OpenWorkLog();
             Host.Type(LogText, "Checked pressure gauges");
+            var asset = Phone.Elements().OfType<Picker>().First(p => p.Title.StartsWith("Related Asset"));
+            Assert.True(Phone.WaitFor(() => asset.Items.Contains("Air handler AHU-1")));
+            asset.SelectedIndex = asset.Items.IndexOf("Air handler AHU-1");
             var before = Host.TopPage;
             Host.Sleep();
             Host.Resume();
@@ -101,6 +104,7 @@ namespace Central.Mobile.Main.Tests
             Host.Tap(Button("Accept"));
             Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
             Assert.Equal("Checked pressure gauges", LastLog());
+            Assert.Equal(401L, _server.Scalar("SELECT asset_token_id FROM task_work_log WHERE token_id = 102 ORDER BY rowid DESC LIMIT 1"));
         }
     }
 }

@@ -45,6 +45,11 @@ namespace Central.Mobile.Main.Tests
 
             Host.Back();
             Assert.True(Phone.WaitFor(() => Row("TSK1001: Replace air filter (In Progress)") != null));
+
+            Host.Back();
+            Phone.Tap("TasksButton");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Worklist));
+            Assert.Equal("Perform Date", Phone.Elements().OfType<Picker>().Single().SelectedItem);
         }
 
         [Fact]

@@ -13,7 +13,7 @@ namespace Central.Mobile.Main.Forms
     public class Attachments : ContentPage, ICustomView
     {
         // Where downloads and thumbnails go (the temp-file cache, TempFileManager, keeps track of them).
-        private static string CacheFolder => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "TorretorMobile", "attachments");
+        private static string CacheFolder => Path.Combine(App.DataFolder, "attachments");
 
         private readonly AttachmentView _view = new AttachmentView();
         private readonly StackLayout _rows = new StackLayout();

@@ -25,10 +25,10 @@ namespace Central.Mobile.Main.Forms
         {
             _source = new WorklistWorkflowObjectGroupSource(args.WorkflowId, !args.Search, MaxCount, args.Search,
                 args.Search ? WorklistWorkflowObjectGroupSource.UnfilteredReturnType.Empty : WorklistWorkflowObjectGroupSource.UnfilteredReturnType.Full);
-            Title = (args.Search ? "Search " : "My ") + args.WorkflowId;
             _orderOptions = new List<WorkflowOrderOption>();
             using (var connection = Services.Database.GetConnection())
             {
+                Title = (args.Search ? "Search " : "My ") + (connection.Table<Workflow>().Where(w => w.WorkflowId == args.WorkflowId).FirstOrDefault()?.DisplayName ?? args.WorkflowId);
                 foreach (var option in connection.Table<WorkflowOrderOption>().Where(o => o.WorkflowId == args.WorkflowId))
                 {
                     _orderOptions.Add(option);
@@ -43,7 +43,7 @@ namespace Central.Mobile.Main.Forms
             {
                 _orderPicker.Items.Add(option.Name);
             }
-            _orderPicker.SelectedIndex = _orderOptions.IndexOf(Services.CentralInstance.CurrentSortOption);
+            _orderPicker.SelectedIndex = _orderOptions.FindIndex(o => o.Name == Services.CentralInstance.CurrentSortOption?.Name);
             _orderPicker.SelectedIndexChanged += (s, e) =>
             {
                 Services.CentralInstance.CurrentSortOption = _orderOptions[_orderPicker.SelectedIndex];

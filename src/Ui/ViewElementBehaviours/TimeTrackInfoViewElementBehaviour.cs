@@ -39,12 +39,12 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             int.TryParse(Services.GlobalConfig[_timeTracker.Workflow + ".billingMinuteIncrement"], out periodIncrement);
             var roundedDuration = TimeSpan.FromMinutes(_timeTracker.CurrentState.Duration.TotalMinutes.RoundUpMinutes(periodIncrement));
 
-            var h  = roundedDuration.Hours == 1 ? "hour" : "hours";
+            var h  = (int)roundedDuration.TotalHours == 1 ? "hour" : "hours";
             var m  = roundedDuration.Minutes == 1 ? "minute" : "minutes";
 
-            if (roundedDuration.Hours > 0)
+            if (roundedDuration.TotalHours >= 1)
             {
-                return $"{roundedDuration.Hours} {h} and {roundedDuration.Minutes} {m}";
+                return $"{(int)roundedDuration.TotalHours} {h} and {roundedDuration.Minutes} {m}";
             }
 
             return $"{roundedDuration.TotalMinutes} {m}";

@@ -115,6 +115,19 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         {
             return true;
         }
+        public override void Save(ISaver saver)
+        {
+            base.Save(saver);
+            saver.PutInt(nameof(SelectedAssetTokenId), SelectedAssetTokenId);
+        }
+
+        public override void Load(ILoader loader)
+        {
+            base.Load(loader);
+            var selectedAssetTokenId = loader.GetInt(nameof(SelectedAssetTokenId));
+            SelectedAsset = selectedAssetTokenId != 0 ? Services.WorkflowObjectFactory.GetNewFromTokenId(selectedAssetTokenId, "AssetManagement") : null;
+        }
+
         public override void Reset()
         {
             base.Reset();

@@ -503,14 +503,7 @@ namespace Central.Mobile.Main
                     }
                 }
                 else
-                    using (IDbConnection conn = Services.Database.GetConnection())
-                    {
-                        // A break started offline ends after its start when the events are replayed
-                        if (conn.Table<OfflineClockEvent>().Count(e => e.Type == (int)EventType.BreakStart) > 0)
-                            conn.Insert(new OfflineClockEvent() { Type = (int)EventType.BreakEnd, Time = time });
-                        else
-                            Services.Log.Warning("Clock", "Unable to find current break time log, ending break locally only");
-                    }
+                    Services.Log.Warning("Clock", "Unable to find current break time log, ending break locally only");
 
                 BreakStartTime = null;
                 _currentBreakTimeLogTokenId = -1;

@@ -24,7 +24,7 @@ namespace Central.Mobile.Main.Ui.Form_Actions
                 {
                     return;
                 }
-                var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "TorretorMobile", "temp");
+                var folder = Path.Combine(App.DataFolder, "temp");
                 Directory.CreateDirectory(folder);
                 file = Path.Combine(folder, $"{Services.Util.GetUniqueId()}--{name(photo)}");
                 var thumb = Path.ChangeExtension(file, null) + "_thumb.jpg";

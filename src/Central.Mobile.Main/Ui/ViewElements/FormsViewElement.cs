@@ -64,7 +64,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
 
         private async Task Tapped()
         {
-            if (!HasClickEvent())
+            if (!HasClickEvent() || !Behaviour.IsEditable)
             {
                 return;
             }

@@ -187,7 +187,6 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 
         protected override void PreInitialise()
         {
-            ReadOnly = Descriptor.Context == "work_log_view";
             // first see if we are using the signature behaviour in a questionnaire viewer
             if (DataSource is SurveyQuestion question)
             {
@@ -207,6 +206,8 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
                 SignatureOf = workLogModel.GetSignatureOf();
                 return;
             }
+
+            ReadOnly = Descriptor.Context == "work_log_view";
 
             StartSignatureLoadTaskAsync();
         }
