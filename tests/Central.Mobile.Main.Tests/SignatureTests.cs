@@ -110,6 +110,10 @@ namespace Central.Mobile.Main.Tests
             Sign("Supervisor signature", "Sam Supervisor", false);
             Host.Tap(Button("Done >"));
             Assert.True(Phone.WaitFor(() => Host.TopPage is TaskChecklists));
+            Host.Tap(Button("Sign-off"));
+            Assert.True(Phone.WaitFor(() => Host.TopPage is ChecklistSection { Title: "Sign-off" } && Under("Supervisor signature") == "Signed"));
+            Host.Back();
+            Host.WaitIdle();
             Host.Back();
             Assert.True(Phone.WaitFor(() => Host.TopPage is FormPage));
             Host.Type(LogText, "Plant room checked");

@@ -26,7 +26,7 @@ namespace Central.Mobile.Main.Ui.ViewElements
         {
             var signature = Behaviour.Signature;
             TitleLabel.Text = Descriptor.Name;
-            TextLabel.Text = !string.IsNullOrEmpty(signature) ? "Signed by " + Behaviour.SignatureOf : Behaviour.ReadOnly || !Behaviour.IsEditable ? "Not signed" : "Tap to sign";
+            TextLabel.Text = !string.IsNullOrEmpty(signature) ? string.IsNullOrEmpty(Behaviour.SignatureOf) ? "Signed" : "Signed by " + Behaviour.SignatureOf : Behaviour.ReadOnly || !Behaviour.IsEditable ? "Not signed" : "Tap to sign";
             _image.Source = Behaviour.SigData = string.IsNullOrEmpty(signature) ? null : ImageSource.FromStream(() => new MemoryStream(Convert.FromBase64String(signature)));
         }
 
