@@ -39,12 +39,13 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             int.TryParse(Services.GlobalConfig[_timeTracker.Workflow + ".billingMinuteIncrement"], out periodIncrement);
             var roundedDuration = TimeSpan.FromMinutes(_timeTracker.CurrentState.Duration.TotalMinutes.RoundUpMinutes(periodIncrement));
 
-            var h  = (int)roundedDuration.TotalHours == 1 ? "hour" : "hours";
+            var hours = (int)roundedDuration.TotalHours;
+            var h  = hours == 1 ? "hour" : "hours";
             var m  = roundedDuration.Minutes == 1 ? "minute" : "minutes";
 
-            if (roundedDuration.TotalHours >= 1)
+            if (hours > 0)
             {
-                return $"{(int)roundedDuration.TotalHours} {h} and {roundedDuration.Minutes} {m}";
+                return $"{hours} {h} and {roundedDuration.Minutes} {m}";
             }
 
             return $"{roundedDuration.TotalMinutes} {m}";

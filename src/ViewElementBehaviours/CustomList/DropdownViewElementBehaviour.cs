@@ -115,6 +115,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         {
             return true;
         }
+
         public override void Save(ISaver saver)
         {
             base.Save(saver);
