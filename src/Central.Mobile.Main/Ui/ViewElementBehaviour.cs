@@ -152,7 +152,7 @@ namespace Central.Mobile.Main.Ui
             {
                 var question = this.DataSource as SurveyQuestion;
                 var conditionalGroupId = question.ConditionalGroupId;
-                var conn = Services.Database.GetConnection();
+                using var conn = Services.Database.GetConnection();
 
                 List<SurveyConditionalQuestionGroup> conditionalGroups = new List<SurveyConditionalQuestionGroup>();
 

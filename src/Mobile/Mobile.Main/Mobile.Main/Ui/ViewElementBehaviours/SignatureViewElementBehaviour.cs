@@ -150,6 +150,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
                                 var personRef = (int) rb["person_ref"];
                                 if (!taskRefs.Contains(personRef))
                                 {
+                                    taskRefs.Add(personRef);
                                     signatureOfItems.Add(Services.WorkflowObjectFactory.GetNewFromRef(
                                         personRef,
                                         "ContactManagement"
