@@ -118,7 +118,7 @@ namespace Central.Mobile.Main.Ui.Checklists
 
         private void LoadTaskResponseSets(int taskRef, string workflow, IDataSetMobile contentDS, long existingWorkLogId)
         {
-            foreach (SurveyLink link in _links.Where(l => l.DisplayForm.ToLower() == "worklog"))
+            foreach (SurveyLink link in _links.Where(l => l.Type != null && l.DisplayForm.ToLower() == "worklog"))
             {
                 if (_responses.Exists(r => r.ItemRef == taskRef && r.ItemWorkflow == workflow && r.SurveyTypeId == link.Type.Id))
                 {
@@ -165,7 +165,7 @@ namespace Central.Mobile.Main.Ui.Checklists
                 // Determine what inspections are configured for this asset type and task nature.
                 int assetTypeId = (int)(assetsDs["asset"].Rows.FirstOrDefault(r => (int)r["token_id"] == assetTokenId))["type_id"];
                 List<SurveyLink> links = InspectionLinks(assetTypeId, taskNatureId);
-                foreach (SurveyLink link in links)
+                foreach (SurveyLink link in links.Where(l => SurveyTypes.ContainsKey(l.SurveyTypeId)))
                 {
                     AssetInspection inspection = new AssetInspection();
                     inspection.Setup(assetsDs, assetTokenId, link, taskTokenId, SurveyTypes[link.SurveyTypeId]);
@@ -475,7 +475,7 @@ namespace Central.Mobile.Main.Ui.Checklists
             List<int> typeIds = new List<int>();
             foreach (SurveyLink link in _links)
             {
-                if (link.DisplayTab.ToLower().EndsWith("_required"))
+                if (link.Type != null && link.DisplayTab.ToLower().EndsWith("_required"))
                 {
                     if (!typeIds.Contains(link.Type.Id))
                     {

@@ -44,6 +44,11 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             Groups.Clear();
 
             var result = Services.CrmDataAccess.GetComponentUserGroups(_workflow, this.AssignableOnly, true);
+            if (result.HasErrors())
+            {
+                Services.Log.Error("GroupUserViewElement", "Error loading groups: " + result.GetError());
+                return;
+            }
 
             foreach (var row in result.GetValue().Tables[0].Rows)
             {
@@ -58,6 +63,11 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             if (SelectedGroup > 0)
             {
                 var result = Services.CrmDataAccess.GetGroupMembers(SelectedGroup, true);
+                if (result.HasErrors())
+                {
+                    Services.Log.Error("GroupUserViewElement", "Error loading group members: " + result.GetError());
+                    return;
+                }
 
                 foreach (var row in result.GetValue().Tables[0].Rows)
                 {

@@ -8,7 +8,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
     {
         public List<Location> Locations { get; set; } = new List<Location>();
 
-        public InventoryLocationViewElementBehaviour()
+        protected override void PreInitialise()
         {
             var result = Services.DataAccess.GetAllInventoryLocations();
 

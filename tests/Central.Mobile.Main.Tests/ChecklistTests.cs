@@ -236,6 +236,39 @@ namespace Central.Mobile.Main.Tests
             Assert.False(Shown("Describe the hazards *"));
         }
 
+        // the server's checklists with gaps: a task's required link and an asset's inspection link to a checklist that the device doesn't
+        // have, and a question with no conditional group
+        [Fact]
+        public void LinksToAnUnknownChecklistArePassedOver_AQuestionWithNoGroupShows_AndTheTaskCompletes()
+        {
+            _server.Execute("INSERT INTO survey_link VALUES (5, 'Tasks', 13, 99, 1, 'worklog', 'Extra_required', '', 5, 'always', 1, 1, 0, 0, 0, 0), "
+                + "(6, 'AssetManagement', 1, 99, 0, 'worklog', 'Inspections', '', 6, 'always', 1, 1, 0, 13, 0, 0); "
+                + "UPDATE survey_question SET conditional_group_id = NULL WHERE id = 101");
+            try
+            {
+                OpenWorkLog();
+                OpenSection("Arrival");
+                Assert.True(Shown("Site conditions"));
+                Back(2);
+                AnswerRequired();
+                Pick("Status", "Complete");
+                Assert.Null(Save());
+                Assert.Equal("Closed", _server.Scalar("SELECT currentPlace FROM tokens WHERE tokenId = 150"));
+            }
+            finally
+            {
+                _server.Execute("DELETE FROM survey_link WHERE id IN (5, 6); UPDATE survey_question SET conditional_group_id = 0 WHERE id = 101; "
+                    + "UPDATE tokens SET currentPlace = 'InProgress' WHERE tokenId = 150; DELETE FROM transition_log WHERE tokenId = 150 AND transition = 'Complete'");
+            }
+        }
+
+        // the descriptors of page elements that have no subcontext
+        [Fact]
+        public void DescriptorsOfOneIdWithoutASubcontext_AreOneKey()
+        {
+            Assert.Single(new HashSet<ViewDescriptor> { new ViewDescriptor(102, "checklist"), new ViewDescriptor(102, "checklist") });
+        }
+
         [Fact]
         public void ARequiredQuestionUnanswered_IsNamedOnSave_UnlessItIsHidden()
         {

@@ -73,6 +73,26 @@ namespace Central.Mobile.Main.Tests
         }
 
         [Fact]
+        public async System.Threading.Tasks.Task AHandOverGroupPickedWhileTheServerIsDown_LeavesTheFormOpen()
+        {
+            OpenWorkLog();
+            var group = Phone.Elements().OfType<Picker>().First(p => p.Title == "Group");
+            Assert.True(Phone.WaitFor(() => group.Items.Contains("Office")));
+            await _server.Stop();
+            try
+            {
+                group.SelectedIndex = group.Items.IndexOf("Office");
+                Host.WaitIdle(1000);
+                Assert.IsType<FormPage>(Host.TopPage);
+                Assert.Empty(Phone.Elements().OfType<Picker>().First(p => p.Title == "User").Items);
+            }
+            finally
+            {
+                await _server.StartAgain();
+            }
+        }
+
+        [Fact]
         public void BackAsksBeforeAbandoningTheWorkLog()
         {
             OpenWorkLog();

@@ -195,6 +195,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         {
             base.Reset();
             _initialValue = "";
+            IsResponded = false;
             _loadedResponses = new List<SurveyResponse>();
             _numberValue.NumberFromString("0");
         }

@@ -173,7 +173,7 @@ namespace Central.Mobile.Main
             var o = obj as ViewDescriptor;
 
             if (o != null &&
-                o.Id == Id && o.SubContext.Equals(SubContext))
+                o.Id == Id && o.SubContext == SubContext)
             {
                 return true;
             }
@@ -183,7 +183,7 @@ namespace Central.Mobile.Main
 
         public override int GetHashCode()
         {
-            return Id + SubContext.GetHashCode();
+            return Id + (SubContext?.GetHashCode() ?? 0);
         }
 
         public class Binding

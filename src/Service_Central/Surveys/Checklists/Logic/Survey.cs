@@ -534,7 +534,7 @@ namespace Central.Mobile.Main.Ui.Checklists
                 GroupValidOptionId = (int) (fromRow["group_valid_option_id"] ?? 0),
                 WordMappingText = (string) fromRow["word_mapping_text"],
                 UseTokenDisplayName = (bool) (fromRow["use_token_display_name"] ?? false),
-                ConditionalGroupId = (long) (fromRow["conditional_group_id"] ?? 0),
+                ConditionalGroupId = Convert.ToInt64(fromRow["conditional_group_id"] ?? 0),
                 Options = new List<SurveyOption>()
             };
 
@@ -575,7 +575,7 @@ namespace Central.Mobile.Main.Ui.Checklists
                 GroupValidOptionId = fromRow.GroupValidOptionId,
                 WordMappingText = fromRow.WordMappingText,
                 UseTokenDisplayName = fromRow.UseTokenDisplayName,
-                ConditionalGroupId = long.Parse(fromRow.ConditionalGroupId),
+                ConditionalGroupId = long.Parse(fromRow.ConditionalGroupId ?? "0"),
                 Options = new List<SurveyOption>()
             };
         }
