@@ -158,6 +158,16 @@ namespace Central.Mobile.Main.Tests
         }
 
         [Fact]
+        public void ATimeLineOfAQuantityCategory_IsTotalledFromTheQuantityTyped()
+        {
+            OpenWorkLog();
+            AddBilling("Time");
+            Pick("Category", "Call-out Fee");
+            Type("Quantity", "2");
+            Assert.Equal("Total: " + Money(120), Host.TopPage.Title);
+        }
+
+        [Fact]
         public void ChargedOnlyHidesTheOtherLines_AndALineIsEditedOrRemoved()
         {
             OpenWorkLog();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using Central.Mobile.Main.Model;
 using Central.Mobile.Main.Utilities;
 using Xunit;
@@ -40,6 +41,33 @@ namespace Central.Mobile.Main.Tests
         {
             // tax in 11.51 at 15% = 11.51 / (115 / 15) = 1.5013... -> 1.50
             Assert.Equal(10.01, CentralMath.RemoveGstFromAmount(11.51, 15));
+        }
+
+        // At a rate of nothing an inclusive amount holds no tax: removing it leaves the whole amount.
+        [Fact]
+        public void ZeroGstRate_LeavesTheWholeInclusiveAmountAsPrice()
+        {
+            Assert.Equal(0, CentralMath.GetIncGstFor(11.50, 0));
+            Assert.Equal(11.50, CentralMath.RemoveGstFromAmount(11.50, 0));
+            Assert.Equal(11.50, CentralMath.NormalizePrice(11.50, true, false, false, 0));
+        }
+
+        // A device whose culture writes a decimal comma (and its currency symbol after the number).
+        [Fact]
+        public void ToString_PriceAndQuantity_UseTheCulturesDecimalSeparator()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                Assert.Equal(12.5.ToString("C2"), 12.5.ToString(RoundingFor.Price));
+                Assert.Equal("12,50", 12.5.ToString(RoundingFor.Price, true));
+                Assert.Equal("2", 2.0.ToString(RoundingFor.Quantity));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Theory]

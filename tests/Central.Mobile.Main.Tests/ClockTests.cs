@@ -200,7 +200,7 @@ namespace Central.Mobile.Main.Tests
                 {
                     types.Add(e.Type);
                 }
-                Assert.Equal(new[] { 0, 2, 1 }, types);
+                Assert.Equal(new[] { 0, 2, 3, 1 }, types);
             }
 
             server = Task.Run(() => CentralServerProgram.Start(url)).Result;
@@ -213,7 +213,7 @@ namespace Central.Mobile.Main.Tests
                 Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
                 Assert.Equal(new[] { "1|Dana Demo - Clock On", "3|Dana Demo - Lunch", "2|Dana Demo - Clock Off" },
                     Server.Rows(server, "SELECT type_id, displayName FROM time_log JOIN tokens ON tokenId = token_id ORDER BY start_time"));
-                Assert.Equal(new[] { "CreateTimeLogMobile", "CreateTimeLogMobile", "CreateTimeLogMobile" },
+                Assert.Equal(new[] { "CreateTimeLogMobile", "CreateTimeLogMobile", "UpdateViaMobile", "CreateTimeLogMobile" },
                     Server.Rows(server, "SELECT transition FROM transition_log WHERE workflow = 'TimeLogs' ORDER BY id"));
                 using var db = Services.Database.GetConnection();
                 Assert.Equal(0, db.Table<OfflineClockEvent>().Count());
@@ -222,6 +222,31 @@ namespace Central.Mobile.Main.Tests
             {
                 Task.Run(() => server.DisposeAsync().AsTask()).Wait();
             }
+        }
+
+        // The server refuses a break's end, so it waits with its break's token; replayed after a new break began, it ends its own break.
+        [Fact]
+        public void AQueuedBreakEndIsReplayedOnItsOwnBreak()
+        {
+            Log(901, 1, "2025-01-10 08:00:00");
+            Log(902, 3, "2025-01-10 12:00:00");
+            LogIn();
+            _server.Execute("UPDATE transitions SET id = 'Refused' WHERE workflow_id = 'TimeLogs' AND id = 'UpdateViaMobile'");
+            try
+            {
+                Do("BreakButton");
+            }
+            finally
+            {
+                _server.Execute("UPDATE transitions SET id = 'UpdateViaMobile' WHERE workflow_id = 'TimeLogs' AND id = 'Refused'");
+            }
+            Do("BreakButton");
+            Host.Back();
+            Host.WaitIdle();
+            Phone.LogIn(_server.Address, "demo", "demo");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            Assert.Equal(new[] { "1|0", "3|1", "3|0" }, TimeLogs());
+            Assert.Equal("break", Button());
         }
 
         [Fact]

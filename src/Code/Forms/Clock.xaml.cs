@@ -180,7 +180,7 @@ namespace Central.Mobile.Main.Forms
 				}
 				else
 				{
-					foreach (var loggedType in Services.Clock.OtherTimeLogTypes)
+					foreach (var loggedType in Services.Clock.OtherTimeLogTypes.Concat (Services.Clock.BreakTimeLogTypes))
 					{
 						if (loggedType.TypeId == _selectedLogType)
 						{

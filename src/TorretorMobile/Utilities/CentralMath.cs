@@ -1,6 +1,7 @@
 using Central.Mobile.Main.Model;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 namespace Central.Mobile.Main.Utilities
 {
@@ -87,8 +88,9 @@ namespace Central.Mobile.Main.Utilities
                 if (Rounded == Math.Round(Rounded, 2, MidpointRounding.AwayFromZero))
                 {
                     //strip out the extra '0' characters to the right of the decimal
-                    int decimalPointIndex = ToStringValue.IndexOf('.');
-                    return ToStringValue.Substring(0, decimalPointIndex) + ToStringValue.Substring(decimalPointIndex, 3);
+                    string decimalSeparator = aNoCurrencySymbol ? NumberFormatInfo.CurrentInfo.NumberDecimalSeparator : NumberFormatInfo.CurrentInfo.CurrencyDecimalSeparator;
+                    int decimalPointIndex = ToStringValue.IndexOf(decimalSeparator);
+                    return ToStringValue.Remove(decimalPointIndex + decimalSeparator.Length + 2, 2);
                 }
                 else
                 {
@@ -97,7 +99,7 @@ namespace Central.Mobile.Main.Utilities
             }
             else if (aMethod == RoundingFor.Quantity)
             {
-                return ToStringValue.TrimEnd('0').TrimEnd('.');
+                return ToStringValue.TrimEnd('0').TrimEnd(NumberFormatInfo.CurrentInfo.NumberDecimalSeparator.ToCharArray());
             }
             else return ToStringValue;
         }
@@ -263,6 +265,8 @@ namespace Central.Mobile.Main.Utilities
 
         public static decimal GetIncGstForUnrounded(this decimal aAmount, double aGSTRate)
         {
+            if (aGSTRate <= 0)
+                return 0;
             return aAmount.Round(RoundingFor.Price) / GetGstDivider(aGSTRate);
         }
 

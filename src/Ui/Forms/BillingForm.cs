@@ -422,7 +422,10 @@ namespace Central.Mobile.Main.Ui.Forms
             else if (behaviour is CheckboxViewElementBehaviour chvb && chvb.Descriptor.FormId == "tax_exempt")
             {
                 _taxExemptVEB = chvb;
-                _taxExemptVEB.Checked = false;
+                if (!chvb.FormInitialised)
+                {
+                    _taxExemptVEB.Checked = _billingItem.TaxExempt;
+                }
                 _taxExemptVEB.RightAlign = true;
                 if (EditItem != null && !chvb.FormInitialised)
                 {
@@ -607,7 +610,7 @@ namespace Central.Mobile.Main.Ui.Forms
                 if (_endTimeVEB != null)
                 {
                     _billingItem.EndTime = _endTimeVEB.StartTime.Value;
-                    _billingItem.BillableTime = _billableTimeVEB.GetTotalMinutes();
+                    _billingItem.BillableTime = BillingCategoryIsQuantity(_categoryVEB?.SelectedCategory?.Id ?? 0, out _) ? (int)(_quantityVEB.GetDouble() * 60) : _billableTimeVEB.GetTotalMinutes();
                     CentralMath.UpdateChargeRate(_billingItem, _chargeRateVEB.GetDouble(), _gstRate, TaxInclusive);
                 }
             }
@@ -715,7 +718,7 @@ namespace Central.Mobile.Main.Ui.Forms
                 {
                     UpdateBillableTime();
                 }
-                else if (behaviour.Descriptor.FormId == "charge_rate")
+                else if (behaviour.Descriptor.FormId == "charge_rate" || behaviour.Descriptor.FormId == "quantity")
                 {
                     UpdateLineTotal();
                 }

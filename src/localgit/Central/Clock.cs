@@ -25,6 +25,7 @@ namespace Central.Mobile.Main
         }
 
         private Timer _timer;
+        private readonly object _offlineEventsLock = new object();
 
         public DateTime? ClockedOnTime { get; set; }
         public DateTime? BreakStartTime { get; set; }
@@ -167,10 +168,10 @@ namespace Central.Mobile.Main
                 SortOrder = "DESC"
             };
 
-            var breakTypesCS = string.Join(",", BreakTimeLogTypes.Select(t => t.TypeId));
+            var breakTypesCS = string.Concat(BreakTimeLogTypes.Select(t => "," + t.TypeId));
 
             var returnValue = Services.WorkflowEngine.SearchTokens("TimeLogs", string.Format("SELECT token_id FROM time_log WHERE person_token_id = {0} ", loggedInUser.TokenId) +
-                string.Format("AND type_id IN ({0},{1},{2})", ClockOnTimeLogType, ClockOffTimeLogType, breakTypesCS), true, 0, 99, options);
+                string.Format("AND type_id IN ({0},{1}{2})", ClockOnTimeLogType, ClockOffTimeLogType, breakTypesCS), true, 0, 99, options);
 
             if (returnValue.HasValue())
                 timeLogs = returnValue.GetValue();
@@ -275,6 +276,8 @@ namespace Central.Mobile.Main
 
             // Create time log content
             IDataSetMobile timeLogContent = CreateEmptyTimeLog();
+            if (timeLogContent == null)
+                return false;
             timeLogContent["time_log"].AddRow(-1, "TimeLogs", -1, type, loggedInUser.TokenId,
                 startTime.HasValue ? (object)startTime.Value : null, endTime.HasValue ? (object)endTime.Value : null, string.Empty, string.Empty,
                                                                       0, 0, 0, 0, Guid.Empty);
@@ -503,7 +506,14 @@ namespace Central.Mobile.Main
                     }
                 }
                 else
-                    Services.Log.Warning("Clock", "Unable to find current break time log, ending break locally only");
+                {
+                    Services.Log.Warning("Clock", "Unable to find current break time log, storing end of break to send after its start");
+                    // Store end of break so it can be sent once its start has been sent
+                    using (IDbConnection conn = Services.Database.GetConnection())
+                    {
+                        conn.Insert(new OfflineClockEvent() { Type = (int)EventType.BreakEnd, Time = time });
+                    }
+                }
 
                 BreakStartTime = null;
                 _currentBreakTimeLogTokenId = -1;
@@ -564,6 +574,7 @@ namespace Central.Mobile.Main
 
         private bool ProcessOfflineEvents()
         {
+            lock (_offlineEventsLock)
             using (IDbConnection conn = Services.Database.GetConnection())
             {
                 OfflineClockEvent ce = conn.Table<OfflineClockEvent>().OrderBy(e => e.Time).FirstOrDefault();
@@ -593,7 +604,7 @@ namespace Central.Mobile.Main
                             }
                             break;
                         case EventType.BreakEnd:
-                            var timeLog = GetCurrentBreakWfObj();
+                            var timeLog = ce.TokenId > 0 ? Services.WorkflowObjectFactory.GetNewFromTokenId(ce.TokenId, "TimeLogs") : GetCurrentBreakWfObj();
                             if (timeLog != null)
                                 success = EndBreakTimeLog(timeLog, ce.Time.ToUserUniversalTime());
                             break;

@@ -63,6 +63,10 @@ namespace Central.Mobile.Main.Ui.Form_Actions
             var accept = new ToolbarItem { Text = button, StyleId = "BillingDone" };
             accept.Clicked += async (s, e) =>
             {
+                if (done.Task.IsCompleted)
+                {
+                    return;
+                }
                 var error = form.Validate();
                 error = string.IsNullOrEmpty(error) ? form.CheckIfLocked() : error;
                 if (!string.IsNullOrEmpty(error))

@@ -246,6 +246,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
             _addedBillingItems = new List<long>();
             _removedBillingItems = new List<long>();
             _timeTrackBillingItemLinkedToDuration = 0;
+            _timeTrackBillingIds = new List<long>();
         }
     }
 }
