@@ -507,11 +507,15 @@ namespace Central.Mobile.Main
                 }
                 else
                 {
-                    Services.Log.Warning("Clock", "Unable to find current break time log, storing end of break to send after its start");
-                    // Store end of break so it can be sent once its start has been sent
                     using (IDbConnection conn = Services.Database.GetConnection())
                     {
-                        conn.Insert(new OfflineClockEvent() { Type = (int)EventType.BreakEnd, Time = time });
+                        if (conn.Table<OfflineClockEvent>().Count(e => e.Type == (int)EventType.BreakStart) > 0)
+                        {
+                            // Store end of break so it can be sent after its start, which is still to be sent
+                            conn.Insert(new OfflineClockEvent() { Type = (int)EventType.BreakEnd, Time = time });
+                        }
+                        else
+                            Services.Log.Warning("Clock", "Unable to find current break time log, ending break locally only");
                     }
                 }
 
