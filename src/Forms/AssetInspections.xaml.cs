@@ -266,6 +266,7 @@ namespace Central.Mobile.Main.Forms
             {
                 PagerLayout.IsVisible = true;
                 _pageCount = (int)Math.Ceiling (filtered.Count / (double)PAGE_SIZE);
+                _currentPage = Math.Min (_currentPage, _pageCount - 1);
                 PageLabel.Text = $"Page {_currentPage + 1}/{_pageCount}";
 
                 List<AssetInspection> pageList = new List<AssetInspection> ();

@@ -144,7 +144,7 @@ namespace Central.Mobile.Main.Forms
 			try
 			{
 				var cV = new int[] { Convert.ToInt32(cA[0]), Convert.ToInt32(cA[1]), Convert.ToInt32(cA[2])};
-				var rV = new int[] { Convert.ToInt32(rA[0]), Convert.ToInt32(rA[1]), Convert.ToInt32(rA[2])};
+				var rV = new int[] { Convert.ToInt32(rA[0]), rA.Length > 1 ? Convert.ToInt32(rA[1]) : 0, rA.Length > 2 ? Convert.ToInt32(rA[2]) : 0};
 
 				if (cV[0] < rV[0])
 				{
@@ -275,7 +275,7 @@ namespace Central.Mobile.Main.Forms
 			}
 			_previousServer = server;
 
-			if (protocol != string.Empty)
+			if (protocol == "https")
 			{
 				Services.Loader.SaveString("UI_LOGIN_CONNECTION_TYPE", protocol);
 			}

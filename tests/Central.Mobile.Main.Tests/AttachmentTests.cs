@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui;
+using Central.Mobile.Main.Ui.Attachments;
 using Xamarin.Forms;
 using Xunit;
 using static Central.Mobile.Main.Tests.SignatureTests;
@@ -63,9 +65,58 @@ namespace Central.Mobile.Main.Tests
                 Host.Tap(Row("https://help.example/manuals/ahu-1"));
                 Assert.True(Phone.WaitFor(() => opened.Count == 2));
                 Assert.Equal("https://help.example/manuals/ahu-1", opened[1].OriginalString);
+
+                // a download the cache still lists but whose file is gone is fetched again
+                File.Delete(opened[0].OriginalString);
+                Host.Tap(Row("filter.png"));
+                Assert.True(Phone.WaitFor(() => opened.Count == 3));
+                Assert.Equal((byte[])_server.Scalar("SELECT data FROM attachment_file WHERE file_name = 'filter.png'"), File.ReadAllBytes(opened[2].OriginalString));
             }
             finally
             {
+                Host.OpenUri = u => Console.WriteLine("OPEN " + u.OriginalString);
+            }
+        }
+
+        [Fact]
+        public void AFileNamedWithAFolderDownloadsIntoTheCacheFolder_AndAThumbLoaderStartedAgainLoadsThumbnails()
+        {
+            var opened = new List<Uri>();
+            Host.OpenUri = opened.Add;
+            _server.Execute("UPDATE attachment SET file_name = 'photos/filter.png' WHERE id = 1; UPDATE attachment_file SET file_name = 'photos/filter.png' WHERE file_name = 'filter.png'");
+            try
+            {
+                OpenTask(_server, "TSK1001: Replace air filter (Assigned)");
+                var page = (TokenDetail)Host.TopPage;
+                var view = new AttachmentView();
+                view.SetWorkflowObject(page.GetWorkflowObject());
+                view.SetViewContext(page);
+                view.SetAttachmentFactory(new AttachmentFactory());
+                view.Initialise();
+                var attachment = view.GetAllAttachments().Select(a => a.Value).First(a => a.Name == "photos/filter.png");
+                var loaded = false;
+                view.StartThumbLoader();
+                view.StopThumbLoader();
+                view.LoadThumbnailAsync(attachment, Path.Combine(App.DataFolder, "attachments", "1"), () => loaded = true);
+                view.StartThumbLoader();
+                try
+                {
+                    Assert.True(Phone.WaitFor(() => loaded, 10000));
+                }
+                finally
+                {
+                    view.StopThumbLoader();
+                }
+
+                Host.Tap(Row("Attachments"));
+                Assert.True(Phone.WaitFor(() => Host.TopPage is Attachments && Row("photos/filter.png") != null));
+                Host.Tap(Row("photos/filter.png"));
+                Assert.True(Phone.WaitFor(() => opened.Count == 1));
+                Assert.Equal(Path.Combine(App.DataFolder, "attachments", "filter.png"), opened[0].OriginalString);
+            }
+            finally
+            {
+                _server.Execute("UPDATE attachment SET file_name = 'filter.png' WHERE id = 1; UPDATE attachment_file SET file_name = 'filter.png' WHERE file_name = 'photos/filter.png'");
                 Host.OpenUri = u => Console.WriteLine("OPEN " + u.OriginalString);
             }
         }

@@ -68,6 +68,9 @@ namespace Central.Mobile.Main.Tests
             Assert.Equal("fingerprint", Phone.WaitForQuestion().Kind);
             Host.Questions[0].Answer("yes");
             Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            // the server answers http only: the login falls back to it, but the next one still tries https first
+            Assert.Equal("http", Services.CentralInstance.Protocol);
+            Assert.Equal("https", Services.Loader.GetString("https", Ui.Login.UI_LOGIN_CONNECTION_TYPE));
 
             Phone.Start(folder);
             var fingerprint = Phone.WaitForQuestion();

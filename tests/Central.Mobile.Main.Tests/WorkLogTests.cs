@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Central.Mobile.Main.Forms;
 using Xamarin.Forms;
@@ -69,6 +70,21 @@ namespace Central.Mobile.Main.Tests
             finally
             {
                 _server.Execute("DELETE FROM central_required_fields WHERE field_name = 'root_cause'");
+            }
+        }
+
+        [Fact]
+        public void AStateEnteredAtNoRecordedTimeStartsTheWorkLogNow()
+        {
+            _server.Execute("UPDATE transition_log SET transitionTime = NULL WHERE id = 3");
+            try
+            {
+                OpenWorkLog();
+                Assert.Equal(DateTime.Today, Phone.Elements().OfType<DatePicker>().First().Date);
+            }
+            finally
+            {
+                _server.Execute("UPDATE transition_log SET transitionTime = '2025-01-08 09:00:00' WHERE id = 3");
             }
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui;
 using Xamarin.Forms;
 using Xunit;
 
@@ -78,6 +79,30 @@ namespace Central.Mobile.Main.Tests
             {
                 Host.OpenUri = u => Console.WriteLine("OPEN " + u.OriginalString);
             }
+        }
+
+        [Fact]
+        public void AnOrderPickedWhileTheListStillLoadsIsShownOnceItHasLoaded()
+        {
+            LogIn();
+            var worklist = new Worklist(new Dashboard.WorklistArgs { WorkflowId = "Tasks" });
+            var order = Phone.Elements(worklist).OfType<Picker>().Single();
+            order.SelectedIndex = order.Items.IndexOf("State");
+            Assert.True(Phone.WaitFor(() => Phone.Elements(worklist).OfType<Label>().Any(l => l.Text == "InProgress")));
+        }
+
+        [Fact]
+        public void TransitionsTheServerKeepsRefusingAreAskedForAFewTimes_ThenGivenUp()
+        {
+            LogIn();
+            var load = Task.Run(() => new TransitionLoader().LoadTransitions(Services.WorkflowObjectFactory.GetNewFromTokenId(999, "Tasks")));
+            var ended = load.Wait(10000);
+            if (!ended)
+            {
+                Services.CentralInstance.SetOnline(false);
+            }
+            Assert.True(ended);
+            Assert.False(load.Result);
         }
 
         [Fact]

@@ -87,7 +87,7 @@ namespace Central.Mobile.Main.Forms
             }
             await _view.DownloadAttachment(attachment, () => Device.BeginInvokeOnMainThread(() => Device.OpenUri(new Uri(attachment.LocalLocation))),
                 () => Device.BeginInvokeOnMainThread(async () => await DisplayAlert("Attachments", "Unable to download " + attachment.Name + ".", "OK")),
-                Path.Combine(CacheFolder, attachment.Name));
+                Path.Combine(CacheFolder, Path.GetFileName(attachment.Name)));
         }
     }
 }

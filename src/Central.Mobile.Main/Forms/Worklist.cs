@@ -47,7 +47,10 @@ namespace Central.Mobile.Main.Forms
             _orderPicker.SelectedIndexChanged += (s, e) =>
             {
                 Services.CentralInstance.CurrentSortOption = _orderOptions[_orderPicker.SelectedIndex];
-                ShowRows();
+                if (_objects != null)
+                {
+                    ShowRows();
+                }
             };
             _searchEntry.IsVisible = _source.IsSearchable;
             _searchEntry.TextChanged += (s, e) => Load();

@@ -16,7 +16,7 @@ namespace Central.Mobile.Main.Model
             Transition = GetString(row, "transition");
             TransitionDN = GetString(row, "transitionDN");
             Status = GetString(row, "status");
-            TransitionTime = (DateTime)row["transitionTime"];
+            TransitionTime = (DateTime?)row["transitionTime"] ?? DateTime.UtcNow;
             PreviousOwner = GetInt(row, "previousOwner");
             CurrentOwner = GetInt(row, "currentOwner");
             PreviousPlace = GetString(row, "previousPlace");

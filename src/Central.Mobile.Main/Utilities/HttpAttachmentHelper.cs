@@ -18,12 +18,13 @@ namespace Central.Mobile.Main.Utilities
         public void DownloadFile(string authCode, int tokenId, string sourceFilename, string destFilename)
         {
             var url = $"{Portal}Download.ashx?authcode={Uri.EscapeDataString(authCode)}&file={Uri.EscapeDataString(sourceFilename)}";
-            // The body whatever the status: a server's "ERROR: ..." lands in the file, where validation finds it.
+            // The body, or "ERROR: <status>" where a failed status brings no "ERROR" of its own: it lands in the file, where validation finds it.
             var bytes = Task.Run(async () =>
             {
                 using (var response = await Http.GetAsync(url).ConfigureAwait(false))
                 {
-                    return await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    var body = await response.Content.ReadAsByteArrayAsync().ConfigureAwait(false);
+                    return response.IsSuccessStatusCode || Encoding.UTF8.GetString(body).StartsWith("ERROR") ? body : Encoding.UTF8.GetBytes($"ERROR: {(int)response.StatusCode} {response.ReasonPhrase}");
                 }
             }).GetAwaiter().GetResult();
             Directory.CreateDirectory(Path.GetDirectoryName(destFilename));

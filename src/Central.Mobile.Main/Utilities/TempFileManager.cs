@@ -44,9 +44,10 @@ namespace Central.Mobile.Main
             lock (_tempFileLock)
             {
                 var tempFile = conn.Get<TempFile>(id);
-                if (tempFile != null && Services.FileHelper.FileExists(tempFile.Filename))
+                if (tempFile != null)
                 {
-                    Services.FileHelper.DeleteFile(tempFile.Filename);
+                    if (Services.FileHelper.FileExists(tempFile.Filename))
+                        Services.FileHelper.DeleteFile(tempFile.Filename);
                     conn.Delete<TempFile>(tempFile.Id);
                 }
             }

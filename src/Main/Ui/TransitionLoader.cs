@@ -17,7 +17,8 @@ namespace Central.Mobile.Main.Ui
 
 		public bool LoadTransitions(IWorkflowObject wfObj)
 		{
-			while (_transitionsReturn == null || _transitionsReturn.HasErrors())
+			var attempts = 0;
+			while ((_transitionsReturn == null || _transitionsReturn.HasErrors()) && attempts++ < 3)
 			{
 				if (!Services.CentralInstance.IsOnline())
 				{
@@ -25,7 +26,7 @@ namespace Central.Mobile.Main.Ui
 				}
 				_transitionsReturn = Services.WorkflowEngine.GetTransitions(wfObj.GetTokenId());
 			}
-			return true;
+			return !_transitionsReturn.HasErrors();
 		}
 
 		public List<WorkflowTransitionMobile> GetTransitions()

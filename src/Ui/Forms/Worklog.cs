@@ -268,7 +268,7 @@ namespace Central.Mobile.Main.Ui.Forms
       var thisStateEntryTime = DateTime.UtcNow;
       foreach (var row in sortedHistory)
         {
-        thisStateEntryTime = (DateTime) row["transitionTime"];
+        thisStateEntryTime = (DateTime?) row["transitionTime"] ?? DateTime.UtcNow;
         if (row["itemId"] != null && (long) row["itemId"] > 0)
           {
           workLogCreated = true;
@@ -297,7 +297,7 @@ namespace Central.Mobile.Main.Ui.Forms
         var currentPlace = (string) sortedHistory[0]["currentPlace"];
         if (IsTimeTrackingState(wfSettings, currentPlace))
           {
-          thisStateEntryTime = (DateTime) sortedHistory[0]["transitionTime"];
+          thisStateEntryTime = (DateTime?) sortedHistory[0]["transitionTime"] ?? thisStateEntryTime;
           }
         }
 
@@ -1509,6 +1509,7 @@ namespace Central.Mobile.Main.Ui.Forms
       saver.PutInt("mBillTo", _billTo.Ref);
       saver.PutBool("mTaxInclusive", TaxInclusive);
       saver.PutBool("mBillingChargeClient", _billingChargeClient);
+      saver.PutBool("mBillingDisplayOnBillNoCharge", _billingDisplayOnBillNoCharge);
 
       saver.PutBool("TimerStopped", _timerStopped);
 
@@ -1548,6 +1549,7 @@ namespace Central.Mobile.Main.Ui.Forms
         };
       TaxInclusive = loader.GetBool("mTaxInclusive");
       _billingChargeClient = loader.GetBool("mBillingChargeClient");
+      _billingDisplayOnBillNoCharge = loader.GetBool("mBillingDisplayOnBillNoCharge");
       _timerStopped = loader.GetBool("TimerStopped");
 
       if (loader.ContainsKey("mLoadedWorkLog"))
@@ -1667,7 +1669,7 @@ namespace Central.Mobile.Main.Ui.Forms
             if (!exists)
               {
               _attachments.Add(new Attachment() {LocalFile = filename, Status = AttachmentStatus.Local, UploadID = uploadId});
-              if (_uploadTask == null || _uploadTask.Status != TaskStatus.Running)
+              if (_uploadTask == null || _uploadTask.IsCompleted)
                 {
                 _uploadTask = Task.Run(BackgroundUploadAttachments);
                 }

@@ -86,6 +86,7 @@ namespace Central.Mobile.Main.Ui {
             foreach (int category in attachmentToDelete.Category) {
                 Attachments[category].Remove(attachmentToDelete);
             }
+            _allAttachmentsReadOnly = null;
         }
 
         public void Initialise() {
@@ -293,7 +294,7 @@ namespace Central.Mobile.Main.Ui {
 
                         Services.Log.Info("AttachmentView", $"Created auth code");
 
-                        var dest = System.IO.Path.ChangeExtension(tempFileName, (string)attachment.Row["file_name"]);
+                        var dest = System.IO.Path.ChangeExtension(tempFileName, System.IO.Path.GetFileName((string)attachment.Row["file_name"]));
                         dest = System.IO.Path.ChangeExtension(dest, "a");
                         dest = dest.Substring(0, dest.Length - 2);
                         dest += "_thumb.jpeg";
@@ -374,6 +375,7 @@ namespace Central.Mobile.Main.Ui {
 
         public void StartThumbLoader() {
             if (_thumbLoadingTask == null) {// Run if the thumb loading task has not been run before for this particular viewcontroller instance
+                _thumbLoaderRunning = true;
                 _thumbLoadingTask = Task.Run(ThumbLoader);
             }
         }
@@ -394,7 +396,8 @@ namespace Central.Mobile.Main.Ui {
 
                         string fileName = (string)attachmentToOpen.Row["file_name"];
 
-                        if (TempFileManager.GetTempFile(db, fileName) == null) {
+                        string cachedFile = TempFileManager.GetTempFile(db, fileName);
+                        if (cachedFile == null || !Services.FileHelper.FileExists(cachedFile)) {
                             // Not cached...
 
                             Services.AttachmentHelper.DownloadFile(authcode, tokenId, fileName, dest);
@@ -405,6 +408,8 @@ namespace Central.Mobile.Main.Ui {
                             }
 
                             TempFileManager.AddTempFile(db, dest, fileName);
+                        } else {
+                            dest = cachedFile;
                         }
 
                         attachmentToOpen.LocalLocation = dest;

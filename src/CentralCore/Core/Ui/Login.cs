@@ -186,7 +186,10 @@ namespace Central.Mobile.Main.Ui
 				
 				Services.Loader.SaveString(UI_LOGIN_USERNAME, user);
 				Services.Loader.SaveString(UI_LOGIN_SERVER, server);
-				Services.Loader.SaveString(UI_LOGIN_CONNECTION_TYPE, protocol);
+				if (protocol == "https")
+				{
+					Services.Loader.SaveString(UI_LOGIN_CONNECTION_TYPE, protocol);
+				}
 
 				// update the Login variables
 				Protocol = protocol;
