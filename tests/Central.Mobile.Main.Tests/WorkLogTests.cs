@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using Central.Mobile.Main.Forms;
 using Xamarin.Forms;
@@ -89,6 +90,21 @@ namespace Central.Mobile.Main.Tests
             finally
             {
                 await _server.StartAgain();
+            }
+        }
+
+        [Fact]
+        public void AStateEnteredAtNoRecordedTimeStartsTheWorkLogNow()
+        {
+            _server.Execute("UPDATE transition_log SET transitionTime = NULL WHERE id = 3");
+            try
+            {
+                OpenWorkLog();
+                Assert.Equal(DateTime.Today, Phone.Elements().OfType<DatePicker>().First().Date);
+            }
+            finally
+            {
+                _server.Execute("UPDATE transition_log SET transitionTime = '2025-01-08 09:00:00' WHERE id = 3");
             }
         }
 
