@@ -1,10 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Central.Mobile.Main.Database;
 using Central.Mobile.Main.Forms;
 using Central.Mobile.Main.Utilities;
 using Xamarin.Forms;
 using Xunit;
+using static Central.Mobile.Main.Database.DbClasses;
 
 namespace Central.Mobile.Main.Tests
 {
@@ -113,15 +119,103 @@ namespace Central.Mobile.Main.Tests
             _server.Execute("UPDATE desktop_link SET name = 'Company News' WHERE id = 1; UPDATE table_modified_status SET last_modified = '2030-01-01 00:00:00' WHERE table_name = 'desktop_link'");
             try
             {
+                var version = Services.Loader.GetString("", "app_version");
                 Assert.True(Services.Database.DatabaseRequiresUpdate());
                 var sync = Services.Database.PerformDatabaseSyncAsync("", false);
                 Assert.True(Phone.WaitFor(() => sync.IsCompleted));
                 Assert.Null(sync.Result.GetFirstError());
                 Assert.Equal("Company News", WebUtils.GetMobileNewsUrl().Name);
+                Assert.Equal(version, Services.Loader.GetString("", "app_version"));
             }
             finally
             {
                 _server.Execute("UPDATE desktop_link SET name = 'Latest News' WHERE id = 1");
+            }
+        }
+
+        [Fact]
+        public void ASyncTheServerAnswersWithErrorsAsksAgainOnlyAfterAWhile()
+        {
+            Phone.Start();
+            Phone.LogIn(_server.Address, "demo", "demo");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            var errors = new StringWriter();
+            var console = Console.Error;
+            Console.SetError(TextWriter.Synchronized(errors));
+            try
+            {
+                _server.Execute("UPDATE table_modified_status SET last_modified = datetime(last_modified, '+1 day') WHERE table_name = 'form_report'; "
+                    + "ALTER TABLE global_property RENAME TO global_property_off; ALTER TABLE form_report RENAME TO form_report_off");
+                var sync = Services.Database.PerformDatabaseSyncAsync("", false);
+                Thread.Sleep(2000);
+                var askedForProperties = Regex.Matches(errors.ToString(), "GetGlobalPropertiesIfModified:").Count;
+                _server.Execute("ALTER TABLE global_property_off RENAME TO global_property");
+                Phone.WaitFor(() => errors.ToString().Contains("GetTableData:"));
+                Thread.Sleep(2000);
+                var askedForTables = Regex.Matches(errors.ToString(), "GetTableData:").Count;
+                _server.Execute("ALTER TABLE form_report_off RENAME TO form_report");
+
+                Assert.True(Phone.WaitFor(() => sync.IsCompleted));
+                Assert.Null(sync.Result.GetFirstError());
+                Assert.Equal(1, askedForProperties);
+                Assert.Equal(1, askedForTables);
+            }
+            finally
+            {
+                Console.SetError(console);
+            }
+        }
+
+        [Fact]
+        public void ATimedSyncThatFailsIsReported_NotThrownIntoTheApp()
+        {
+            _server.Execute("DELETE FROM global_property WHERE name = 'config.lastModifiedTicks'");
+            try
+            {
+                Phone.Start();
+                Phone.LogIn(_server.Address, "demo", "demo");
+                Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            }
+            finally
+            {
+                _server.Execute("INSERT INTO global_property VALUES ('config.lastModifiedTicks', '638712864000000000')");
+            }
+            _server.Execute("UPDATE table_modified_status SET last_modified = datetime(last_modified, '+1 day') WHERE table_name = 'form_report'");
+            var errors = new StringWriter();
+            var console = Console.Error;
+            Console.SetError(TextWriter.Synchronized(errors));
+            try
+            {
+                typeof(LocalDb).GetMethod("_syncCheckTimer_Elapsed", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(Services.Database, new object[] { null, null });
+                Assert.True(Phone.WaitFor(() => errors.ToString().Contains("[error] System.Collections.Generic.KeyNotFoundException")));
+            }
+            finally
+            {
+                Console.SetError(console);
+            }
+        }
+
+        [Fact]
+        public void ALogInWhoseSyncFailed_SyncsEveryTableWhenTriedAgain()
+        {
+            Phone.Start();
+            _server.Execute("INSERT INTO central_images VALUES (2, NULL, 'empty.png', 'Empty')");
+            try
+            {
+                Phone.LogIn(_server.Address, "demo", "demo");
+                Assert.True(Phone.WaitFor(() => Phone.Find<View>("ErrorBox").IsVisible && Phone.Find<VisualElement>("PasswordEntry").IsEnabled));
+                Assert.Equal("Does not support Torretor Mobile", Phone.Find<Label>("ErrorTitleLabel").Text);
+            }
+            finally
+            {
+                _server.Execute("DELETE FROM central_images WHERE id = 2");
+            }
+
+            Phone.LogIn(_server.Address, "demo", "demo");
+            Assert.True(Phone.WaitFor(() => Host.TopPage is Dashboard));
+            using (var connection = Services.Database.GetConnection())
+            {
+                Assert.Equal(1, connection.Table<FormReport>().Count());
             }
         }
 

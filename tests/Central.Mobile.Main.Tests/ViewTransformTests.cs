@@ -59,6 +59,14 @@ namespace Central.Mobile.Main.Tests
             Assert.Equal(expected, ViewTransformUtil.GetTransform("datestring").ConvertTo(utc, null));
         }
 
+        [Theory]
+        [InlineData("2024-09-29 02:30", "2024-09-28 14:30")]  // clocks go forward at 2:00, so 2:30 is read as 3:30 NZDT
+        [InlineData("2024-04-07 02:30", "2024-04-06 13:30")]  // clocks go back at 3:00, so 2:30 comes twice: the first (NZDT) is taken
+        public void ConvertLocalToUTC_ReadsATimeAtAClockChange(string local, string utc)
+        {
+            Assert.Equal(DateTime.Parse(utc, CultureInfo.InvariantCulture), DateHelpers.ConvertLocalToUTC(DateTime.Parse(local, CultureInfo.InvariantCulture)));
+        }
+
         [Fact]
         public void DateString_OtherDay_IsShortDateOfUserDay()
         {

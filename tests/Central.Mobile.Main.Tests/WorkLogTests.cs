@@ -1,5 +1,7 @@
 using System.Linq;
 using Central.Mobile.Main.Forms;
+using Central.Mobile.Main.Ui.Persistance;
+using Central.Mobile.Main.Webservices.Data;
 using Xamarin.Forms;
 using Xunit;
 
@@ -105,6 +107,22 @@ namespace Central.Mobile.Main.Tests
             Assert.True(Phone.WaitFor(() => Host.TopPage is TokenDetail));
             Assert.Equal("Checked pressure gauges", LastLog());
             Assert.Equal(401L, _server.Scalar("SELECT asset_token_id FROM task_work_log WHERE token_id = 102 ORDER BY rowid DESC LIMIT 1"));
+            using (var connection = Services.Database.GetConnection())
+            {
+                new DatabaseSaver(connection).PutStringArray("noCategories", new string[0]);
+                Assert.Empty(new DatabaseLoader(connection).GetStringArray("noCategories"));
+            }
+        }
+
+        [Fact]
+        public void AColumnThatARowHasNoValueForReadsAsTheDefault()
+        {
+            var data = new DataSetMobile();
+            data.AddEmptyTable("task_work_log", new DataColumnMobile("id", typeof(long)), new DataColumnMobile("log_plain", typeof(string)));
+            var row = new DataRowMobile(data["task_work_log"]) { Cells = { 5L } };
+
+            Assert.Equal(5L, row["id"]);
+            Assert.Equal("none", row.GetValue("log_plain", "none"));
         }
     }
 }

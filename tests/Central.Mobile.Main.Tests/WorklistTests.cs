@@ -94,6 +94,24 @@ namespace Central.Mobile.Main.Tests
         }
     
         [Fact]
+        public void AWorklistOfSomeStatesListsTheTasksInThem_OrThoseNotInThem()
+        {
+            LogIn();
+            var states = new[] { "Assigned", "Closed" };
+            var inStates = new WorklistWorkflowObjectGroupSource("Tasks", false, 200, false, WorklistWorkflowObjectGroupSource.UnfilteredReturnType.Full, "", states, null);
+            var notInStates = new WorklistWorkflowObjectGroupSource("Tasks", false, 200, false, WorklistWorkflowObjectGroupSource.UnfilteredReturnType.Full, "", null, states);
+
+            var listed = inStates.GetList(null).Objects.Select(o => o.GetTokenId()).ToList();
+            Assert.Contains(103, listed);
+            Assert.Contains(104, listed);
+            Assert.DoesNotContain(102, listed);
+            listed = notInStates.GetList(null).Objects.Select(o => o.GetTokenId()).ToList();
+            Assert.Contains(102, listed);
+            Assert.DoesNotContain(103, listed);
+            Assert.DoesNotContain(104, listed);
+        }
+
+        [Fact]
         public async Task ATokenOpenedWhileTheServerIsDownShowsTheOfflineNotice_UntilTheServerIsBack()
         {
             LogIn();

@@ -101,7 +101,14 @@ namespace Central.Mobile.Main.Database
             }
             if (dbrequiresupdate == true)
             {
-                await PerformDatabaseSyncAsync(string.Empty, false);
+                try
+                {
+                    await PerformDatabaseSyncAsync(string.Empty, false);
+                }
+                catch (Exception exception)
+                {
+                    Services.Analytics.PostError(exception, "LocalDb", null);
+                }
             }
         }
 
@@ -287,7 +294,8 @@ namespace Central.Mobile.Main.Database
 
                 try //try to save the new version, same as above, do seperately
                 {
-                    Services.Loader.SaveString("app_version", currentVersion);
+                    if (currentVersion != string.Empty)
+                        Services.Loader.SaveString("app_version", currentVersion);
 
                 }
                 catch (Exception) { }
@@ -323,6 +331,8 @@ namespace Central.Mobile.Main.Database
                     ReturnValue<IDataSetMobile> getGlobalPropsResult = null;
                     while (getGlobalPropsResult == null || getGlobalPropsResult.HasErrors())
                     {
+                        if (getGlobalPropsResult != null)
+                            Task.Delay(3000).Wait();
                         getGlobalPropsResult = Services.WorkflowEngine.GetGlobalPropertiesIfModified(lastModified);
                     }
 
@@ -333,6 +343,8 @@ namespace Central.Mobile.Main.Database
                     ReturnValue<IDataSetMobile> getGlobalPropsResult = null;
                     while (getGlobalPropsResult == null || getGlobalPropsResult.HasErrors())
                     {
+                        if (getGlobalPropsResult != null)
+                            Task.Delay(3000).Wait();
                         getGlobalPropsResult = Services.WorkflowEngine.GetGlobalProperties();
                     }
 
@@ -356,6 +368,8 @@ namespace Central.Mobile.Main.Database
                 ReturnValue<IDataSetMobile> tableModifiedResult = null;
                 while (tableModifiedResult == null || tableModifiedResult.HasErrors())
                 {
+                    if (tableModifiedResult != null)
+                        Task.Delay(3000).Wait();
                     tableModifiedResult = Services.DataAccess.GetTableData(new[] { SERVER_UPDATE_TABLE });
                 }
 
@@ -442,6 +456,8 @@ namespace Central.Mobile.Main.Database
                 ReturnValue<IDataSetMobile> dataResult = null;
                 while (dataResult == null || dataResult.HasErrors())
                 {
+                    if (dataResult != null)
+                        Task.Delay(3000).Wait();
                     dataResult = Services.DataAccess.GetTableData(tablesToModifiedCheck.ToArray());
                 }
 
@@ -459,6 +475,7 @@ namespace Central.Mobile.Main.Database
                 catch (Exception e)
                 {
                     connection.Rollback();
+                    tablesToSync.ForEach(t => connection.Delete<TableModifiedStatus>(Services.CentralInstance.ServerAddress + ";" + t.MobileName));
                     Services.Log.Error("LocalDb", e.ToString());
                     result.AddError(new UiErrorValue(0, "Does not support Torretor Mobile",
                                                      "The Torretor Central server does not appear to support this version of Torretor Mobile."));

@@ -163,7 +163,7 @@ namespace Central.Mobile.Main.Model
             ViewDescriptor.BindingType valueType,
             bool transform)
         {
-            var fieldName = descriptor.GetBinding(ViewDescriptor.BindingType.Text).Element;
+            var fieldName = descriptor.GetBinding(valueType).Element;
             var value = _workLogRow[fieldName];
             if (transform && value != null)
             {

@@ -34,14 +34,15 @@ namespace Central.Mobile.Main
             {
                 if (Instance._categorisationItems == null)
                 {
-                    Instance._categorisationItems = new List<CategorisationItem>();
+                    var categorisationItems = new List<CategorisationItem>();
                     using (var conn = Database.GetConnection())
                     {
                         foreach (var item in conn.Table<CategorisationItem>())
                         {
-                            Instance._categorisationItems.Add(item);
+                            categorisationItems.Add(item);
                         }
                     }
+                    Instance._categorisationItems = categorisationItems;
                 }
                 return Instance._categorisationItems;
             }
@@ -53,14 +54,15 @@ namespace Central.Mobile.Main
             {
                 if (Instance._categorisationTypes == null)
                 {
-                    Instance._categorisationTypes = new List<CategorisationType>();
+                    var categorisationTypes = new List<CategorisationType>();
                     using (var conn = Database.GetConnection())
                     {
                         foreach (var item in conn.Table<CategorisationType>())
                         {
-                            Instance._categorisationTypes.Add(item);
+                            categorisationTypes.Add(item);
                         }
                     }
+                    Instance._categorisationTypes = categorisationTypes;
                 }
                 return Instance._categorisationTypes;
             }
@@ -72,14 +74,15 @@ namespace Central.Mobile.Main
             {
                 if (Instance._billingCategories == null)
                 {
-                    Instance._billingCategories = new List<BillingCategories>();
+                    var billingCategories = new List<BillingCategories>();
                     using (var conn = Database.GetConnection())
                     {
                         foreach (var item in conn.Table<BillingCategories>())
                         {
-                            Instance._billingCategories.Add(item);
+                            billingCategories.Add(item);
                         }
                     }
+                    Instance._billingCategories = billingCategories;
                 }
                 return Instance._billingCategories;
             }
@@ -91,14 +94,15 @@ namespace Central.Mobile.Main
             {
                 if (Instance._costCentreCodes == null)
                 {
-                    Instance._costCentreCodes = new List<CostCentreCode>();
+                    var costCentreCodes = new List<CostCentreCode>();
                     using (var conn = Database.GetConnection())
                     {
                         foreach (var code in conn.Table<CostCentreCode>())
                         {
-                            Instance._costCentreCodes.Add(code);
+                            costCentreCodes.Add(code);
                         }
                     }
+                    Instance._costCentreCodes = costCentreCodes;
                 }
                 return Instance._costCentreCodes;
             }

@@ -82,7 +82,7 @@ namespace Central.Mobile.Main
 
         private object GetValue(ViewDescriptor descriptor, ViewDescriptor.BindingType valueType, bool transform)
         {
-            var binding = descriptor.GetBinding(ViewDescriptor.BindingType.Text);
+            var binding = descriptor.GetBinding(valueType);
             var columnName = binding.Element;
             Services.Log.Debug("WorkLog", "Work log column: " + columnName);
 

@@ -111,7 +111,7 @@ namespace Central.Mobile.Main.Ui.Persistance
             _connection.InsertOrReplace(new SavedState
             {
                 Id = Prefix + name,
-                Value = string.Join("|||", value)
+                Value = value.Length == 0 ? null : string.Join("|||", value)
             });
         }
 

@@ -78,7 +78,7 @@ namespace Central.Mobile.Main
                 {
                     if (passIndex != 0)
                     {
-                        _allowedStates += ",";
+                        _allowedStates += ",'";
                     }
                     _allowedStates += allowedStates[passIndex] + "'";
                 }
@@ -95,7 +95,7 @@ namespace Central.Mobile.Main
                 {
                     if (passIndex != 0)
                     {
-                        _disallowedStates += ",";
+                        _disallowedStates += ",'";
                     }
                     _disallowedStates += disallowedStates[passIndex] + "'";
                 }
@@ -395,7 +395,7 @@ namespace Central.Mobile.Main
         public string GetTitle()
         {
             RelatedQuery relQuery = Services.Util.GetRelatedSearch(Workflow, RelatedSearchId);
-            return "Related: " + relQuery.Name;
+            return "Related: " + relQuery?.Name;
         }
 
         private WorkflowObjectGroup LoadRelatedTokens()

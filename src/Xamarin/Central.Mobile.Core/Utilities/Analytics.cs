@@ -121,7 +121,7 @@ namespace Central.Mobile.Main.Utilities
             string body = "Client: " + clientId + "\n\n";
             string deviceInfo = DeviceIDString();
             if (deviceInfo != null)
-                body += "Device ID: " + deviceInfo + ")\n\n";
+                body += "Device ID: " + deviceInfo + "\n\n";
             if (report != null)
             {
                 body += "Device Details:" +

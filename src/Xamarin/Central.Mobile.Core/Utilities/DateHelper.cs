@@ -48,7 +48,7 @@ namespace Central.Mobile.Main.Utilities
                 _timeZone = GetTimeZone();
 
             var time = LocalDateTime.FromDateTime(dateTime);
-            return _timeZone.AtStrictly(time).ToInstant().ToDateTimeUtc();
+            return _timeZone.AtLeniently(time).ToInstant().ToDateTimeUtc();
         }
 
         public static Duration GetDuration(int durationInMins)

@@ -24,7 +24,7 @@ namespace Central.Mobile.Main.Webservices.Data
                     return null;
                 for (int a = 0; a < _parentTable.Columns.Count; a += 1)
                     if (String.Equals(_parentTable.Columns[a].ColumnName, name, StringComparison.CurrentCultureIgnoreCase))
-                        return Cells[a];
+                        return a < Cells.Count ? Cells[a] : null;
                 return null;
             }
             set
