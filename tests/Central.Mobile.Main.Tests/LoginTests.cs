@@ -150,6 +150,7 @@ namespace Central.Mobile.Main.Tests
                 _server.Execute("UPDATE table_modified_status SET last_modified = datetime(last_modified, '+1 day') WHERE table_name = 'form_report'; "
                     + "ALTER TABLE global_property RENAME TO global_property_off; ALTER TABLE form_report RENAME TO form_report_off");
                 var sync = Services.Database.PerformDatabaseSyncAsync("", false);
+                Phone.WaitFor(() => errors.ToString().Contains("GetGlobalPropertiesIfModified:"));
                 Thread.Sleep(2000);
                 var askedForProperties = Regex.Matches(errors.ToString(), "GetGlobalPropertiesIfModified:").Count;
                 _server.Execute("ALTER TABLE global_property_off RENAME TO global_property");
