@@ -243,7 +243,7 @@ namespace Central.Mobile.Main.Forms
 			UiReturn<UserMobile> result = await loginService.PerformLoginAsync(protocol, server, username, password);
 			Services.Log.Info("Login", "Finished setup. Done login...");
 
-			if (result == null || (!result.Success && (result.Errors.Count > 0 && result.Errors[0].ErrorCode == 3)))
+			if (result == null || (!result.Success && (result.Errors.Count > 0 && result.Errors[0].ErrorCode == (int)Ui.Login.LoginErrorCode.AuthException)))
 			{
 				switch (protocol)
 				{

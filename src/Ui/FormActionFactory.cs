@@ -14,9 +14,9 @@ namespace Central.Mobile.Main.Ui
 		public abstract AddBillingAction CreateAddBillingAction();
 		public abstract SetBillingViewAction CreateSetBillingViewAction();
 
-		public FormAction GetFromId(int formId)
+		public FormAction GetFromId(int actionId)
 		{
-			switch(formId)
+			switch(actionId)
 			{
 				case ACTION_ID_TAKE_PHOTO:
 					return CreateTakePhotoAction();

@@ -50,16 +50,16 @@ namespace Central.Mobile.Main.Ui
 					}
 				}
 				if (savedGroup == null){
-					var tempRows = new WorkflowObjectGroup(objects.Workflow);
-					object untransformed = obj.GetDataSource().GetUntransformedValue(viewMajorVd, ViewDescriptor.BindingType.Text);;
-					tempRows.OrderOption = grouping;
-					tempRows.UntransformedSortObject = untransformed;
-					tempRows.DisplayObject = obj.GetDataSource().GetValue(viewDisplayVd, ViewDescriptor.BindingType.Text);
-					tempRows.SortObject = groupBy;
-					tempRows.OrderObject = obj.GetDataSource().GetValue(viewSortVd, ViewDescriptor.BindingType.Text);
+					var newGroup = new WorkflowObjectGroup(objects.Workflow);
+					object untransformed = obj.GetDataSource().GetUntransformedValue(viewMajorVd, ViewDescriptor.BindingType.Text);
+					newGroup.OrderOption = grouping;
+					newGroup.UntransformedSortObject = untransformed;
+					newGroup.DisplayObject = obj.GetDataSource().GetValue(viewDisplayVd, ViewDescriptor.BindingType.Text);
+					newGroup.SortObject = groupBy;
+					newGroup.OrderObject = obj.GetDataSource().GetValue(viewSortVd, ViewDescriptor.BindingType.Text);
 
-					groupedObjects.Add(tempRows);
-					savedGroup = tempRows;
+					groupedObjects.Add(newGroup);
+					savedGroup = newGroup;
 				}
 				savedGroup.Add(obj);
 			}
@@ -74,30 +74,30 @@ namespace Central.Mobile.Main.Ui
 			}
 
 			var blankGroup = new List<WorkflowObjectGroup>();
-			foreach (var WorkflowObjectGroup in groupedObjects){
-				if (WorkflowObjectGroup.SortObject == null){
-					blankGroup.Add(WorkflowObjectGroup);
+			foreach (var group in groupedObjects){
+				if (group.SortObject == null){
+					blankGroup.Add(group);
 				}
-				if (string.IsNullOrEmpty(WorkflowObjectGroup.OrderOption.Column) && WorkflowObjectGroup.Workflow == "Tasks"){
+				if (string.IsNullOrEmpty(group.OrderOption.Column) && group.Workflow == "Tasks"){
 					var viewPerfDateVd = new ViewDescriptor("grouping");
 					viewPerfDateVd.AddBinding(ViewDescriptor.BindingType.Text, new ViewDescriptor.Binding{
 						Element = "perform_date", 
-						ViewTransform = WorkflowObjectGroup.OrderOption.ViewTransformMinor
+						ViewTransform = group.OrderOption.ViewTransformMinor
 					});
-					if (WorkflowObjectGroup.OrderOption.Desc > 0)
-						WorkflowObjectGroup.OrderByDescending(o => o.GetDataSource().GetValue(viewPerfDateVd, ViewDescriptor.BindingType.Text));
+					if (group.OrderOption.Desc > 0)
+						group.OrderByDescending(o => o.GetDataSource().GetValue(viewPerfDateVd, ViewDescriptor.BindingType.Text));
 					else
-						WorkflowObjectGroup.OrderBy(o => o.GetDataSource().GetValue(viewPerfDateVd, ViewDescriptor.BindingType.Text));
+						group.OrderBy(o => o.GetDataSource().GetValue(viewPerfDateVd, ViewDescriptor.BindingType.Text));
 				}else
 				{
-					WorkflowObjectGroup.OrderBy(o => o.GetRef());
-					WorkflowObjectGroup.OrderBy(o => o.GetDataSource().GetValue(viewMinorVd, ViewDescriptor.BindingType.Text));
+					group.OrderBy(o => o.GetRef());
+					group.OrderBy(o => o.GetDataSource().GetValue(viewMinorVd, ViewDescriptor.BindingType.Text));
 				}
 			}
 			
 			groupedObjects.RemoveAll(x => x.SortObject == null);
-			foreach (var WorkflowObjectGroup in blankGroup){
-				groupedObjects.Add(WorkflowObjectGroup);
+			foreach (var group in blankGroup){
+				groupedObjects.Add(group);
 			}
 			
 			return groupedObjects;

@@ -133,12 +133,12 @@ namespace Central.Mobile.Main.Forms
             _loadingNews = true;
             var news = WebUtils.GetMobileNewsUrl();
             _newsTitle = news.Name;
-            var u = new UrlWebViewSource
+            var source = new UrlWebViewSource
             {
                 Url = news.Url
             };
-            Services.Log.Debug("Dashboard", $"Loading news page URL: {u.Url}");
-            WebView.Source = u;
+            Services.Log.Debug("Dashboard", $"Loading news page URL: {source.Url}");
+            WebView.Source = source;
         }
 
         private List<string> SearchableWorkflows()

@@ -230,11 +230,11 @@ namespace Central.Mobile.Main.Forms
 
         public async Task<Stream> GetSignatureImage()
         {
-            float contrainedWidthScale = 1;
+            float constrainedWidthScale = 1;
 
             if (SignaturePad.Width > MaxSignatureWidth)
             {
-                contrainedWidthScale = MaxSignatureWidth / (float)SignaturePad.Width;
+                constrainedWidthScale = MaxSignatureWidth / (float)SignaturePad.Width;
             }
 
             var imageConstructionSettings = new ImageConstructionSettings
@@ -242,7 +242,7 @@ namespace Central.Mobile.Main.Forms
                 BackgroundColor = Color.White,
                 StrokeColor = Color.Black,
                 ShouldCrop = false,
-                DesiredSizeOrScale = new SizeOrScale(contrainedWidthScale, SizeOrScaleType.Scale)
+                DesiredSizeOrScale = new SizeOrScale(constrainedWidthScale, SizeOrScaleType.Scale)
             };
 
             return await SignaturePad.GetImageStreamAsync(SignatureImageFormat.Png, imageConstructionSettings);

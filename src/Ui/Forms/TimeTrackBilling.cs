@@ -57,25 +57,25 @@ namespace Central.Mobile.Main.Ui.Forms
             var addButtonBehaviour = Context.GetBehaviour<AddTimeBillingButtonViewElementBehaviour>("Add");
 
             var props = new List<IWorkflowProperty>();
-            var name = Services.WorkflowEngine.GetNewWorkflowProperty();
-            name.Name = "billingCategory";
-            name.Value = addButtonBehaviour.AddClicked ? billingCategoryBehaviour.SelectedCategory.Name : string.Empty;
-            props.Add(name);
+            var prop = Services.WorkflowEngine.GetNewWorkflowProperty();
+            prop.Name = "billingCategory";
+            prop.Value = addButtonBehaviour.AddClicked ? billingCategoryBehaviour.SelectedCategory.Name : string.Empty;
+            props.Add(prop);
 
-            name = Services.WorkflowEngine.GetNewWorkflowProperty();
-            name.Name = "settingsId";
-            name.Value = billingCategoryBehaviour.TimeTrackSettingsId.ToString();
-            props.Add(name);
+            prop = Services.WorkflowEngine.GetNewWorkflowProperty();
+            prop.Name = "settingsId";
+            prop.Value = billingCategoryBehaviour.TimeTrackSettingsId.ToString();
+            props.Add(prop);
 
-            name = Services.WorkflowEngine.GetNewWorkflowProperty();
-            name.Name = "costCenterCodeId";
-            name.Value = costCentreCodeBehaviour.SelectedCostCentreCode <= 0 ? "0" : costCentreCodeBehaviour.SelectedCostCentreCode.ToString();
-            props.Add(name);
+            prop = Services.WorkflowEngine.GetNewWorkflowProperty();
+            prop.Name = "costCenterCodeId";
+            prop.Value = costCentreCodeBehaviour.SelectedCostCentreCode <= 0 ? "0" : costCentreCodeBehaviour.SelectedCostCentreCode.ToString();
+            props.Add(prop);
 
-            name = Services.WorkflowEngine.GetNewWorkflowProperty();
-            name.Name = "billingCategoryId";
-            name.Value = addButtonBehaviour.AddClicked ? billingCategoryBehaviour.SelectedCategory.Id.ToString() : "0";
-            props.Add(name);
+            prop = Services.WorkflowEngine.GetNewWorkflowProperty();
+            prop.Name = "billingCategoryId";
+            prop.Value = addButtonBehaviour.AddClicked ? billingCategoryBehaviour.SelectedCategory.Id.ToString() : "0";
+            props.Add(prop);
 
             var location = await Services.Location.GetCurrentPositionInfo();
             if (!location.LocationAvailable && Services.Location.LocationAccessEnforced)

@@ -317,15 +317,15 @@ namespace Central.Mobile.Main.Ui.Forms
         behaviour.IsEditable = !_workLogLocked;
         }
 
-      var actionRequired = behaviour as CategoryPickerViewElementBehaviour;
-      if (actionRequired != null)
+      var categoryPicker = behaviour as CategoryPickerViewElementBehaviour;
+      if (categoryPicker != null)
         {
         if (behaviour.Descriptor.FormId == "root_cause" || behaviour.Descriptor?.Name == "Root Cause")
           {
           if (!behaviour.FormInitialised)
             {
             var rootCauseCategoryId = (int?) _wfObj?.GetCachedContentData()?["task"]?.Rows[0]?["rootcause_category_id"];
-            actionRequired.SelectCategory(rootCauseCategoryId ?? 0);
+            categoryPicker.SelectCategory(rootCauseCategoryId ?? 0);
             }
           }
         if (behaviour.Descriptor.FormId == "action_required")
@@ -333,13 +333,13 @@ namespace Central.Mobile.Main.Ui.Forms
           if (!behaviour.FormInitialised)
             {
             var actionRequiredCategoryId = (int?) _wfObj?.GetCachedContentData()?["task"]?.Rows[0]?["action_required_category_id"];
-            actionRequired.SelectCategory(actionRequiredCategoryId ?? 0);
+            categoryPicker.SelectCategory(actionRequiredCategoryId ?? 0);
             }
-          _actionRequiredVEB = actionRequired;
+          _actionRequiredVEB = categoryPicker;
           }
         else if (behaviour.Descriptor.FormId == "outcome" && EditingExisting && !behaviour.FormInitialised)
           {
-          actionRequired.SelectCategory(_loadedWorkLog.OutcomeId);
+          categoryPicker.SelectCategory(_loadedWorkLog.OutcomeId);
           }
         }
 
@@ -633,7 +633,7 @@ namespace Central.Mobile.Main.Ui.Forms
     Billing CreateTimeTrackBillingItem(StatePeriod period, StateBillingInfo billingInfo)
       {
       var contentData = _wfObj.GetCachedContentData();
-      var billingItem = new Billing(Convert.ToInt32(_wfObj.GetRef()), _wfObj.GetWorkflow())
+      var billingItem = new Billing(_wfObj.GetRef(), _wfObj.GetWorkflow())
         {
         ChargeClient = !contentData["task"].Rows[0]["invoice_type"].Equals("Quoted") && billingInfo.ChargeClient,
         DisplayOnBill = !contentData["task"].Rows[0]["invoice_type"].Equals("Quoted") && (billingInfo.ChargeClient || _billingDisplayOnBillNoCharge),
@@ -995,7 +995,7 @@ namespace Central.Mobile.Main.Ui.Forms
         WorkerRef = (int) contentData["task"].Rows[0]["assigned_user_ref"],
         Duration = 0,
         StartTime = DateTime.UtcNow, //reset start time to now
-        Ref = Convert.ToInt32(_wfObj.GetRef()),
+        Ref = _wfObj.GetRef(),
         WorkflowId = _wfObj.GetWorkflow(),
         Id = _workLogId,
         IsPrivate = Convert.ToBoolean(Services.GlobalConfig[$"{_wfObj.GetWorkflow()}.mobile.checkWorklogPrivate"]),
@@ -1370,10 +1370,10 @@ namespace Central.Mobile.Main.Ui.Forms
               settingsId.Value = billingCategorySelector.TimeTrackSettingsId.ToString();
               inputs.Add(settingsId);
 
-              var csProp = Services.WorkflowEngine.GetNewWorkflowProperty();
-              csProp.Name = "billed";
-              csProp.Value = "true";
-              inputs.Add(csProp);
+              var billedProp = Services.WorkflowEngine.GetNewWorkflowProperty();
+              billedProp.Name = "billed";
+              billedProp.Value = "true";
+              inputs.Add(billedProp);
 
               var ccProp = Services.WorkflowEngine.GetNewWorkflowProperty();
               var costCentreCode = Context.GetBehaviourFromId<CostCentreCodeViewElementBehaviour>("cost_centre_code");
@@ -1848,8 +1848,7 @@ namespace Central.Mobile.Main.Ui.Forms
       var display = Services.ModalLoadingDisplayFactory.GetCurrent();
       display.SetText("Saving Asset Inspections...");
       var transitions = Checklists.AssetInspectionSaveTransitions(workLogId);
-      var res = Services.WorkflowEngine.DoManyTransitions(transitions.ToArray()).GetValue();
-      return res;
+      return Services.WorkflowEngine.DoManyTransitions(transitions.ToArray()).GetValue();
       }
 
     public bool LockWhenSigned()
@@ -2028,27 +2027,27 @@ namespace Central.Mobile.Main.Ui.Forms
           {
           if (LockWhenSigned() && !EditingExisting)
             {
-            var sigWatcher = string.IsNullOrEmpty(signature.Signature);
-            _workLogLocked = !sigWatcher;
-            EnableViewElement(StartTimeVEB, sigWatcher);
-            EnableViewElement(EndTimeVEB, sigWatcher);
-            EnableViewElement(DurationVEB, sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("root_cause"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("outcome"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("action_required"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("action_required_comment"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("category"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("cost_centre_code"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("log", "worklog_2"), sigWatcher);
-            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("related_asset"), sigWatcher);
+            var notSigned = string.IsNullOrEmpty(signature.Signature);
+            _workLogLocked = !notSigned;
+            EnableViewElement(StartTimeVEB, notSigned);
+            EnableViewElement(EndTimeVEB, notSigned);
+            EnableViewElement(DurationVEB, notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("root_cause"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("outcome"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("action_required"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("action_required_comment"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("category"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("cost_centre_code"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("log", "worklog_2"), notSigned);
+            EnableViewElement(Context.GetBehaviourFromId<ViewElementBehaviour>("related_asset"), notSigned);
             foreach (var elem in Context.GetBehaviours<ISurveyQuestionHandler>())
               {
               if (elem.Question != null)
                 {
-                var behave = elem as ViewElementBehaviour;
-                if (behave != null && behave.FormInitialised)
+                var questionBehaviour = elem as ViewElementBehaviour;
+                if (questionBehaviour != null && questionBehaviour.FormInitialised)
                   {
-                  behave.IsEditable = sigWatcher;
+                  questionBehaviour.IsEditable = notSigned;
                   }
                 }
               }

@@ -147,17 +147,13 @@ namespace Central.Mobile.Main.Ui {
                                             Services.Log.Info("AttachmentViewController", $"Adding category: {name}");
                                             _categoryNames.Add(item, name);
                                         }
-                                    } else {
-                                        string name = _categoryNames[item];
                                     }
                                 }
                             }
 
                             var listOfRows = new List<DataRowMobile>();
                             foreach (DataRowMobile attachmentAccessRight in attachments["attachment_access_right"].Rows) {
-                                int attachmentId = (int)attachmentAccessRight["attachment_id"];
-                                int attachmentId2 = (int)attachment["id"];
-                                if (attachmentId == attachmentId2) {
+                                if ((int)attachmentAccessRight["attachment_id"] == (int)attachment["id"]) {
                                     listOfRows.Add(attachmentAccessRight);
                                 }
                             }

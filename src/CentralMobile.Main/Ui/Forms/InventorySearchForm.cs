@@ -124,19 +124,19 @@ namespace Central.Mobile.Main.Ui.Forms
         public SearchFields GetSearchFields()
         {
             SearchFields sf = new SearchFields();
-            var nameBehaviour = Context.GetBehaviourFromId<TextInputViewElementBehaviour>("name") as TextInputViewElementBehaviour;
+            var nameBehaviour = Context.GetBehaviourFromId<TextInputViewElementBehaviour>("name");
             if (nameBehaviour != null)
             {
                 sf.Name = nameBehaviour.Text == null ? string.Empty : nameBehaviour.Text;
             }
 
-            var typeBehaviour = Context.GetBehaviourFromId<CategoryPickerViewElementBehaviour>("type") as CategoryPickerViewElementBehaviour;
+            var typeBehaviour = Context.GetBehaviourFromId<CategoryPickerViewElementBehaviour>("type");
             if (typeBehaviour != null && typeBehaviour.HasSelectedCategory())
             {
                 sf.TypeId = typeBehaviour.SelectedCategories[0].Id;
             }
 
-            var idBehaviour = Context.GetBehaviourFromId<InventoryItemIdViewElementBehaviour>("id") as InventoryItemIdViewElementBehaviour;
+            var idBehaviour = Context.GetBehaviourFromId<InventoryItemIdViewElementBehaviour>("id");
             if (idBehaviour != null)
             {
                 if (idBehaviour.IdValue.Trim() != string.Empty)
@@ -177,16 +177,16 @@ namespace Central.Mobile.Main.Ui.Forms
                 }
             }
 
-            var locaitonBehaviour = Context.GetBehaviourFromId<InventoryLocationViewElementBehaviour>("location") as InventoryLocationViewElementBehaviour;
-            if (locaitonBehaviour != null)
+            var locationBehaviour = Context.GetBehaviourFromId<InventoryLocationViewElementBehaviour>("location");
+            if (locationBehaviour != null)
             {
-                if (locaitonBehaviour.SelectedLocationId != 0)
+                if (locationBehaviour.SelectedLocationId != 0)
                 {
-                    sf.LocationId = locaitonBehaviour.SelectedLocationId;
+                    sf.LocationId = locationBehaviour.SelectedLocationId;
                 }
             }
 
-            var supplierBehaviour = Context.GetBehaviourFromId<WorkflowObjectPickerViewElementBehaviour>("supplier") as WorkflowObjectPickerViewElementBehaviour;
+            var supplierBehaviour = Context.GetBehaviourFromId<WorkflowObjectPickerViewElementBehaviour>("supplier");
             if (supplierBehaviour != null)
             {
                 if (supplierBehaviour.SelectedWorkflowObject != null)
@@ -195,13 +195,13 @@ namespace Central.Mobile.Main.Ui.Forms
                 }
             }
 
-            var inUseBehaviour = Context.GetBehaviourFromId<CheckboxViewElementBehaviour>("in_use") as CheckboxViewElementBehaviour;
+            var inUseBehaviour = Context.GetBehaviourFromId<CheckboxViewElementBehaviour>("in_use");
             if (inUseBehaviour != null)
             {
                 sf.InUse = inUseBehaviour.Checked;
             }
 
-            var inStockBehaviour = Context.GetBehaviourFromId<CheckboxViewElementBehaviour>("in_stock") as CheckboxViewElementBehaviour;
+            var inStockBehaviour = Context.GetBehaviourFromId<CheckboxViewElementBehaviour>("in_stock");
             if (inStockBehaviour != null)
             {
                 sf.InStock = inStockBehaviour.Checked;

@@ -21,7 +21,7 @@ namespace Central.Mobile.Main.Forms
 
         async void SearchFieldButton_Pressed(object sender, EventArgs e)
         {
-            var appButtonTapped = await DisplayActionSheet(
+            var searchField = await DisplayActionSheet(
                 "Search Field",
                 "Cancel",
                 null,
@@ -30,7 +30,7 @@ namespace Central.Mobile.Main.Forms
                 "Code",
                 "Model");
 
-            switch (appButtonTapped)
+            switch (searchField)
             {
                 case "Name":
                     SearchFieldButton.Text = "Asset Name";
