@@ -5,10 +5,9 @@ using System.Net;
 using System.Threading.Tasks;
 using Central.Mobile.Main.Ui;
 using Central.Mobile.Main.Ui.Checklists;
-using Central.Mobile.Main.Ui.CustomViewInitialisers;
 using Central.Mobile.Main.Ui.Forms;
 
-namespace Central.Mobile.Main
+namespace Central.Mobile.Main.Ui.CustomViewInitialisers
 {
     public class ChecklistsCustomViewInitialiser : CustomViewInitialiser
     {
@@ -138,9 +137,9 @@ namespace Central.Mobile.Main
 
                         return types;
                     }
-                    catch (Exception sqlException)
+                    catch (Exception ex)
                     {
-                        Services.Log.Error("ChecklistsCustomViewInitializer", "ERROR: " + sqlException);
+                        Services.Log.Error("ChecklistsCustomViewInitializer", "ERROR: " + ex);
                         return new List<SurveyType>();
                     }
                 });

@@ -1,5 +1,0 @@
-using Central.Mobile.Main.Ui.Checklists;
-
-namespace Central.Mobile.Main.Ui.CustomViewInitialisers
-{
-}
