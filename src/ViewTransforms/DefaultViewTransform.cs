@@ -11,10 +11,10 @@ namespace Central.Mobile.Main.Ui.ViewTransforms
 
         public object ConvertTo(object input, IWorkflowObject wfObject)
         {
-            string stringF = input as string;
-            if (stringF != null)
+            string text = input as string;
+            if (text != null)
             {
-                return stringF.Trim();
+                return text.Trim();
             }
             return input;
         }

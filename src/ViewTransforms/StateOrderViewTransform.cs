@@ -14,11 +14,11 @@ namespace Central.Mobile.Main.Ui.ViewTransforms
             {
                 var pidLower = input.ToString().ToLower();
                 var widLower = wfObject.GetWorkflow().ToLower();
-                var placeHolder = db.Table<Database.DbClasses.WorkflowPlaceSortOrder>().Where(v => v.SortPlaceId.ToLower() == pidLower && v.SortWorkflow.ToLower() == widLower);
+                var sortOrders = db.Table<Database.DbClasses.WorkflowPlaceSortOrder>().Where(v => v.SortPlaceId.ToLower() == pidLower && v.SortWorkflow.ToLower() == widLower);
                 Database.DbClasses.WorkflowPlaceSortOrder place = null;
                 try
                 {
-                    place = placeHolder.FirstOrDefault();
+                    place = sortOrders.FirstOrDefault();
                 }
                 catch (Exception) { }
                 return place?.SortOrder;

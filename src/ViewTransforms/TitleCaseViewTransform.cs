@@ -23,15 +23,15 @@ namespace Central.Mobile.Main.Ui.ViewTransforms
 
         public static string ToTitleCase(string aString)
         {
-            List<int> fullStopIndexes = new List<int> { -1 };
+            List<int> spaceIndexes = new List<int> { -1 };
             for (int i = aString.IndexOf(' '); i > -1; i = aString.IndexOf(' ', i + 1))
             {
-                fullStopIndexes.Add(i);
+                spaceIndexes.Add(i);
             }
 
             StringBuilder result = new StringBuilder(aString);
 
-            foreach (int index in fullStopIndexes)
+            foreach (int index in spaceIndexes)
             {
                 int titleLetterIndex = index + 1;
                 if (titleLetterIndex < aString.Length)

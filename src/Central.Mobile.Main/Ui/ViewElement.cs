@@ -78,7 +78,7 @@ namespace Central.Mobile.Main.Ui
             return this.Behaviour.HasClick();
         }
 
-        public virtual Task<bool> PreClick(TController activity)
+        public virtual Task<bool> PreClick(TController controller)
         {
             return null;
         }
@@ -122,7 +122,7 @@ namespace Central.Mobile.Main.Ui
             }
             catch (Exception oEx)
             {
-                Services.Log.Info("ViewElement", $"ERROR for '{Descriptor.Name}': {""+oEx}");
+                Services.Log.Info("ViewElement", $"ERROR for '{Descriptor.Name}': {oEx}");
             }
         }
 

@@ -53,9 +53,9 @@ namespace Central.Mobile.Main.Ui.CustomViewInitialisers
             {
                 DataTableMobile typeTbl = ds["attachment_type"];
 
-                foreach (DataRowMobile awr in typeTbl.Rows)
-                    if (attType == 0 || (int)awr["type_id"] == attType)
-                        attTypes.Add((int)awr["attachment_id"]);
+                foreach (DataRowMobile typeRow in typeTbl.Rows)
+                    if (attType == 0 || (int)typeRow["type_id"] == attType)
+                        attTypes.Add((int)typeRow["attachment_id"]);
             }
 
             int nAttachments = 0;

@@ -37,9 +37,9 @@ namespace Central.Mobile.Main.Ui.ViewElements
             {
                 try
                 {
-                    var f = form.GetSearchFields();
-                    var found = await Task.Run(() => Services.DataAccess.SearchInventory(f.Name, f.SupplierRef, f.LocationId, f.TypeId, f.IdType, f.IdValue,
-                        "", 0, f.InUse, f.InStock, false, false, false));
+                    var fields = form.GetSearchFields();
+                    var found = await Task.Run(() => Services.DataAccess.SearchInventory(fields.Name, fields.SupplierRef, fields.LocationId, fields.TypeId, fields.IdType, fields.IdValue,
+                        "", 0, fields.InUse, fields.InStock, false, false, false));
                     var rows = found["inv_item"].Rows.ToList();
                     if (rows.Count == 0)
                     {
@@ -52,12 +52,12 @@ namespace Central.Mobile.Main.Ui.ViewElements
                     {
                         return;
                     }
-                    var item = new InventoryItem(found, (int)rows[index]["id"]) { LocationId = f.LocationId };
+                    var item = new InventoryItem(found, (int)rows[index]["id"]) { LocationId = fields.LocationId };
                     await page.Navigation.PopAsync();
                     Edit(() =>
                     {
                         Behaviour.SelectedItem = item;
-                        Behaviour.SelectedLocationId = f.LocationId;
+                        Behaviour.SelectedLocationId = fields.LocationId;
                     });
                 }
                 catch (Exception ex)

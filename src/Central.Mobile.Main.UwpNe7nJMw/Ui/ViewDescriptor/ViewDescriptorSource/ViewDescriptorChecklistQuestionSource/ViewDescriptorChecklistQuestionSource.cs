@@ -104,8 +104,8 @@ namespace Central.Mobile.Main
 
         private static ViewDescriptor CreateSectionChangeButtonViewDescriptor(SurveySection section, SurveySection prevSection, SurveySection nextSection, bool showPrev)
         {
-            var previousAssetInspectionRef = showPrev ? prevSection?.Id ?? -1 : -2;
-            var binding = $"{section.Type.Id}|{previousAssetInspectionRef}|{prevSection?.Name ?? "Checklists"}|{nextSection?.Id ?? -1}|{nextSection?.Name ?? "Done"}";
+            var prevSectionId = showPrev ? prevSection?.Id ?? -1 : -2;
+            var binding = $"{section.Type.Id}|{prevSectionId}|{prevSection?.Name ?? "Checklists"}|{nextSection?.Id ?? -1}|{nextSection?.Name ?? "Done"}";
 
             var descriptor = new ViewDescriptor(1, "checklist")
             {
