@@ -553,17 +553,17 @@ namespace Central.Mobile.Main.Ui.Checklists
                     return true;
                 }
 
-                List<SurveyConditionalQuestionCondition> condititions = GetConditionsForGroup(conn, question.ConditionalGroupId);
-                if (condititions == null || condititions.Count == 0)
+                List<SurveyConditionalQuestionCondition> conditions = GetConditionsForGroup(conn, question.ConditionalGroupId);
+                if (conditions == null || conditions.Count == 0)
                 {
                     return true;
                 }
 
-                bool[] conditionMet = new bool[condititions.Count];
-                for (int i = 0; i < condititions.Count; ++i)
+                bool[] conditionMet = new bool[conditions.Count];
+                for (int i = 0; i < conditions.Count; ++i)
                 {
                     conditionMet[i] = false;
-                    SurveyConditionalQuestionCondition condition = condititions[i];
+                    SurveyConditionalQuestionCondition condition = conditions[i];
                     List<SurveyResponse> responses = GetResponses(itemRef, workflow, surveyTypeId, sectionId, condition.QuestionId);
                     if (responses.Count > 0)
                     {
@@ -692,20 +692,20 @@ namespace Central.Mobile.Main.Ui.Checklists
                 Database.ITableQuery<CategorisationItem> natures = conn.Table<CategorisationItem>().Where((CategorisationItem c) => c.CategorisationTypeId == 9);
                 foreach (Database.DbClasses.SurveyLink link in conn.Table<Database.DbClasses.SurveyLink>())
                 {
-                    bool match1 = link.NatureId == typeId;
-                    bool match2 = link.TaskNatureId == natureId;
+                    bool typeMatches = link.NatureId == typeId;
+                    bool natureMatches = link.TaskNatureId == natureId;
 
-                    if (!match1 && link.ApplySubcategories)
+                    if (!typeMatches && link.ApplySubcategories)
                     {
-                        match1 = IsSubcategory(typeId, link.NatureId, types);
+                        typeMatches = IsSubcategory(typeId, link.NatureId, types);
                     }
 
-                    if (!match2 && link.TaskNatureApplySubcategories)
+                    if (!natureMatches && link.TaskNatureApplySubcategories)
                     {
-                        match2 = IsSubcategory(natureId, link.TaskNatureId, natures);
+                        natureMatches = IsSubcategory(natureId, link.TaskNatureId, natures);
                     }
 
-                    if (match1 && match2)
+                    if (typeMatches && natureMatches)
                     {
                         output.Add(SurveyLink.FromDbClass(link, surveyTypes?.FirstOrDefault(t => t.Id == link.SurveyTypeId)));
                     }
@@ -744,8 +744,8 @@ namespace Central.Mobile.Main.Ui.Checklists
 
             public override bool Equals(object obj)
             {
-                QuestionKey ohk = obj as QuestionKey;
-                return ohk != null && (TypeId == ohk.TypeId && QuestionId == ohk.QuestionId && SectionId == ohk.SectionId);
+                QuestionKey other = obj as QuestionKey;
+                return other != null && (TypeId == other.TypeId && QuestionId == other.QuestionId && SectionId == other.SectionId);
             }
 
             public override int GetHashCode()

@@ -16,7 +16,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         {
             if (this.TimespanToShow.TotalMinutes >= 1)
             {
-                return (int)this.TimespanToShow.TotalMinutes.RoundUpMinutes(aInterval ?? this.MinuteInterval);
+                return this.TimespanToShow.TotalMinutes.RoundUpMinutes(aInterval ?? this.MinuteInterval);
             }
 
             return 0;

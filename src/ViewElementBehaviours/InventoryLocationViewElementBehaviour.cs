@@ -34,7 +34,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
         #endregion
 
         #region Unique part methods
-        public string SelectedLoactionName()
+        public string SelectedLocationName()
         {
             foreach (var l in Locations)
             {

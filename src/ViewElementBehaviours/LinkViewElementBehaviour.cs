@@ -5,7 +5,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 {
     public class LinkViewElementBehaviour : TitleAndTextViewElementBehaviour
     {
-        IWorkflowObject _pvm = null;
+        IWorkflowObject _workflowObject = null;
 
         public bool? IsAsyncLoading { get; set; } = null;
         public Task<IWorkflowObject> LoadLinkTask { get; set; }
@@ -61,13 +61,13 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 
         private IWorkflowObject LoadWorkflowObject(string workflow, int @ref)
         {
-            if (_pvm == null || (_pvm.GetWorkflow() != workflow || _pvm.GetRef() != @ref))
+            if (_workflowObject == null || (_workflowObject.GetWorkflow() != workflow || _workflowObject.GetRef() != @ref))
             {
-                _pvm = Services.WorkflowObjectFactory.GetNewFromRef(@ref, workflow);
+                _workflowObject = Services.WorkflowObjectFactory.GetNewFromRef(@ref, workflow);
             }
-            _pvm.GetCachedContentData();
+            _workflowObject.GetCachedContentData();
 
-            return _pvm;
+            return _workflowObject;
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Central.Mobile.Main.Ui.Checklists
 
         public static AssetInspection CreateDummy(string name, PassFailResult result)
         {
-            AssetInspection ai = new AssetInspection()
+            return new AssetInspection()
             {
                 AssetName = name,
                 ResponseSet = new ResponseSet()
@@ -134,8 +134,6 @@ namespace Central.Mobile.Main.Ui.Checklists
                     Responses = new List<SurveyResponse>()
                 }
             };
-
-            return ai;
         }
 
         public void Setup(IDataSetMobile contentDS, int assetTokenId, SurveyLink link, int taskTokenId, SurveyType survey)
@@ -178,7 +176,7 @@ namespace Central.Mobile.Main.Ui.Checklists
                         UserRef = Services.CentralInstance.LoggedInUser.Ref,
                         DisplayForm = "worklog",
                         TaskTokenId = taskTokenId,
-                        InspectionResult = (byte)PassFailResult.None,
+                        InspectionResult = (int)PassFailResult.None,
                         WorklogId = 0,
                     },
                     Responses = new List<SurveyResponse>(),
@@ -207,13 +205,13 @@ namespace Central.Mobile.Main.Ui.Checklists
 
             List<IWorkflowProperty> props = new List<IWorkflowProperty>();
 
-            IWorkflowProperty idProp = Services.WorkflowEngine.GetNewWorkflowProperty(null, null);
+            IWorkflowProperty contentDataProp = Services.WorkflowEngine.GetNewWorkflowProperty(null, null);
 
             ResponseSet.WriteToDataSet(_contentDS, workLogId);
 
-            idProp.Name = "contentData";
-            idProp.Value = _contentDS.GetXml();
-            props.Add(idProp);
+            contentDataProp.Name = "contentData";
+            contentDataProp.Value = _contentDS.GetXml();
+            props.Add(contentDataProp);
 
             return new TransitionMobile()
             {

@@ -107,9 +107,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 
 		public override KeyValuePair<string, object> GetData()
 		{
-			var text = Text;
-			
-			return new KeyValuePair<string, object>(Descriptor.Name.ToLower(), text.Trim());
+			return new KeyValuePair<string, object>(Descriptor.Name.ToLower(), Text.Trim());
 		}
 
         public override bool ShouldShow()

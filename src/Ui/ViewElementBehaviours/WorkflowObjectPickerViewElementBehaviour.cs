@@ -152,7 +152,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 
             if (loader.ContainsKey("SelectedWorkflowObject"))
             {
-                SelectedWorkflowObject = Services.WorkflowObjectFactory.Deserialize((byte[]) loader.GetByteArray("SelectedWorkflowObject"));
+                SelectedWorkflowObject = Services.WorkflowObjectFactory.Deserialize(loader.GetByteArray("SelectedWorkflowObject"));
             }
 
             CompanySupplierOnly = loader.GetBool("CompanySupplierOnly");

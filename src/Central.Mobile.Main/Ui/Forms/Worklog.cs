@@ -688,7 +688,7 @@ namespace Central.Mobile.Main.Ui.Forms
 
     bool UpdateCurrentStateBillingTime(Billing billingItem = null)
       {
-      var item = billingItem ?? BillingVEB?.TimeTrackBillingItemLinkedtoDuration;
+      var item = billingItem ?? BillingVEB?.TimeTrackBillingItemLinkedToDuration;
       if (item == null)
         {
         return false;
@@ -1895,7 +1895,7 @@ namespace Central.Mobile.Main.Ui.Forms
       var costCentreCodeVEB = behaviour as CostCentreCodeViewElementBehaviour;
       if (costCentreCodeVEB != null)
         {
-        var item = BillingVEB?.TimeTrackBillingItemLinkedtoDuration;
+        var item = BillingVEB?.TimeTrackBillingItemLinkedToDuration;
         if (item != null)
           {
           item.CostCenterCodeId = costCentreCodeVEB.SelectedCostCentreCode > 0 ? costCentreCodeVEB.SelectedCostCentreCode : 0;
@@ -1990,9 +1990,9 @@ namespace Central.Mobile.Main.Ui.Forms
             billing.RelatedAssetTokenId = GetSelectedAsset();
             }
 
-          if (BillingVEB.TimeTrackBillingItemLinkedtoDuration != null)
+          if (BillingVEB.TimeTrackBillingItemLinkedToDuration != null)
             {
-            BillingVEB.TimeTrackBillingItemLinkedtoDuration.RelatedAssetTokenId = GetSelectedAsset();
+            BillingVEB.TimeTrackBillingItemLinkedToDuration.RelatedAssetTokenId = GetSelectedAsset();
             }
           }
         return;

@@ -52,7 +52,7 @@ namespace Central.Mobile.Main.Ui.ViewElementBehaviours
 
         public IEnumerable<long> RemovedBillingIds { get { return _removedBillingItems; } }
 
-        public Model.Billing TimeTrackBillingItemLinkedtoDuration { get { return _billingItems.FirstOrDefault(a => a.Id == _timeTrackBillingItemLinkedToDuration); } }
+        public Model.Billing TimeTrackBillingItemLinkedToDuration { get { return _billingItems.FirstOrDefault(a => a.Id == _timeTrackBillingItemLinkedToDuration); } }
 
         public IEnumerable<Model.Billing> TimeTrackInventoryItems { get { return BillingItems.Where(a => _timeTrackBillingIds.Contains(a.Id)); } }
 
