@@ -24,10 +24,10 @@ namespace Central.Mobile.Main {
 		}
 
 		public static T Deserialize<T>(byte[] data, IEnumerable<Type> knownTypes = null) {
-			var xmlserializer = new DataContractSerializer(typeof(T), knownTypes ?? new Type[] { });
+			var serializer = new DataContractSerializer(typeof(T), knownTypes ?? new Type[] { });
 			using (var rs = new MemoryStream(data))
 			using (var reader = XmlDictionaryReader.CreateBinaryReader(rs, XmlDictionaryReaderQuotas.Max)) {
-				return (T) xmlserializer.ReadObject(reader);
+				return (T) serializer.ReadObject(reader);
 			}
 		}
 

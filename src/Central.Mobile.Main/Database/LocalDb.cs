@@ -179,12 +179,12 @@ namespace Central.Mobile.Main.Database
         {
             connection.BeginTransaction();
             connection.CreateTable<GlobalConfig>();
-            var t = new GlobalConfig();
+            var configRow = new GlobalConfig();
             foreach(var row in config)
             {
-                t.Name = row.Key;
-                t.Value = row.Value;
-                connection.InsertOrReplace(t);
+                configRow.Name = row.Key;
+                configRow.Value = row.Value;
+                connection.InsertOrReplace(configRow);
             }
             connection.Commit();
         }
@@ -208,10 +208,10 @@ namespace Central.Mobile.Main.Database
                 //check each table
                 foreach (SyncTableInfo info in _syncTables)
                 {
-                    var mobileName = info.ServerName;
+                    var serverName = info.ServerName;
                     foreach (var row in tableModified[SERVER_UPDATE_TABLE].Rows)
                     {
-                        if (row["table_name"].ToString() == mobileName)
+                        if (row["table_name"].ToString() == serverName)
                         {
                             var tableStatus = connection.Get<TableModifiedStatus>(Services.CentralInstance.ServerAddress + ";" + info.MobileName);
                             if (tableStatus.LastModified < ((DateTime)row["last_modified"]).Ticks)
@@ -532,17 +532,17 @@ namespace Central.Mobile.Main.Database
                                          $"Local database table {mobileName} column count mismatch with server table (l:{tableInfo.Count} to r:{table.Columns.Count})");
                 }
 
-                var p = $"INSERT OR IGNORE INTO {mobileName} VALUES (";
+                var insertCommand = $"INSERT OR IGNORE INTO {mobileName} VALUES (";
                 for (int i = 0; i < tableInfo.Count; i++)
                 {
-                    p += (i == 0 ? "?" : ",?");
+                    insertCommand += (i == 0 ? "?" : ",?");
                 }
 
-                p += ");\n";
+                insertCommand += ");\n";
 
                 foreach (var row in table.Rows)
                 {
-                    connection.CreateCommand(p, row.Cells.ToArray()).ExecuteNonQuery();
+                    connection.CreateCommand(insertCommand, row.Cells.ToArray()).ExecuteNonQuery();
                 }
             }
             catch (Exception e)

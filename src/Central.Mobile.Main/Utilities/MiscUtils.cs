@@ -84,7 +84,7 @@ namespace Central.Mobile.Main.Utilities
 
                 Services.Log.Debug("RelatedSearch", "Related Search SQL: " + sql);
 
-                for (int compatTimeout = 0; (results == null || results.HasErrors()) && compatTimeout < 10; compatTimeout++)
+                for (int attempt = 0; (results == null || results.HasErrors()) && attempt < 10; attempt++)
                 {
                     results = Services.WorkflowEngine.SearchTokens(relatedQuery.RelatedWorkflow, sql, true, 0, MaxRelatedSearchResults, searchOptions);
                 }
@@ -109,10 +109,10 @@ namespace Central.Mobile.Main.Utilities
             {
                 if (_maxRelatedSearchResults < 0)
                 {
-                    int sMaxResults;
-                    if (Services.GlobalConfig.ContainsKey("mobile.maxRelatedSearchResults") && int.TryParse(Services.GlobalConfig["mobile.maxRelatedSearchResults"], out sMaxResults))
+                    int maxResults;
+                    if (Services.GlobalConfig.ContainsKey("mobile.maxRelatedSearchResults") && int.TryParse(Services.GlobalConfig["mobile.maxRelatedSearchResults"], out maxResults))
                     {
-                        _maxRelatedSearchResults = sMaxResults;
+                        _maxRelatedSearchResults = maxResults;
                     }
 
                     if (_maxRelatedSearchResults < 0)
@@ -129,9 +129,9 @@ namespace Central.Mobile.Main.Utilities
         public long GetUniqueId()
         {
             string currentTicks = DateTime.UtcNow.Ticks.ToString();
-            string _6DigitRandomNumber = _randomNumber.Next(1000000, 9999999).ToString();
+            string sevenDigitRandomNumber = _randomNumber.Next(1000000, 9999999).ToString();
 
-            return Convert.ToInt64(currentTicks.Substring(0, 4) + _6DigitRandomNumber + currentTicks.Substring(6, 8));
+            return Convert.ToInt64(currentTicks.Substring(0, 4) + sevenDigitRandomNumber + currentTicks.Substring(6, 8));
         }
 
         public string GetFormReportLink(int formReportId, string reportFormat, params TokenMobile[] tokens)
@@ -198,8 +198,7 @@ namespace Central.Mobile.Main.Utilities
             {
                 try
                 {
-                    T result = await aFunction();
-                    tcs.SetResult(result);
+                    tcs.SetResult(await aFunction());
                 }
                 catch (Exception exception)
                 {

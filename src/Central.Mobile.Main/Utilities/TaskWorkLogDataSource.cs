@@ -96,13 +96,13 @@ namespace Central.Mobile.Main
             if (!matchingRow.Any())
                 return null;
 
-            var text = matchingRow.First()[columnName];
+            var value = matchingRow.First()[columnName];
 
-            if (transform && text != null)
+            if (transform && value != null)
             {
-                var transform2 = ViewTransformUtil.GetTransform(descriptor.GetBinding(valueType).ViewTransform);
-                var obj = transform2.ConvertTo(text, null);
-                if (transform2.EnforceStringReturn())
+                var viewTransform = ViewTransformUtil.GetTransform(descriptor.GetBinding(valueType).ViewTransform);
+                var obj = viewTransform.ConvertTo(value, null);
+                if (viewTransform.EnforceStringReturn())
                 {
                     if (obj == null) return null;
                     return obj.ToString().Trim();
@@ -110,7 +110,7 @@ namespace Central.Mobile.Main
 
                 return obj;
             }
-            return text;
+            return value;
         }
 
         public string GetSignature()

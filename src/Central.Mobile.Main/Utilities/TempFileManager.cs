@@ -57,16 +57,16 @@ namespace Central.Mobile.Main
         {
             Task.Run(() =>
             {
-                using (var trans = Services.Database.GetConnection())
+                using (var conn = Services.Database.GetConnection())
                 {
-                    trans.BeginTransaction();
+                    conn.BeginTransaction();
                     long totalSize = 0;
                     var removeFilesOlderThan = DateTime.UtcNow - TimeSpan.FromMinutes(360);
                     lock (_tempFileLock)
                     {
                         try
                         {
-                            var tempFiles = trans.Table<TempFile>().OrderByDescending(o => o.TimeAdded);
+                            var tempFiles = conn.Table<TempFile>().OrderByDescending(o => o.TimeAdded);
                             foreach (var file in tempFiles)
                             {
                                 var removeFile = false;
@@ -90,7 +90,7 @@ namespace Central.Mobile.Main
                                     if (Services.FileHelper.FileExists(file.Filename))
                                         Services.FileHelper.DeleteFile(file.Filename);
 
-                                    trans.Delete<TempFile>(file.Id);
+                                    conn.Delete<TempFile>(file.Id);
                                 }
                             }
                         }
@@ -98,7 +98,7 @@ namespace Central.Mobile.Main
                         {
                         }
                     }
-                    trans.Commit();
+                    conn.Commit();
                 }
             });
         }

@@ -40,11 +40,11 @@ namespace Central.Mobile.Main.Utilities.TimeTrack
             Id = settingsRow.Id;
             ChargeClient = settingsRow.ChargeClient;
 
-            var ccat = Services.BillingCategories.FirstOrDefault(a => a.Id == CategoryId);
-            if (ccat != null)
+            var category = Services.BillingCategories.FirstOrDefault(a => a.Id == CategoryId);
+            if (category != null)
             {
-                CategoryName = ccat.Path;
-                CostCenterCodeId = ccat.CostCentreCodeId;
+                CategoryName = category.Path;
+                CostCenterCodeId = category.CostCentreCodeId;
             }
 
             LoadInventoryItems();

@@ -237,7 +237,7 @@ namespace Central.Mobile.Main.Utilities
         {
             var amount = aAmount.Round(aRoundingFor);
             decimal taxAmount = (aRoundingFor == RoundingFor.Total) ? amount.GetGstFor(aGSTRate) : amount.GetGstForUnrounded(aGSTRate);
-            return (decimal)(amount + taxAmount).Round(aRoundingFor);
+            return (amount + taxAmount).Round(aRoundingFor);
         }
 
         /// <summary>

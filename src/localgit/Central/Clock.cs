@@ -37,16 +37,14 @@ namespace Central.Mobile.Main
         {
             if (!IsOnClock)
                 return new TimeSpan();
-            DateTime now = DateTime.Now;
-            return now.Subtract(ClockedOnTime.Value);
+            return DateTime.Now.Subtract(ClockedOnTime.Value);
         } }
 
         public TimeSpan BreakDuration { get
         {
             if (!IsOnBreak)
                 return new TimeSpan();
-            DateTime now = DateTime.Now;
-            return now.Subtract(BreakStartTime.Value);
+            return DateTime.Now.Subtract(BreakStartTime.Value);
         } }
 
         private int _clockOnTimeLogType = -1;

@@ -206,8 +206,7 @@ namespace Central.Mobile.Main
                     return new WorkflowObjectGroup(Workflow);
                 }
 
-                Webservices.Data.IDataSetMobile dataset = retVal.GetValue();
-                return new WorkflowObjectGroup(Workflow, dataset);
+                return new WorkflowObjectGroup(Workflow, retVal.GetValue());
             }
             catch (Exception ex)
             {

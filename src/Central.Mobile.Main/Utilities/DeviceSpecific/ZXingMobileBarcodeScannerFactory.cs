@@ -2,7 +2,7 @@ using ZXing.Mobile;
 
 namespace Central.Mobile.Main.Utilities.DeviceSpecific
 {
-    // The scanner of ZXing.Net.Mobile, as on the phone.
+    // The scanner of ZXing.Net.Mobile.
     public class ZXingMobileBarcodeScannerFactory : IMobileBarcodeScannerFactory
     {
         public MobileBarcodeScanner GetScanner()

@@ -22,8 +22,8 @@ namespace Central.Mobile.Main.Webservices.Data
 
         public List<DataTableMobile> Tables { get; } = new List<DataTableMobile>();
 
-        public DataTableMobile this[string i] =>
-            Tables.FirstOrDefault(t => t.TableName == i) ?? Tables.FirstOrDefault(t => string.Equals(t.TableName, i, StringComparison.OrdinalIgnoreCase));
+        public DataTableMobile this[string tableName] =>
+            Tables.FirstOrDefault(t => t.TableName == tableName) ?? Tables.FirstOrDefault(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
 
         public static DataSetMobile FromXml(string xml)
         {
@@ -94,11 +94,11 @@ namespace Central.Mobile.Main.Webservices.Data
             return this[tableName] != null;
         }
 
-        public void AddEmptyTable(string tableName, params DataColumnMobile[] rows)
+        public void AddEmptyTable(string tableName, params DataColumnMobile[] columns)
         {
             Tables.RemoveAll(t => string.Equals(t.TableName, tableName, StringComparison.OrdinalIgnoreCase));
             var table = new DataTableMobile(this) { TableName = tableName };
-            table.MColumns.AddRange(rows ?? new DataColumnMobile[0]);
+            table.MColumns.AddRange(columns ?? new DataColumnMobile[0]);
             Tables.Add(table);
         }
 

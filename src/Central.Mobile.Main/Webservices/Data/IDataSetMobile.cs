@@ -17,7 +17,7 @@ namespace Central.Mobile.Main.Webservices.Data {
         /// <summary>
         /// This indexer returns a DataTableMobile based on its table name.
         /// </summary>
-        DataTableMobile this[string i] { get; }
+        DataTableMobile this[string tableName] { get; }
 
         /// <summary>
         /// <para>Determines whether the dataset has a table of a given name.</para>
@@ -31,8 +31,8 @@ namespace Central.Mobile.Main.Webservices.Data {
         /// This method adds a table with no rows.
         /// </summary>
         /// <param name="tableName">The name of the table to add.</param>
-        /// <param name="rows">An array of DataColumnMobiles, signifying the columns of the table to add.</param>
-        void AddEmptyTable(string tableName, params DataColumnMobile[] rows);
+        /// <param name="columns">An array of DataColumnMobiles, signifying the columns of the table to add.</param>
+        void AddEmptyTable(string tableName, params DataColumnMobile[] columns);
 
         /// <summary>
         /// This function adds a row to a given table.

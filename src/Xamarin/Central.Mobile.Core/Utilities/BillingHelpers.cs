@@ -111,9 +111,9 @@ namespace Central.Mobile.Main.Utilities
                 }
                 else if (markupKey.Equals("lastpurchaseprice") || markupKey.Equals("costprice"))
                 {
-                    decimal CP = (decimal)CentralMath.Round(costPrice, CentralMath.RoundingFor.Price);
-                    if (CP > decimal.Zero)
-                        itemPrice = ApplyMarkup(CP, markPercentage);
+                    decimal roundedCostPrice = (decimal)CentralMath.Round(costPrice, CentralMath.RoundingFor.Price);
+                    if (roundedCostPrice > decimal.Zero)
+                        itemPrice = ApplyMarkup(roundedCostPrice, markPercentage);
 
                     isTaxExempt = !item.IsSerialised && item.BuyingTaxExempt;
                     isTaxInclusive = !item.IsSerialised && item.BuyingTaxInclusive;
